@@ -1,0 +1,14 @@
+using Independentsoft.Sip;
+using Independentsoft.Sip.Headers;
+
+namespace ZentaTor.APE.Flows
+{
+    /// <summary>
+    /// Separate overloads let a criterion test requests and responses independently.
+    /// </summary>
+    public interface ISipMessageSelectionCriterion
+    {
+        bool IsMet( Request request );
+        bool IsMet( Response response );
+    }
+}

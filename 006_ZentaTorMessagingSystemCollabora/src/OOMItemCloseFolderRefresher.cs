@@ -1,0 +1,30 @@
+using System;
+
+namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
+{
+    using OutlookObj = Microsoft.Office.Interop.Outlook;
+
+    #region OOMItemCloseFolderRefresher
+
+    internal partial class OOMItemCloseFolderRefresher: IDisposable
+    {
+        /// <summary>
+        /// Folder and page to refresh when the watched item is closed.
+        /// </summary>
+        internal OOMFolder Folder;
+        internal int Page;
+        internal OutlookObj.ItemEvents_10_Event Item;
+        
+        internal event FolderRefresherFired DoFolderRefresherFired;
+
+        /// <summary>
+        /// Throws if no handler is attached to DoFolderRefresherFired.
+        /// </summary>
+        internal void ItemCloseEventHandler(ref bool Cancel) 
+        {
+            DoFolderRefresherFired(this);
+        }
+    }
+
+    #endregion  // OOMItemCloseFolderRefresher
+}

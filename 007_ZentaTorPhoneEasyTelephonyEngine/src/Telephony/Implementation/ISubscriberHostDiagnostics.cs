@@ -1,0 +1,21 @@
+using ZentaTor.PhoneEasyTelephonyEngine.Format;
+
+
+namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
+{
+    // Description:
+    //     Allows the underlying call to be interrogated etc 
+    // Scope:
+    //     Private
+    // Thread:
+    //     Any
+    // Remoting: 
+    //     No
+    public interface ISubscriberHostDiagnostics
+    {
+        /// <summary>
+        /// Returns the call state as readable text for diagnostics.
+        /// </summary>
+        string GetStateSnapshotAsText();
+    }
+}

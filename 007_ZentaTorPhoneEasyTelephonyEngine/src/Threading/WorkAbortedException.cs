@@ -1,0 +1,14 @@
+using System;
+
+namespace ZentaTor.PhoneEasyTelephonyEngine.Threading
+{
+    /// <summary>
+    /// Carries no message or inner exception.
+    /// </summary>
+    public class WorkAbortedException : Exception
+    {
+        public WorkAbortedException()
+        {
+        }
+    }
+}
