@@ -10,6 +10,12 @@ namespace ZentaTor.LogUtils
         None    = 0, /* Log NOTHING */
         Basic   = 1, /* Log ERRORS, WARNINGS and INFORMATION */
         Extended= 2, /* Log all */
+
+        // Names the callers use; each is one of the three levels above.
+        Minimal = Basic, Normal = Basic, Info = Basic, Level1 = Basic, Critical = Basic, Error = Basic,
+        Problem = Basic, Major = Basic, Medium = Basic, ExternalMessage = Basic,
+        Level2 = Extended, Debug = Extended, Debug_3 = Extended, Details = Extended, DetailedSummary = Extended,
+        Verbose = Extended, High = Extended, Exceptional = Extended,
     };
 
     /// <summary>
@@ -112,7 +118,7 @@ namespace ZentaTor.LogUtils
                 SetLogLevel(value);
             }
         }
-        public static void WriteEntry(string message, LogDetailLevel level, T category, int event_id, EventLogEntryType message_type)
+        public static void WriteEntry(string message, LogDetailLevel level, T category, int event_id = 0, EventLogEntryType message_type = EventLogEntryType.Information)
         {
             // With Basic, only entries of exactly level Basic are written; Extended writes every
             // level; None writes nothing. An empty message is dropped.

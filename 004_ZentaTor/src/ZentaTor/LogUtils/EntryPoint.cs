@@ -28,12 +28,13 @@ namespace ZentaTor.LogUtils
             catch (ReflectionTypeLoadException ex)
             {
                 Console.Out.WriteLine("\nNot all types could be resolved");
-                // Types that failed to load are null entries in this array.
+                // Types that failed to load are null entries in this array; they are skipped.
                 types = ex.Types;
             }
 
             foreach (Type type in types)
             {
+                if (type == null) continue;
                 if (Attribute.IsDefined(type, typeof(EventLogCategoryAttribute)))
                 {
                     Console.Out.WriteLine("\nEventLogCategoryAttribute found. Extracting categories...\n");
