@@ -17,7 +17,11 @@ namespace ZentaTor.APE
         Startups_and_teardowns,
         Extended_program_logic_logging,
         Basic_level_warnings,
-        Extended_level_noncritical_errors
+        Extended_level_noncritical_errors,
+        // The parts of the agent that write to the log.
+        APE, ApeModule, CALLCONTROL_SIP, CategoryApe, Flows, FlowsPresenceClient, FlowsSubscriptionManagementClient,
+        GENERAL, MainApeRelated, Other, ProcessControl, Rtp, SIPProtocol, SUBSCRIBER, SessionManagement,
+        SipTransactionLayer, Subscriptions, Unsorted, Warning, ZentaTor
     }
 
     /// <summary>

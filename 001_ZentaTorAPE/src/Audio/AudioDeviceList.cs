@@ -4,11 +4,6 @@ using ZentaTor.LogUtils;
 
 namespace ZentaTor.APE.Audio
 {
-	public enum AudioDeviceClass
-	{
-		waveIn, waveOut
-	}
-
 	public abstract class AudioDeviceListBase
 	{
 		protected List<AudioDeviceBase> _waveInDevices;

@@ -1,5 +1,4 @@
 using Independentsoft.Sip;
-using Independentsoft.Sip.Headers;
 
 namespace ZentaTor.APE.Flows
 {

@@ -1,10 +1,27 @@
 using Independentsoft.Sip;
+using ZentaTor.APE.Flows;
 
-namespace ZentaTor.APE.MessageTransportModel
+namespace ZentaTor.APE.Misc
 {
     /// <summary>
-    /// Each handler returns a bool to whoever raises it for the given message.
+    /// A SIP failure response, or an equivalent made locally, with the dialog it ended.
     /// </summary>
-    public delegate bool SipRequestEventHandler( Request request );
-    public delegate bool SipResponseEventHandler( Response response );
+    public class SipError
+    {
+        public readonly int StatusCode;
+        public readonly string Message;
+        public readonly SipDialog Dialog;
+
+        public SipError(int statusCode, string message, SipDialog dialog)
+        {
+            StatusCode = statusCode;
+            Message = message;
+            Dialog = dialog;
+        }
+
+        public SipError(Response response, SipDialog dialog)
+            : this(response.StatusCode, response.StatusCode + " " + response.Description, dialog)
+        {
+        }
+    }
 }

@@ -9,7 +9,6 @@ using Timer = System.Timers.Timer;
 using ZentaTor.ThreadingClassLibrary;
 using ZentaTor.APE.Misc;
 using ZentaTor.APE.SipTransactionLayer;
-using ZentaTor.APE.Flows.Transport;
 using ZentaTor.APE.Flows;
 using ZentaTor.LogUtils;
 

@@ -19,6 +19,14 @@ namespace ZentaTor.APE.Misc
 			_CallbackCapsuleArgs = args;
 			_ErrorCallback = error_callback;
 		}
+		public CallbackCapsule(CallbackCapsuleCallback main_callback, ICallbackCapsuleArgs args)
+			: this(main_callback, args, null)
+		{
+		}
+		public CallbackCapsule(CallbackCapsuleCallback main_callback)
+			: this(main_callback, null, null)
+		{
+		}
 		
 		// Explicit dispose must be called by the invoker since the collection cannot remove this instance randomly
 		// just before the main callback or the event callbacks are about to be called...

@@ -9,7 +9,7 @@ namespace ZentaTor.APE.Misc
     /// </summary>
     public class MethodInvocationResult
     {
-        public readonly Exception Exception; // .NET exception describing what happened, if an .NET exception was caught during process.
+        public readonly System.Exception Exception; // .NET exception describing what happened, if an .NET exception was caught during process.
         public readonly bool Success; // For which this instance provides the means of return (along with a possible error message or exception).
         public readonly string Message; // A possible "soft" error message
         public readonly Enum Enum; // A possible Enum error information
@@ -41,7 +41,7 @@ namespace ZentaTor.APE.Misc
         /// Returns an instance describing that execution has completed with a top-level exception.
         /// </summary>
         /// <param name="exception">The complete top-level exception information.</param>
-        public MethodInvocationResult( Exception exception )
+        public MethodInvocationResult( System.Exception exception )
         {
             this.Exception = exception;
             this.Message = null;

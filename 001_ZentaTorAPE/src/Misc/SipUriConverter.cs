@@ -4,14 +4,14 @@ using Independentsoft.Sip;
 
 namespace ZentaTor.APE.Misc
 {
-	public class SipUriConverter
+	public static class SipUriConverter
 	{
 		/// <summary>
 		/// Reduces a Contact-style value to its bare URI: the quoted display name and parameters
 		/// are removed, and empty or "*" input becomes an empty string. Example: "\"Bob\"
 		/// &lt;sip:b@h;x=1&gt;" gives "sip:b@h".
 		/// </summary>
-		public static string SIPContactToUri( string sip_contact )
+		public static string SIPContactToUri( this string sip_contact )
 		{
 			if( string.IsNullOrEmpty( sip_contact ) )
 				return string.Empty;

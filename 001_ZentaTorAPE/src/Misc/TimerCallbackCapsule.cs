@@ -1,4 +1,3 @@
-using Org.Mentalis.Utilities;
 
 namespace ZentaTor.APE.Misc
 {

@@ -215,7 +215,7 @@ namespace ZentaTor.APE.RealTimeProtocol
                             _ConfiguredPort = port;
                             started = true;
                         }
-                        catch ( Exception ex )
+                        catch ( System.Exception ex )
                         {
                             _ConfiguredPort = -1;
                             started = false;
@@ -371,7 +371,7 @@ namespace ZentaTor.APE.RealTimeProtocol
                         _ConfiguredRemoteEP = remote_ep;
                         _TransmitterStarted = true;
                     }
-                    catch ( Exception ex )
+                    catch ( System.Exception ex )
                     {
                         _TransmitterStarted = false;
                         ApplicationLog<ApeLogCategories>

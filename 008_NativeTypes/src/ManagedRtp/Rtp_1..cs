@@ -5,7 +5,7 @@ namespace ManagedRtp
 {
 	public delegate void TelephonyEventRXDelegate(int p0, int p1, int p2);
 
-	public class RtpStack
+	public partial class RtpStack
 	{
 		public event TelephonyEventRXDelegate TelephonyEventRX
 		{

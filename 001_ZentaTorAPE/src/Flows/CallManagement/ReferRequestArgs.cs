@@ -1,6 +1,5 @@
 using ZentaTor.APE.Flows.CallManagement;
 using ZentaTor.APE.Misc;
-using ZentaTor.Logs;
 using Independentsoft.Sip;
 using Independentsoft.Sip.Methods;
 

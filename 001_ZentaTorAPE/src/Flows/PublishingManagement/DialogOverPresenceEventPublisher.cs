@@ -165,7 +165,7 @@ namespace ZentaTor.APE.Flows.PublishingManagement
         {
             // Only the inactive event republishes; the call is kept so Body can describe it after
             // it leaves Ape.Calls.
-            if (event_type == CallActivityType.Inactive)
+            if (event_type == CallActivityType.StateChanged)
             {
                 _CachedCall = call;
                 Publish();

@@ -1,6 +1,5 @@
 using ZentaTor.LogUtils;
 using Independentsoft.Sip;
-using Independentsoft.Sip.Headers;
 using ZentaTor.APE.Misc;
 
 namespace ZentaTor.APE.Flows.SubscriptionManagement

@@ -7,13 +7,11 @@ using Independentsoft.Sip;
 using Independentsoft.Sip.Sdp;
 using Independentsoft.Sip.Responses;
 
-using LumiSoft.Net.SIP.Stack;
 
 using ZentaTor.LogUtils;
 using ZentaTor.APE.Misc;
 using ZentaTor.APE.Flows;
 using ZentaTor.APE.Exception;
-using ZentaTor.APE.FlowHandler;
 using ZentaTor.APE.SipTransactionLayer;
 using ZentaTor.APE.RealTimeProtocol;
 using ZentaTor.APE.Flows.CallManagement.ClientTransaction;

@@ -5,8 +5,6 @@ using I = Independentsoft.Sip;
 
 namespace ZentaTor.APE.Flows.CallManagement.ServerTransaction
 {
-	public delegate void InviteReplacesRequestCallback(ReferTo refer_to, string sourceNumber);
-
 	/// <summary>
 	/// Handles an incoming REFER for a blind transfer: answers 202 or 400 and reports progress to
 	/// the referrer with NOTIFY.

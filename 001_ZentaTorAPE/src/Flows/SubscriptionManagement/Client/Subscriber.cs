@@ -530,7 +530,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                 //Create a timer to re-send the registration request after a set time.
                 if ((Flow as Subscriber).ReSubscriptionInterval != TimeSpan.Zero)
                 {
-                    CounterTimer.CounterTimerCounter c = new MultipleCounterTimerCounter((Flow as Subscriber)._ReSubscriptionInterval);
+                    MultipleCounterTimerCounter c = new MultipleCounterTimerCounter((Flow as Subscriber)._ReSubscriptionInterval);
                     Ape.PeriodicCallsTimer.RegisterCapsule(_ReRegisterCapsule, c);
                 }
 

@@ -1,4 +1,3 @@
-using Independentsoft.Sip.PresenceData;
 using ZentaTor.APE.Misc;
 using ZentaTor.APE.Flows.Presence;
 using ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage;

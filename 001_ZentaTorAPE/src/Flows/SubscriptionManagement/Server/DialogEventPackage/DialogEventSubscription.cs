@@ -1,10 +1,8 @@
 using System;
 using Independentsoft.Sip;
 using Independentsoft.Sip.Methods;
-using Independentsoft.Sip.Header;
 using ZentaTor.APE.Flows.CallManagement;
 using ZentaTor.APE.Misc;
-using ZentaTor.Logs;
 using NUnit.Framework;
 using System.Collections.Generic;
 
@@ -122,7 +120,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server.DialogEventPackage
                     // The Terminated state applies in all cases where the dialog
                     // will never again be in a confirmed state.
 
-                    if ((call.State == SipCallState.InCall) && (call.Direction == SipCallDirection.Outgoing))
+                    if ((call.State == SipCallState.Early) && (call.Direction == SipCallDirection.Outgoing))
                         element.State.Value = SipDialogState.Early;
                     else
                         if (call.State == SipCallState.Terminated)
