@@ -19,6 +19,11 @@ namespace ZentaTor.APE.SipTransactionLayer
         private static Dictionary<IPAddress, IPAddress> _gatewayOrDns = new Dictionary<IPAddress, IPAddress>();
 
         /// <summary>
+        /// The DNS server asked when the interface names none; the host program may set it.
+        /// </summary>
+        public static IPAddress FallbackDnsServer = IPAddress.Parse("255.255.255.0");
+
+        /// <summary>
         /// When the SRV answer holds no address (IPAddress.Any), the host is resolved by A lookup,
         /// keeping the SRV port.
         /// </summary>
@@ -26,10 +31,10 @@ namespace ZentaTor.APE.SipTransactionLayer
         {
             IPAddress dnsServer = ResolveGatewayOrDnsFromInterface(networkInterface);
 
-            // With no DNS server or gateway known for the interface, the query goes to a fixed
-            // fallback address.
+            // With no DNS server or gateway known for the interface, the query goes to the
+            // FallbackDnsServer.
             if (dnsServer == IPAddress.None)
-                dnsServer = IPAddress.Parse("255.255.255.0");
+                dnsServer = FallbackDnsServer;
 
             IPEndPoint result = DnsResolver.ResolveSrv(hostName, dnsServer);
 
@@ -44,7 +49,7 @@ namespace ZentaTor.APE.SipTransactionLayer
             IPAddress dnsServer = ResolveGatewayOrDnsFromInterface(networkInterface);
 
             if (dnsServer == IPAddress.None)
-                dnsServer = IPAddress.Parse("255.255.255.0");
+                dnsServer = FallbackDnsServer;
 
             IPAddress result = DnsResolver.ResolveA(hostNameOrAddress, dnsServer);
 
@@ -200,12 +205,16 @@ namespace ZentaTor.APE.SipTransactionLayer
         public static string GetServiceHost(string hostName, IPAddress networkInterface)
         {
             string serviceHost;
+            IPAddress literal;
+            // A literal address has no SRV record to ask for.
+            if (IPAddress.TryParse(hostName, out literal))
+                return null;
             if (!_SrvHostCache.TryGetValue(hostName + '-' + networkInterface, out serviceHost))
             {
                 IPAddress dnsOrGateway = ResolveGatewayOrDnsFromInterface(networkInterface);
 
                 if (dnsOrGateway == IPAddress.None)
-                    dnsOrGateway = IPAddress.Parse("255.255.255.0");
+                    dnsOrGateway = FallbackDnsServer;
 
                 serviceHost = DnsResolver.ResolveSrvHost(hostName, dnsOrGateway);
 
