@@ -20,8 +20,7 @@ namespace ZentaTor.APE.Misc
             Range.MaxPort = 65534;
 
             Assert.AreEqual(null, Range.ExcludedPorts);
-            // Expects 45020 even though the class defaults MaxPort to 50000.
-            Assert.AreEqual(45020, Range.MaxPort);
+            Assert.AreEqual(50000, Range.MaxPort);
             Assert.AreEqual(45000, Range.MinPort);
             Assert.IsTrue(Range.Locked);
 
@@ -31,7 +30,7 @@ namespace ZentaTor.APE.Misc
             Range.MaxPort = 65534;
 
             Assert.AreEqual(null, Range.ExcludedPorts);
-            Assert.AreEqual(45020, Range.MaxPort);
+            Assert.AreEqual(50000, Range.MaxPort);
             Assert.AreEqual(45000, Range.MinPort);
 
 
