@@ -36,6 +36,20 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 		private Results _Results = null;
 
 		/// <summary>
+		/// Hooks both events before the caller starts the search, so that no notification is missed.
+		/// </summary>
+		public AdvancedSearchCallback(ApplicationClass outlook, string tag, AdvancedSearchStateObject state)
+		{
+			_Outlook = outlook;
+			_Tag = tag;
+			_State = state;
+			_CompleteHandler = new ApplicationEvents_10_AdvancedSearchCompleteEventHandler(AdvancedSearchDone);
+			_StoppedHandler = new ApplicationEvents_10_AdvancedSearchStoppedEventHandler(AdvancedSearchDone);
+			_Outlook.AdvancedSearchComplete += _CompleteHandler;
+			_Outlook.AdvancedSearchStopped += _StoppedHandler;
+		}
+
+		/// <summary>
 		/// Handles both completed and stopped searches. Results are kept from the first
 		/// notification only, and the shared count is decremented under the state lock.
 		/// </summary>

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
 using ZentaTor.MessagingSystemCollaboration.CommonClasses;
-using ZentaTor.MessagingSystemCollaboration.CommonClasses.TraceAdapters;
 using Microsoft.Office.Interop.Outlook;
 
 

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
 using ZentaTor.MessagingSystemCollaboration.CommonClasses;
 using ZentaTor.MessagingSystemCollaboration.OutlookObjects;
-using ZentaTor.MessagingSystemCollaboration.CommonClasses.TraceAdapters;
 
 namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 {

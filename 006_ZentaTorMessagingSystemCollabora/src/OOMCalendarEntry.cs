@@ -1,7 +1,6 @@
 using System;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
 using ZentaTor.MessagingSystemCollaboration.CommonClasses;
-using ZentaTor.MessagingSystemCollaboration.CommonClasses.TraceAdapters;
 using ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePatterns;
 using System.Runtime.InteropServices;
 using System.Timers;

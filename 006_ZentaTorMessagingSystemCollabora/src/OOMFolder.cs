@@ -231,7 +231,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                 _SetAccessLevel(f);
             }
 
-            Marshal.ReleaseComObject(obj);
+            if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj);
         }
 
         private void _SetAccessLevel(IMAPIFolder mapi_folder)

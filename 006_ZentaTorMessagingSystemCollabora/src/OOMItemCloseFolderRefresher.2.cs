@@ -2,7 +2,6 @@ using ZentaTor.MessagingSystemCollaboration;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
 using ZentaTor.MessagingSystemCollaboration.CommonClasses;
 using Microsoft.Office.Interop.Outlook;
-using ZentaTor.MessagingSystemCollaboration.CommonClasses.TraceAdapters;
 
 namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 {

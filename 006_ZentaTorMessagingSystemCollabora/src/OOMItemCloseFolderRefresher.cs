@@ -17,6 +17,22 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
         
         internal event FolderRefresherFired DoFolderRefresherFired;
 
+        internal OOMItemCloseFolderRefresher(OOMFolder folder, int page, OutlookObj.ItemEvents_10_Event item)
+        {
+            Folder = folder;
+            Page = page;
+            Item = item;
+            Item.Close += ItemCloseEventHandler;
+        }
+
+        /// <summary>
+        /// Stops watching the item; the refresher does not fire afterwards.
+        /// </summary>
+        public void Dispose()
+        {
+            Item.Close -= ItemCloseEventHandler;
+        }
+
         /// <summary>
         /// Throws if no handler is attached to DoFolderRefresherFired.
         /// </summary>

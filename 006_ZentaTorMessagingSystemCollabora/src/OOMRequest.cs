@@ -6,7 +6,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
     /// Queued work item; folder requests carry a folder and page, item requests only an item,
     /// leaving the other fields null or zero.
     /// </summary>
-    internal class OOMRequest
+    internal class OOMRequest : ZentaTor.ThreadingClassLibrary.IRunnable
     {
         #region RequestType Enumeration
 

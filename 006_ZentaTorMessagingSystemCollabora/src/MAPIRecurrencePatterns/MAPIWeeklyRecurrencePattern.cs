@@ -1,5 +1,4 @@
 using System;
-using ZentaTor.MessagingSystemCollaboration.MAPIUtils;
 using C33 = MAPI33.MapiTypes;
 using JM33 = MAPI33;
 
