@@ -24,7 +24,7 @@ namespace ZentaTor.MessagingSystemCollaboration
 
         private DispatcherBase _Dispatcher;
         private IFolderCollection _Folders;
-        private int _ItemsPerPage = 0;
+        private int _ItemsPerPage = 100;
 
         private System.Threading.Timer _CalendarMiningTimer;
         private TraceListener _Listener;
@@ -62,6 +62,10 @@ namespace ZentaTor.MessagingSystemCollaboration
             // change while being invoked.
             lock (this)
             {
+                // A parentless folder is a root, kept in RootFolders once.
+                if (folder.ParentFolder == null && _Folders != null && _Folders[folder.Name] == null)
+                    _AddRootFolder(folder, update_info);
+
                 if (_FolderUpdatedOuterHandler != null 
                     && IsRunning())
                 {
@@ -117,7 +121,7 @@ namespace ZentaTor.MessagingSystemCollaboration
             }
             catch (Exception x)
             {
-                MessageBox.Show(
+                ExceptionTools.ShowMessage(
                     "Messaging system engine could not initialize log file. Reason: \"" + x.Message + "\". " +
                     "Please make sure that IPConsole.exe is not in the list of currently active processes.", 
                     "Error!"
@@ -153,7 +157,8 @@ namespace ZentaTor.MessagingSystemCollaboration
             // Pushes a page size set before connecting, since the dispatcher did not exist to
             // receive it then.
             _Dispatcher.ItemsPerPage = _ItemsPerPage;
-            _Dispatcher.Start();
+            // A failed start (e.g. a wrong Lotus password) is undone, so a later Connect can run.
+            try { _Dispatcher.Start(); } catch { Disconnect(); throw; }
         }
 
         public void Disconnect()
@@ -168,22 +173,9 @@ namespace ZentaTor.MessagingSystemCollaboration
                     _Listener = null;
                 }
 
-                // remove all root folders by cascading-down hierarchy
+                // Takes the root folders off the list; Remove would ask the dispatcher to delete them.
                 if (_Folders != null)
-                {
-                    _Folders.BeginRead();
-                    try
-                    {
-                        // Always removes index 0 until empty, because each Remove shifts the rest
-                        // down.
-                        while (_Folders.Count > 0)
-                            _Folders.Remove(_Folders[0]);
-                    }
-                    finally
-                    {
-                        _Folders.EndRead();
-                    }
-                }
+                    ((FolderCollection)_Folders).Clear();
                 
                 _Folders = null;
 
@@ -335,7 +327,7 @@ namespace ZentaTor.MessagingSystemCollaboration
                     Trace.WriteLine(msg);
                     Trace.WriteLine(x.StackTrace);
                     // A modal box on a timer thread blocks only this tick; later ticks still fire.
-                    MessageBox.Show(msg, "Warning.");
+                    ExceptionTools.ShowMessage(msg, "Warning.");
                 }
             }
         }

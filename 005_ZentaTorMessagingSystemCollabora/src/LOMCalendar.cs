@@ -40,6 +40,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         public void AddEntry( LOMCalendarEntry entry )
         {
+            entry.Calendar = this;
             _Entries.Add(entry );
         }
     }

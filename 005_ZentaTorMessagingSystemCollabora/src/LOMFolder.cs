@@ -133,14 +133,14 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
                     Next next;
                     int calc_next;
                     
-                    // Descending walks backwards from the last entry of the page, clamped to the
-                    // entry count; ascending starts at the first entry of the page. Positions are
-                    // 1-based, e.g. 20 per page, page 2 gives entry 41 ascending or entry 60
-                    // descending.
+                    // The view is always ascending. Descending walks it backwards from the end,
+                    // past the earlier pages; ascending starts at the first entry of the page.
+                    // Positions are 1-based, e.g. 20 per page of 100 entries, page 2 gives entry 41
+                    // ascending or entry 60 descending.
                     if (items.Sort.Descending == true)
                     {
                         next = entries.GetPrevEntry;
-                        calc_next = Math.Min(page_content * (page_no + 1), ((IViewEntryCollection)entries).Count);
+                        calc_next = ((IViewEntryCollection)entries).Count - page_content * page_no;
                     }
                     else
                     {

@@ -52,8 +52,8 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         }
         
         /// <summary>
-        /// A direction change alone does not rebuild the view; the column sort direction set at
-        /// build time stays until the field changes or the filter does.
+        /// A direction change alone does not rebuild the view: the view is sorted ascending and
+        /// LOMFolder.Update walks it backwards for descending.
         /// </summary>
         public override void SetSort(FilterItemType field, bool descending)
         {
@@ -117,10 +117,6 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
                 int index = (int)_SortField;
                 NotesViewColumn column = (NotesViewColumn)((object[])_CurrentView.Columns)[index];
                 column.IsSorted = true;
-                if (_Descending == true)
-                {
-                    column.IsSortDescending = true;
-                }
             }
         }
 

@@ -42,6 +42,8 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             
         }
 
+        // Synchronized: the worker thread and the host thread (LOMSort.SetSort) both build views.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void AddViewName(string view_name)
         {
             _InitIfNeeded();
@@ -59,6 +61,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void RemoveViewName(string view_name)
         {
             _InitIfNeeded();
@@ -80,6 +83,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         public static int Count
         {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             get
             {
                 _InitIfNeeded();
@@ -91,6 +95,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         /// <summary>
         /// An index out of range yields an empty string.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static string GetViewName(int i)
         {
             _InitIfNeeded();

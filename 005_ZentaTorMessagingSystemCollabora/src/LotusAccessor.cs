@@ -186,9 +186,8 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             catch (System.Runtime.InteropServices.COMException)
             {
                 // The failure is shown to the user and not rethrown, and _State is left unchanged.
-                System.Windows.Forms.MessageBox.Show("Failed opening Names.nsf. Please make sure your Domino server is running.", 
-                    "Lotus database is inaccessible!",
-                        System.Windows.Forms.MessageBoxButtons.OK);
+                ExceptionTools.ShowMessage("Failed opening Names.nsf. Please make sure your Domino server is running.", 
+                    "Lotus database is inaccessible!");
             }
 
         }

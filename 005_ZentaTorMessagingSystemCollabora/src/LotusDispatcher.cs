@@ -95,11 +95,12 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             {
                 _ShutDownThread = false;
                 _Terminate.Reset();
+                // Accessors are filled on the calling thread before either worker exists, so a
+                // server that throws leaves the dispatcher stopped. The full refresh is queued
+                // ahead of anything pushed after Start.
+                _InitializeAccsessors();
                 _UpdateThread = new Thread(new ThreadStart(_UpdateThreadProc));
                 _CalendarThread = new Thread(new ThreadStart(_CalendarThreadProc));
-                // Accessors are filled on the calling thread before either worker starts. The full
-                // refresh is queued ahead of anything pushed after Start.
-                _InitializeAccsessors();
 
                 LOMRequest request = new LOMRequest(new LOMRequestDelegate(DoRefreshFolder), null);
 
@@ -169,7 +170,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         private void _AdvancedSearchThreadProc(Object state)
         {
-            // Entries given as LOCAL arrive here with an empty ServerName.
+            // Entries given as LOCAL arrive here with the ServerName "Local".
             AdvancedSearchState mystate = (AdvancedSearchState)state;
             LotusAccessor la = _LotusServers[mystate.ServerName];
             mystate.SearchResult = la.FindContactItemByPhoneNumber(mystate.PhoneNumber, mystate.DatabaseName);
@@ -302,9 +303,9 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
                 string[] split_item = item.Split('\\');
                 if (split_item.Length > 1 && !string.IsNullOrEmpty(split_item[1]))
                 {
-                    // "LOCAL" is reserved as a special name for local server
+                    // "LOCAL" is reserved as a special name for local server, whose accessor is keyed "Local"
                     if (split_item[0].ToUpper() == "LOCAL")
-                        split_item[0] = string.Empty;
+                        split_item[0] = "Local";
 
                     searchers.Add(new Thread(new ParameterizedThreadStart(_AdvancedSearchThreadProc)));
 
@@ -333,8 +334,8 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         #region impl
 
         /// <summary>
-        /// A server whose Initialize fails is left out silently. The first one to initialise
-        /// supplies CurrentUser.
+        /// A server whose Initialize fails throws LotusException, which fails the whole Start. The
+        /// first one to initialise supplies CurrentUser.
         /// </summary>
         private void AddServer(string server_name, string password, string user_name)
         {

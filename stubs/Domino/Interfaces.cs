@@ -1,7 +1,7 @@
-// Plain stand-in for Lotus Notes/Domino (a host program; not served), written from the callers in
-// 005_ZentaTorMessagingSystemCollabora. The callers cast between the NotesX and IX names, so both
-// are interfaces and each NotesX extends its IX; the in-memory classes behind NotesSession will
-// implement them. Members sit on the name the callers reach them through.
+// Plain stand-in for Lotus Notes/Domino (a host program; not served) holding its data in memory,
+// written from the callers in 005_ZentaTorMessagingSystemCollabora. The callers cast between the
+// NotesX and IX names, so both are interfaces and each NotesX extends its IX; the in-memory classes
+// in Database.cs implement them. Members sit on the name the callers reach them through.
 namespace Domino
 {
     public interface NotesName
