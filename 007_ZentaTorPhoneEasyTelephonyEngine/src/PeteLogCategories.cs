@@ -10,6 +10,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine
 		UnspecifiedError = 1,
 
 		/// <summary>Tracing/debug data.</summary>
-		Tracing = 2
+		Tracing = 2,
+
+		/// <summary>The parts of the engine that write to the log.</summary>
+		Uncategorized = 3, Threading = 4, MultiTimer = 5, General = 6, APE = 7, Pete = 8, Call = 9, Context = 10
 	}
 }

@@ -28,18 +28,19 @@ namespace ZentaTor.APE.Misc
 
         private TimeSpan _TimeElapsed = new TimeSpan(0);
         /// <summary>
-        /// Expiry is checked before the span is added, so the tick that reaches the timeout returns
-        /// false and the next returns true, resets to zero and drops its span. With a 3 s timeout
-        /// and 1 s ticks, calls 1–3 return false and call 4 true. A zero timeout returns true on
-        /// every call.
+        /// The span is added before expiry is checked, so the tick that reaches the timeout returns
+        /// true and resets to zero. With a 3 s timeout and 1 s ticks, calls 1–2 return false and
+        /// call 3 true. A zero timeout returns true on every call.
         /// </summary>
         public bool Increment(TimeSpan span)
         {
             bool _ret = false;
             lock (this)
             {
+                _TimeElapsed += span;
                 _ret = _TimeElapsed >= _Timeout;
-                _TimeElapsed = _ret ? new TimeSpan(0) : _TimeElapsed + span;
+                if (_ret)
+                    _TimeElapsed = new TimeSpan(0);
             }
             return _ret;
         }

@@ -134,7 +134,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
           if (_deviceFilter != null)
           {
             _deviceFilter.Stop();
-            Marshal.ReleaseComObject(_deviceFilter);
+            if (Marshal.IsComObject(_deviceFilter))
+              Marshal.ReleaseComObject(_deviceFilter);
             _deviceFilter = null;        
           }
 

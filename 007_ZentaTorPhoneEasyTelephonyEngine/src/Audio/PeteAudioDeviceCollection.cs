@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DirectShowLib;
 using System.Runtime.InteropServices;
-using LogUtils;
 
 namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 {
@@ -52,7 +51,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
                 pbag = null;              // remove reference
                 // The bag came from a COM call, so it is released here on every path, including
                 // when Read failed.
-                if (pbag_obj != null)
+                if (pbag_obj != null && Marshal.IsComObject(pbag_obj))
                 {
                     Marshal.ReleaseComObject(pbag_obj);
                     pbag_obj = null;

@@ -509,7 +509,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 
 					foreach (string listCodec in listCodecs)
 					{
-						SupportedCodec resolvedCodec = SupportedCodec.UNDEFINED;
+						SupportedCodec resolvedCodec = (SupportedCodec)(-1);
 						foreach (KeyValuePair<SupportedCodec, string> pair in this._codecNamesMap)
 						{
 							// A doubled quote stands for a literal quote and single quotes are
@@ -522,7 +522,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 								break;
 							}
 						}
-						if (resolvedCodec == SupportedCodec.UNDEFINED) 
+						if (resolvedCodec == (SupportedCodec)(-1)) 
 						{
 							// check if the error is a bug
 							throw new Bug(String.Format(
@@ -568,8 +568,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 			_codecPriorities = new List<SupportedCodec>();
 			_codecNamesMap = new Dictionary<SupportedCodec, string>();
 
-			_codecNamesMap.Add(SupportedCodec.PCMA,  "G.711 PCMA");
-			_codecNamesMap.Add(SupportedCodec.PCMU,  "G.711 PCMU");
+			_codecNamesMap.Add(SupportedCodec.G711ALaw, "G.711 PCMA");
+			_codecNamesMap.Add(SupportedCodec.G711ULaw, "G.711 PCMU");
 			_codecNamesMap.Add(SupportedCodec.G729A, "G.729A");
 
 			// Scheduled before the initial selection, so an early tick may run before the defaults

@@ -179,7 +179,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.MultiTimer
 
         public void Stop()
         {
-            if (_isStarted && _isRunning)
+            if (_isStarted)
             {
                 // The flag is cleared before the pulse so the woken thread sees it and exits.
                 _isStarted = false;

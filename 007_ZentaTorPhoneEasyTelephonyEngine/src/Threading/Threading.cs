@@ -1,4 +1,3 @@
-using ZentaTor.PhoneEasyTelephonyEngine.Settings;
 
 
 namespace ZentaTor.PhoneEasyTelephonyEngine.Threading

@@ -1,4 +1,3 @@
-using ZentaTor.PhoneEasyTelephonyEngine.Format;
 
 
 namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation

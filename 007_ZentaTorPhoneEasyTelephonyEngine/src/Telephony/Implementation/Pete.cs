@@ -252,10 +252,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     // Place APE call
 
                     DialResult dr = Pete._ape.Dial(0, _remoteNumber);
-                    // Only these two results are treated as an immediate failure. For any other
-                    // result, completion waits for the dialtone call to leave Dialtone, or for the
-                    // invoker to time out.
-                    if (dr == DialResult.InvalidRemoteUrl || dr == DialResult.AllowedIncomingCallsImmediately)
+                    // Any result but AsynchronousCallResult (or Ok) is an immediate failure: no APE
+                    // call follows. Otherwise completion waits for the dialtone call to leave
+                    // Dialtone, or for the invoker to time out.
+                    if (dr != DialResult.AsynchronousCallResult && dr != DialResult.Ok)
                     {
                         _pendingDialtoneCall.StateChangeInternal -= _handleDialtoneCallStateChange;
                         _pendingDialtoneCall.Close();
@@ -465,7 +465,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         // _handleApeRegistrationActivity once it is subscribed below.
                         Pete._ape.RegistrationActivity -= _handleRegistrationActivity;
 
-                        if (new_ape_state != ApeState.Uninitialized)
+                        if (new_ape_state != ApeState.UnRegistered)
                         {
                             // In theory, APE could become registered before its state
                             // is valid in Pete.
@@ -547,7 +547,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         Pete._ape.RegistrationActivity -= _handleRegistrationActivity;
                         Pete._unsubscribeFromApe();
                         // From nowon we're idle and not working 
-                        if (new_ape_state != ApeState.Uninitialized)
+                        if (new_ape_state != ApeState.UnRegistered)
                         {
                             throw new Bug("APE made transition to " + new_ape_state +
                                 " after un-initialize was called. This is not expected and considered " +
@@ -573,7 +573,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 Pete._ape.RegistrationActivity += _handleRegistrationActivity;
                 // When APE is already unregistered, no registration event would arrive, so the
                 // handler is called directly to finish the step.
-                if (Pete._ape.State == ApeState.Uninitialized)
+                if (Pete._ape.State == ApeState.UnRegistered)
                 {
                     string msg = "Attempt to uninitialize while unregistered - taking shortcut";
                     LogUtils.ApplicationLog<PeteLogCategories>.WriteEntry(msg,
@@ -583,8 +583,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         EventLogEntryType.Warning);
                     // This call runs on the dispatcher thread, but the handler posts its body with
                     // BeginInvoke, so it always runs later in the same order.
-                    _handleRegistrationActivity(ApeState.Uninitialized, ApeState.Uninitialized,
-                        RegistrationError.NoProblem, string.Empty);
+                    _handleRegistrationActivity(ApeState.UnRegistered, ApeState.UnRegistered,
+                        RegistrationError.Success, string.Empty);
                     return;
                 }
                 else
@@ -851,22 +851,22 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             PeteStatus new_status = _status;
             // With no error, only Registered or Uninitialized change the status. Intermediate APE
             // states keep the previous status.
-            if (registration_error == RegistrationError.NoProblem)
+            if (registration_error == RegistrationError.Success)
             {
                 if (new_ape_state == ApeState.Registered)
                 {
                     new_status = PeteStatus.Initialized;
                 }
-                else if (new_ape_state == ApeState.Uninitialized)
+                else if (new_ape_state == ApeState.UnRegistered)
                 {
                     new_status = PeteStatus.Uninitialized;
                 }
             }
-            else if (registration_error == RegistrationError.ServiceUnavailable)
+            else if (registration_error == RegistrationError.NetworkUnavailable)
             {
                 new_status = PeteStatus.ServerUnavailable;
             }
-            else if (registration_error == RegistrationError.BadCredentials)
+            else if (registration_error == RegistrationError.WrongCredentials)
             {
                 new_status = PeteStatus.BadCredentials;
             }
@@ -874,9 +874,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             {
                 new_status = PeteStatus.Forbidden;
             }
-            else if (registration_error == RegistrationError.AlreadyRegistered)
+            else if (registration_error == RegistrationError.UnknownPermanentError)
             {
-                new_status = PeteStatus.Bug;
+                new_status = PeteStatus.ServerUnavailable;
             }
             _status = new_status;
             // The event fires only on a real change. Repeated registration refreshes with the same
@@ -1164,7 +1164,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         private void _handleApeCallActivity(SipCall ape_call, CallActivityType event_type)
         {
             // All other activity types apart from RingbackStopped are ignored.
-            if (event_type == CallActivityType.CallStateChanged)
+            if (event_type == CallActivityType.StateChanged)
             {
                 _dispatcher.BeginInvoke(
                     delegate
@@ -1229,7 +1229,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         _fireCapabilitiesChange();
                     });
             }
-            else if (event_type == CallActivityType.RingbackStopped)
+            else if (event_type == CallActivityType.StopRingbackTone)
             {
                 _dispatcher.BeginInvoke(
                     delegate
@@ -1377,7 +1377,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 {
                     if (has_audio_devices)
                     {
-                        if (_ape == null || _ape.State == ApeState.Uninitialized)
+                        if (_ape == null || _ape.State == ApeState.UnRegistered)
                         {
                             capabilities = PeteCapabilities.Initialize;
                         }
@@ -1651,7 +1651,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             AsyncInvokerSequence sequence = new AsyncInvokerSequence("Initialization Sequence");
             // When APE is still active, it is torn down in the same sequence before a new one is
             // created.
-            if (_ape != null && _ape.State != ApeState.Uninitialized)
+            if (_ape != null && _ape.State != ApeState.UnRegistered)
             {
                 _composeUnitilializationSequence(sequence);
             }
@@ -1743,7 +1743,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     // Check if APE is initialized or at least is registered or in transition towards becoming registered,
                     // otherwise it is not required to unregister
 
-                    if (_ape != null && _ape.State != ApeState.Uninitialized)
+                    if (_ape != null && _ape.State != ApeState.UnRegistered)
                     {
                         // Credentials are cleared in both branches, so a later return of the audio
                         // devices does not re-initialize automatically.
@@ -1755,7 +1755,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     else
                     {
                         _cachedSipCredentials = null;
-                        _updateStatus(ApeState.Uninitialized, RegistrationError.NoProblem);
+                        _updateStatus(ApeState.UnRegistered, RegistrationError.Success);
                     }
                 }
             );
@@ -2614,7 +2614,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
                     /* Relay do APE.
                      */
-                    ps.ApeCall.SendDTMF(dtmf);
+                    ps.ApeCall.SendDTMF((DTMF)dtmf);
                 }
             );
         }

@@ -66,7 +66,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             _callStateMap = new Dictionary<SipCallState, PeteCallState>();
             _callStateMap.Add(SipCallState.Active, PeteCallState.Active);
-            _callStateMap.Add(SipCallState.Inactive, PeteCallState.Ringing);
+            _callStateMap.Add(SipCallState.Early, PeteCallState.Ringing);
             _callStateMap.Add(SipCallState.Held, PeteCallState.Held);
             _callStateMap.Add(SipCallState.Terminated, PeteCallState.Terminated);
 
@@ -193,7 +193,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
             // Calls inside a conference report no capabilities. Only the master acts for them, and
             // nothing is offered unless the engine is Operational.
-            if (!(_confMaster != null) && _pete.State == PeteState.Operational)
+            if (!(_confMaster != null) && _pete.State == PeteState.Idle)
             {
                 if (_direction == PeteCallDirection.ConferenceMaster)
                 {
@@ -639,7 +639,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             get
             {
-                return (_apeCall == null) ? AnswerMode.None : _apeCall.AutoAnswerRequest;
+                return (_apeCall == null) ? AnswerMode.NoneSpecified : _apeCall.AutoAnswerRequest;
             }
         }
 

@@ -8,8 +8,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
     /// </summary>
     public class PeteStateChangedEventArgs : EventArgs
     {
-        private PeteState _oldState = PeteState.Unavailable;
-        private PeteState _newState = PeteState.Unavailable;
+        private PeteState _oldState = PeteState.Idle;
+        private PeteState _newState = PeteState.Idle;
         //--------------------------------------------------------------
 
         public PeteState OldState

@@ -104,7 +104,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 {
                     switch(new_ape_state)
                     {
-                        case ZentaTor.APE.ApeState.Stopped:
+                        case ZentaTor.APE.ApeState.UnRegistered:
                             _disposeOfSubscribersWholesaleAndFireEvents();
                             _ape.RegistrationActivity -= new ZentaTor.APE.RegistrationActivityEventHandler(_handleApeStateChange);
                             _ape = null;
@@ -113,7 +113,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                             // done, so it only reports the event and cannot undo anything.
                             throw new Bug("Seems like Ape got un-registered before all subscribers properly terminated - may be a bug! Watch it!");
 
-                        case ZentaTor.APE.ApeState.Started:
+                        case ZentaTor.APE.ApeState.Registered:
                             // Rebuilds every wanted subscription; _addNewSubscriber skips ones
                             // that already exist, so a repeated Started does not duplicate them.
                             foreach(SubscriptionType type in _urlsByType.Keys)
@@ -132,7 +132,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     APE.Flows.SubscriptionManagement.Client.Subscriber subscriber = (APE.Flows.SubscriptionManagement.Client.Subscriber)sender;
 
                     // Only Stopped is acted on; other transitions are ignored here.
-                    if(subscriber.State == SubscriberState.Stopped)
+                    if(subscriber.State == SubscriberState.Unsubscribed)
                     {
                         subscriber.StateChanged -= new EventHandler(this._handleSubscriberStateChanged);
                         subscriber.NotificationReceived -= new EventHandler(this._handleSubscriberNotify);
@@ -270,7 +270,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             {
                 // Every state other than Proceeding and Terminated counts as Active.
                 PeteBlfCallState call_state = PeteBlfCallState.Active;
-                if(element.State.Value == ZentaTor.APE.Flows.SipDialogState.Proceeding)
+                if(element.State.Value == ZentaTor.APE.Flows.SipDialogState.Early)
                     call_state = PeteBlfCallState.EarlyAlerting;
 
                 try
@@ -322,7 +322,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             if(this.HandleBlfUpdate!= null)
             {
                 IPeteBlf info;
-                if(dialog_subscriber.State != SubscriberState.Stopped)
+                if(dialog_subscriber.State != SubscriberState.Unsubscribed)
                 {
                     DialogElement[] dialogs = dialog_subscriber.Dialogs;
                     IEnumerable<ICallInfo> calls = this._extractCallsFromDialogElementSequence(dialogs);
@@ -343,7 +343,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             if(this.HandleBlfUpdate != null)
             {
                 IPeteBlf info;
-                if(presence_subscriber.State != SubscriberState.Stopped)
+                if(presence_subscriber.State != SubscriberState.Unsubscribed)
                 {
                     // When the presence yields any calls, the per-call view takes priority over
                     // the summary.
@@ -351,7 +351,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     List<ICallInfo> calls = new List<ICallInfo>(this._extractCallsFromDialogElementSequence(dialogs));
 
                     PeteBlfSummary summary;
-                    if(presence_subscriber.PresenceState.TupleStatus == APE.Flows.Presence.PresenceBasicStatus.Open)
+                    if(presence_subscriber.PresenceState.TupleStatus == APE.Flows.Presence.PresenceBasicStatus.open)
                     {
                         summary = PeteBlfSummary.Idle;
                         // This is not trimmed, unlike the check in _extractDialogsFromPresence, so
@@ -390,7 +390,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             if(this.HandleBlfUpdate != null)
             {
-                if(rls_subscriber.State != SubscriberState.Stopped)
+                if(rls_subscriber.State != SubscriberState.Unsubscribed)
                 {
                     IDictionary<string, APE.Flows.SubscriptionManagement.Client.RlsEventPackage.RlmiResource> items = rls_subscriber.ResourceTable();
                     foreach(string key in items.Keys)
@@ -404,7 +404,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         }
 
                         IPeteBlf info;
-                        if(rls_subscriber.State != SubscriberState.Stopped)
+                        if(rls_subscriber.State != SubscriberState.Unsubscribed)
                         {
                             info = new PeteBlf(calls, APE.Misc.SipUriConverter.SIPContactToNumber(resource.Uri));
                         }
@@ -638,7 +638,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         throw new Bug("There must be a bug! There must be no subscribers at this point but the list contains " + _subscribers.Count + " subscribers! Fix me!");
                     }
 
-                    if(this._ape.State == APE.ApeState.Started)
+                    if(this._ape.State == APE.ApeState.Registered)
                     {
                         foreach(SubscriptionType type in _urlsByType.Keys)
                             foreach(string url in _urlsByType[type])

@@ -148,8 +148,9 @@ namespace ZentaTor.APE.Flows.CallManagement.ClientTransaction
                 }
             }
             // With timeout -1 and no window left to open, time_left is MaxValue; Thread.Sleep will
-            // not accept a span that long.
-            Thread.Sleep(time_left);
+            // not accept a span that long. The wait is rounded up to whole milliseconds, so it
+            // does not end just before the window opens.
+            Thread.Sleep(TimeSpan.FromMilliseconds(Math.Ceiling(time_left.TotalMilliseconds)));
             return result;
         }
 
