@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using NUnit.Framework;
+
+namespace ZentaTor.Tests.Telephony
+{
+    /// <summary>
+    /// IPConsole.exe run as a user runs it, with SIP peers played by sipp on 127.0.0.1: commands
+    /// go to its standard input, and its one-line events are read back.
+    /// </summary>
+    public sealed class ConsoleSession : IDisposable
+    {
+        private readonly List<Process> _Peers = new List<Process>();
+        private readonly BlockingCollection<string> _Lines = new BlockingCollection<string>();
+        private readonly StringBuilder _Transcript = new StringBuilder();
+        private Process _Console;
+
+        public static string Directory
+        {
+            get { return TestContext.CurrentContext.TestDirectory; }
+        }
+
+        /// <summary>
+        /// Starts sipp on 127.0.0.1:port with a scenario from Scenarios/, as a server, or as a
+        /// client of remote (host:port) when one is given.
+        /// </summary>
+        public Process StartPeer(string scenario, int port, string remote = null, string extra = "")
+        {
+            string log = Path.Combine(Path.GetTempPath(), "sipp-" + scenario + "-" + port + ".log");
+            File.Delete(log);
+            ProcessStartInfo info = new ProcessStartInfo("sipp",
+                "-sf \"" + Path.Combine(Directory, "Telephony", "Scenarios", scenario + ".xml") + "\" -i 127.0.0.1 -p " + port +
+                " -mi 127.0.0.1 -nostdin -trace_msg -message_file \"" + log + "\" " +
+                (extra.Contains("-key expires") ? "" : "-key expires 3600 ") + extra + " " + (remote ?? ""));
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            Process peer = Process.Start(info);
+            peer.OutputDataReceived += delegate { };
+            peer.ErrorDataReceived += delegate { };
+            peer.BeginOutputReadLine();
+            peer.BeginErrorReadLine();
+            _Peers.Add(peer);
+            return peer;
+        }
+
+        /// <summary>
+        /// What the sipp peer on that port received and sent so far.
+        /// </summary>
+        public static string PeerMessages(string scenario, int port)
+        {
+            string log = Path.Combine(Path.GetTempPath(), "sipp-" + scenario + "-" + port + ".log");
+            using (FileStream stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader reader = new StreamReader(stream))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// Writes a settings file for the account at 127.0.0.1:port and starts IPConsole with it.
+        /// </summary>
+        public void StartConsole(int port, string password = "secret", string devices = "in:Microphone;out:Speakers", string extra = "")
+        {
+            string settings = Path.Combine(Path.GetTempPath(), "ipconsole-" + Guid.NewGuid().ToString("N") + ".settings");
+            File.WriteAllText(settings, "user=100\npassword=" + password + "\ndomain=127.0.0.1\nport=" + port +
+                "\nmediaportlow=40000\nmediaporthigh=40100\ndnsserver=127.0.0.1\naudiodevices=" + devices + "\n" + extra);
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Directory, "IPConsole.exe") + "\" \"" + settings + "\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "null";
+            _Console = Process.Start(info);
+            _Console.OutputDataReceived += (sender, e) =>
+            {
+                if (e.Data != null)
+                    _Lines.Add(e.Data);
+            };
+            _Console.BeginOutputReadLine();
+        }
+
+        public void Send(string command)
+        {
+            _Transcript.AppendLine("> " + command);
+            _Console.StandardInput.WriteLine(command);
+            _Console.StandardInput.Flush();
+        }
+
+        /// <summary>
+        /// Waits for the next output line that matches the pattern; fails the test with the
+        /// transcript when none comes in time.
+        /// </summary>
+        public Match Expect(string pattern, int timeout_ms = 15000)
+        {
+            Regex regex = new Regex(pattern);
+            DateTime end = DateTime.UtcNow.AddMilliseconds(timeout_ms);
+            string line;
+            while (_Lines.TryTake(out line, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                _Transcript.AppendLine(line);
+                Match match = regex.Match(line);
+                if (match.Success)
+                    return match;
+            }
+            Assert.Fail("No line matching " + pattern + " came. Transcript:\n" + _Transcript);
+            return null;
+        }
+
+        /// <summary>
+        /// Registers the console with the registrar and waits for the status to say so.
+        /// </summary>
+        public void Initialize()
+        {
+            Send("initialize");
+            Expect("pete: status .* -> Initialized");
+        }
+
+        /// <summary>
+        /// Quits the console; true when it ended by itself within the time.
+        /// </summary>
+        public bool Quit(int timeout_ms = 30000)
+        {
+            Send("quit");
+            return _Console.WaitForExit(timeout_ms);
+        }
+
+        public void Dispose()
+        {
+            if (_Console != null && !_Console.HasExited)
+            {
+                try
+                {
+                    Send("quit");
+                }
+                catch (IOException)
+                {
+                }
+                if (!_Console.WaitForExit(30000))
+                    _Console.Kill();
+            }
+            foreach (Process peer in _Peers)
+            {
+                if (!peer.HasExited)
+                    peer.Kill();
+                peer.WaitForExit();
+            }
+        }
+    }
+}
