@@ -1,14 +1,20 @@
 // Plain stand-in for the Outlook object model (a host program; not served), written from the
 // callers in 006_ZentaTorMessagingSystemCollabora (OutlookDispatcher,
-// AdvancedSearchCallback).
+// AdvancedSearchCallback): the application, a view over the MAPI33 stand-in's current world
+// (the one the last MAPI.LogonEx loaded from ZENTATOR_MAPI_DATA), so that GetItemFromID,
+// GetFolderFromID and MAPIOBJECT reach the same objects by hex entry id.
 //
-// Design: the application is the only class the callers construct; the other names are
-// interfaces that thin views over the MAPI33 stand-in's in-memory world will implement, so that
-// GetItemFromID, GetFolderFromID and MAPIOBJECT reach the same objects by hex entry id. Display
-// will record what was shown (a test hook raises Close), sent mail will go to an outbox, and
-// AdvancedSearch will raise AdvancedSearchComplete before it returns. Until then every member
-// throws NotImplementedException.
+// The last application made is Running; what it Displays stays in Shown until the user closes
+// it (OutlookItem.Close, which raises the item's Close event), and sent mail goes to its Outbox.
+// It has one explorer (its main window) and an inspector per shown item; a search completes at
+// once, so AdvancedSearchStopped is never raised (nothing stops one). The process that
+// StartUpOutlook looks for (one named OUTLOOK) is started by outlook.sh beside this file.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using MAPI33;
 
 namespace Microsoft.Office.Interop.Outlook
 {
@@ -20,38 +26,102 @@ namespace Microsoft.Office.Interop.Outlook
         public event ApplicationEvents_10_AdvancedSearchCompleteEventHandler AdvancedSearchComplete;
         public event ApplicationEvents_10_AdvancedSearchStoppedEventHandler AdvancedSearchStopped;
 
-        public NameSpace Session
+        /// <summary>The Outlook the last host created.</summary>
+        public static ApplicationClass Running { get; private set; }
+
+        /// <summary>Items displayed and not yet closed, oldest first (lock it to read).</summary>
+        public readonly List<OutlookItem> Shown = new List<OutlookItem>();
+
+        /// <summary>Mail sent, oldest first (lock it to read).</summary>
+        public readonly List<MailItem> Outbox = new List<MailItem>();
+
+        private readonly Session _Session;
+
+        public ApplicationClass()
         {
-            get { throw new NotImplementedException(); }
+            _Session = new Session(this);
+            Running = this;
         }
 
-        public Explorers Explorers
-        {
-            get { throw new NotImplementedException(); }
-        }
+        public NameSpace Session => _Session;
+        public Explorers Explorers => new Windows(1);
 
         public Inspectors Inspectors
         {
-            get { throw new NotImplementedException(); }
+            get { lock (Shown) return new Windows(Shown.Count); }
         }
 
-        public NameSpace GetNamespace(string type)
-        {
-            throw new NotImplementedException();
-        }
+        /// <summary>Only "MAPI" exists.</summary>
+        public NameSpace GetNamespace(string type) => _Session;
 
         public object CreateItem(OlItemType item_type)
         {
-            throw new NotImplementedException();
+            if (item_type != OlItemType.olMailItem)
+                throw new COMException("CreateItem: not a mail item", unchecked((int)0x80004001));
+            return new Mail(this, null);
         }
 
         /// <summary>
         /// scope is "'\\Store\Folder'"; filter is a DASL condition such as
-        /// "urn:schemas:contacts:sn LIKE '%ann%' OR ...".
+        /// "urn:schemas:contacts:sn LIKE '%ann%' OR ...", the terms joined by OR. Finds the items of
+        /// the folder (and its subfolders if asked) where a term's text holds the pattern, any
+        /// case, and raises AdvancedSearchComplete before returning.
         /// </summary>
         public Search AdvancedSearch(string scope, string filter, bool search_subfolders, string tag)
         {
-            throw new NotImplementedException();
+            var terms = new List<KeyValuePair<Tags, string>>();
+            foreach (string term in Regex.Split(filter, @"\s+OR\s+", RegexOptions.IgnoreCase))
+            {
+                Match like = Regex.Match(term, @"^\s*""?([^\s""]+)""?\s+LIKE\s+'%(.*)%'\s*$", RegexOptions.IgnoreCase);
+                if (!like.Success)
+                    throw new COMException("AdvancedSearch: cannot read the filter " + term, unchecked((int)0x80020009));
+                terms.Add(new KeyValuePair<Tags, string>(Field(like.Groups[1].Value), like.Groups[2].Value.Replace("''", "'")));
+            }
+            List<OutlookItem> found;
+            lock (World.Sync)
+            {
+                Node folder = _Session.FolderByPath(scope.Trim().Trim('\''));
+                found = (search_subfolders ? folder.Tree() : new[] { folder }).SelectMany(f => f.Contents)
+                    .Where(m => terms.Any(t => (m.Text(t.Key) ?? "").IndexOf(t.Value, StringComparison.OrdinalIgnoreCase) >= 0))
+                    .Select(m => OutlookItem.Of(this, m)).ToList();
+            }
+            Search search = new SearchResult { Tag = tag, Results = new Found(found) };
+            AdvancedSearchComplete?.Invoke(search);
+            return search;
+        }
+
+        /// <summary>The property a DASL field of the contacts schema names.</summary>
+        private static Tags Field(string urn)
+        {
+            switch (urn.ToLowerInvariant())
+            {
+                case "urn:schemas:contacts:givenname": return Tags.PR_GIVEN_NAME;
+                case "urn:schemas:contacts:sn": return Tags.PR_SURNAME;
+                case "urn:schemas:contacts:nickname": return Tags.PR_NICKNAME;
+                case "urn:schemas:contacts:o": return Tags.PR_COMPANY_NAME;
+                default: throw new COMException("AdvancedSearch: unknown field " + urn, unchecked((int)0x80020009));
+            }
+        }
+
+        private class SearchResult : Search
+        {
+            public string Tag { get; set; }
+            public Results Results { get; set; }
+        }
+
+        private class Found : Results
+        {
+            private readonly List<OutlookItem> _Items;
+
+            public Found(List<OutlookItem> items) { _Items = items; }
+            public int Count => _Items.Count;
+            public object this[object index] => _Items[Convert.ToInt32(index) - 1];
+        }
+
+        private class Windows : Explorers, Inspectors
+        {
+            public Windows(int count) { Count = count; }
+            public int Count { get; }
         }
     }
 }

@@ -1,6 +1,7 @@
 // Plain stand-in for the Outlook object model (a host program; not served), written from the
 // callers in 006_ZentaTorMessagingSystemCollabora: the objects the application
-// hands out. Collections are 1-based.
+// hands out (Views.cs implements them). Collections are 1-based. Besides the callers' members,
+// tests and hosts use ContactItem's names, Recipient.Name and MailItem.To to play the user.
 using System;
 using System.Collections;
 
@@ -23,14 +24,12 @@ namespace Microsoft.Office.Interop.Outlook
 
     public interface Recipient
     {
+        string Name { get; }
         AddressEntry AddressEntry { get; }
         bool Resolve();
     }
 
-    public interface Recipients
-    {
-        Recipient Add(string name);
-    }
+    public interface Recipients { Recipient Add(string name); }
 
     public interface AddressEntry
     {
@@ -52,13 +51,12 @@ namespace Microsoft.Office.Interop.Outlook
         object Add(OlItemType item_type);
     }
 
-    public interface ItemEvents_10_Event
-    {
-        event ItemEvents_10_CloseEventHandler Close;
-    }
+    public interface ItemEvents_10_Event { event ItemEvents_10_CloseEventHandler Close; }
 
     public interface ContactItem : ItemEvents_10_Event
     {
+        string FirstName { get; set; }
+        string LastName { get; set; }
         OlObjectClass Class { get; }
         string EntryID { get; }
         object MAPIOBJECT { get; }
@@ -75,10 +73,7 @@ namespace Microsoft.Office.Interop.Outlook
         void Display(bool modal);
     }
 
-    public interface _Inspector
-    {
-        void Activate();
-    }
+    public interface _Inspector { void Activate(); }
 
     public interface Explorers
     {
@@ -95,6 +90,7 @@ namespace Microsoft.Office.Interop.Outlook
         OlBodyFormat BodyFormat { get; set; }
         string Body { get; set; }
         string Subject { get; set; }
+        string To { get; }
         Recipients Recipients { get; }
         void Send();
     }
@@ -141,9 +137,7 @@ namespace Microsoft.Office.Interop.Outlook
         AppointmentItem GetOccurrence(DateTime start_date);
     }
 
-    public interface Exceptions : IEnumerable
-    {
-    }
+    public interface Exceptions : IEnumerable { }
 
     public interface Exception
     {
@@ -152,49 +146,12 @@ namespace Microsoft.Office.Interop.Outlook
         AppointmentItem AppointmentItem { get; }
     }
 
-    public enum OlObjectClass
-    {
-        olAppointment,
-        olContact,
-        olDistributionList
-    }
-
-    public enum OlItemType
-    {
-        olMailItem,
-        olContactItem
-    }
-
-    public enum OlBusyStatus
-    {
-        olFree,
-        olTentative,
-        olBusy,
-        olOutOfOffice
-    }
-
-    public enum OlBodyFormat
-    {
-        olFormatPlain
-    }
-
-    public enum OlDefaultFolders
-    {
-        olFolderCalendar
-    }
-
-    public enum OlRecurrenceType
-    {
-        olRecursDaily,
-        olRecursWeekly,
-        olRecursMonthly,
-        olRecursMonthNth,
-        olRecursYearly,
-        olRecursYearNth
-    }
-
-    public enum OlRecurrenceState
-    {
-        olApptMaster
-    }
+    public enum OlObjectClass { olAddressEntry, olAppointment, olContact, olDistributionList }
+    public enum OlInspectorClose { olSave, olDiscard }
+    public enum OlItemType { olMailItem, olContactItem }
+    public enum OlBusyStatus { olFree, olTentative, olBusy, olOutOfOffice }
+    public enum OlBodyFormat { olFormatPlain }
+    public enum OlDefaultFolders { olFolderCalendar }
+    public enum OlRecurrenceType { olRecursDaily, olRecursWeekly, olRecursMonthly, olRecursMonthNth, olRecursYearly, olRecursYearNth }
+    public enum OlRecurrenceState { olApptMaster }
 }
