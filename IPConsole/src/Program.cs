@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using ZentaTor.APE.Flows.CallManagement;
 using ZentaTor.APE.SipTransactionLayer;
 using ZentaTor.PhoneEasyTelephonyEngine.Audio;
 using ZentaTor.PhoneEasyTelephonyEngine.Telephony;
@@ -22,7 +23,7 @@ namespace ZentaTor.IPConsole
             "initialize | uninitialize | dial <n> | redial | answer <call#> | hangup <call#> | hold <call#> | unhold <call#>\n" +
             "transfer <call#> <n> | park <call#> <orbit> | unpark <orbit> | consult <call#> | conference | divert <call#> <n>\n" +
             "forward <n|off> | dtmf <call#> <digit> | pickup <blf-url> <index> | mute <call#> on|off | calls\n" +
-            "monitor <ext> dialog|presence|rls | unmonitor <ext> dialog|presence|rls | devices\n" +
+            "monitor <ext> dialog|presence|rls | unmonitor <ext> dialog|presence|rls | devices | audiodevices [in:<name>;out:<name>...]\n" +
             "select speakers|microphone|ringing <name> | volume <name> <0.0..1.0> | codecs [<priority csv>]\n" +
             "tone dial|ringback|ring|callwaiting|busy <file> | diagnostics | help | quit";
 
@@ -34,6 +35,7 @@ namespace ZentaTor.IPConsole
         {
             Pete pete;
             SipAccount account;
+            Contacts contacts;
             try
             {
                 foreach (string raw in File.ReadAllLines(args[0]))
@@ -57,6 +59,7 @@ namespace ZentaTor.IPConsole
                 CachedDns.FallbackDnsServer = IPAddress.Parse(Setting("dnsserver", true));
                 Environment.SetEnvironmentVariable("ZENTATOR_AUDIO_DEVICES", Setting("audiodevices", true));
                 pete = new Pete();
+                contacts = new Contacts(Setting("dominodata", false), Setting("mapidata", false), Setting("itemsperpage", false));
             }
             catch (Exception e)
             {
@@ -93,7 +96,10 @@ namespace ZentaTor.IPConsole
             {
                 try
                 {
-                    Run(pete, account, input.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+                    if (!contacts.Run(input))
+                    {
+                        Run(pete, account, input.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+                    }
                 }
                 catch (IndexOutOfRangeException)
                 {
@@ -104,6 +110,7 @@ namespace ZentaTor.IPConsole
                     Console.WriteLine("error: " + e.Message);
                 }
             }
+            contacts.Run("disconnect");
             while (pete.Shutdown())
             {
                 Thread.Sleep(200);
@@ -209,6 +216,10 @@ namespace ZentaTor.IPConsole
                             + (d == audio.SpeakersDevice ? " speakers" : "") + (d == audio.RingingDevice ? " ringing" : ""));
                     }
                     break;
+                case "audiodevices":
+                    // Plugs and unplugs sound devices of the DirectShowLib stand-in, which reads this on every scan.
+                    Environment.SetEnvironmentVariable("ZENTATOR_AUDIO_DEVICES", string.Join(" ", w.Skip(1)));
+                    break;
                 case "select":
                     switch (w[1])
                     {
@@ -301,7 +312,7 @@ namespace ZentaTor.IPConsole
                 _calls.Add(call);
                 number = _calls.Count;
             }
-            Sink sink = new Sink("call " + number);
+            Sink sink = new Sink("call " + number) { Call = call as PeteCall };
             call.StateChange = sink;
             call.CapabilitiesChange = sink;
             call.RemoteNumberChanged = sink;
@@ -313,7 +324,22 @@ namespace ZentaTor.IPConsole
         private static string Describe(int number, IPeteCall call)
         {
             return number + " " + call.Direction + " " + call.State + " " + call.RemoteNumber
-                + (call.Muted ? " muted" : "") + (call.IsInConference ? " in conference" : "") + " " + call.CallDurationSeconds + " s";
+                + (call.Muted ? " muted" : "") + (call.IsInConference ? " in conference" : "") + (Mixed(call) ? " mixed" : "")
+                + " " + call.CallDurationSeconds + " s";
+        }
+
+        /// <summary>
+        /// True when the media of the call's SIP leg is in a local conference mix.
+        /// </summary>
+        private static bool Mixed(IPeteCall call)
+        {
+            bool mixed = false;
+            SipCall leg = call is PeteCall ? ((PeteCall)call).ApeCall : null;
+            if (leg != null)
+            {
+                leg.AccessRtp(rtp => mixed = rtp != null && rtp.Conferenced);
+            }
+            return mixed;
         }
 
         private static IPeteCall Call(string number)

@@ -1,6 +1,8 @@
 using System;
+using ZentaTor.APE.Flows.CallManagement;
 using ZentaTor.PhoneEasyTelephonyEngine.Audio;
 using ZentaTor.PhoneEasyTelephonyEngine.Telephony;
+using ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation;
 
 namespace ZentaTor.IPConsole
 {
@@ -14,6 +16,12 @@ namespace ZentaTor.IPConsole
         IRemoteNumberChangedEvent, IIsInConferenceChangeEvent, IConferenceMasterUpdateEvent
     {
         private readonly string _tag;
+        private SipCall _dtmfLeg;
+
+        /// <summary>
+        /// The call of a "call N" sink.
+        /// </summary>
+        public PeteCall Call;
 
         public Sink(string tag)
         {
@@ -38,6 +46,13 @@ namespace ZentaTor.IPConsole
         public void HandleStateChange(PeteCallState old_state, PeteCallState new_state)
         {
             Print("state " + old_state + " -> " + new_state);
+            // Received DTMF reaches no Pete event; it is printed from the media of the call's SIP leg.
+            SipCall leg = Call == null ? null : Call.ApeCall;
+            if (leg != null && leg != _dtmfLeg)
+            {
+                _dtmfLeg = leg;
+                leg.AccessRtp(rtp => { if (rtp != null) rtp.DTMFReceived += (dtmf, on, off) => Print("dtmf received " + (char)dtmf); });
+            }
         }
 
         public void HandleCapabilitiesChanged(PeteCapabilities new_capabilities)

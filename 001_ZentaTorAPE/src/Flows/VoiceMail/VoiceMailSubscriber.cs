@@ -156,14 +156,14 @@ namespace ZentaTor.APE.Flows.VoiceMail
 
                         // try to use suggested resubscription period
                         int suggestedExpires;
-                        // A server Expires below 60 is ignored. For example, Expires 600 gives
-                        // renewal after 540 s, while Expires 45 keeps the 1800 s default.
+                        // For example, Expires 600 gives renewal after 540 s, and Expires 45
+                        // after 22 s.
                         if (!String.IsNullOrEmpty(response.Header[StandardHeader.Expires]) &&
                             Int32.TryParse(response.Header[StandardHeader.Expires], out suggestedExpires) &&
-                            suggestedExpires >= 60)
+                            suggestedExpires > 0)
                         {
-                            // 60 seconds before expiration
-                            renewAfter = suggestedExpires - 60;
+                            // 60 seconds before expiration, or half way through a grant of two minutes or less
+                            renewAfter = suggestedExpires > 120 ? suggestedExpires - 60 : Math.Max(1, suggestedExpires / 2);
                         }
 
                         // The renewal capsule is registered with this as its identifier;

@@ -247,10 +247,10 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                 int timerIntervalSec = 60;
                 int expiryIntervalSec;
 
-                // The header must parse to at least 60 seconds. For example, Expires 3600 gives a
-                // 3540 s timer. A missing, unparsable or shorter value falls back to a fixed 60 s.
-                if (!string.IsNullOrEmpty(response.Header[SipHeaderField.Expires]) && int.TryParse(response.Header[SipHeaderField.Expires], out expiryIntervalSec) && expiryIntervalSec >= 60)
-                    timerIntervalSec = expiryIntervalSec - 60;//Attempt to renew the subscription one minute before it expires.
+                // For example, Expires 3600 gives a 3540 s timer and Expires 45 a 22 s one. A
+                // missing or unparsable value falls back to a fixed 60 s.
+                if (!string.IsNullOrEmpty(response.Header[SipHeaderField.Expires]) && int.TryParse(response.Header[SipHeaderField.Expires], out expiryIntervalSec) && expiryIntervalSec > 0)
+                    timerIntervalSec = expiryIntervalSec > 120 ? expiryIntervalSec - 60 : Math.Max(1, expiryIntervalSec / 2);//Attempt to renew the subscription one minute before it expires, or half way through a short one.
 
                 // The capsule shares _RenewSubscriptionCapsuleID so that Terminate and Dispose can
                 // unregister it by identifier.
@@ -565,8 +565,6 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                     // recorded is kept rather than overwritten.
                     if (!string.IsNullOrEmpty(state) && state.ToLower().Contains("terminated"))
                     {
-                        Send200Ok(request);
-
                         //A remote UA's dialog has been terminated.
                         ((Subscriber)Flow)._Dialog.RemoveRemoteTag(request.From.Tag);
                         ApplicationLog<ApeLogCategories>.WriteEntry("Tag: " + request.From.Tag + " was removed. Remote tag count: " + ((Subscriber)Flow)._Dialog.RemoteTags.Length, LogDetailLevel.Details, ApeLogCategories.SUBSCRIBER, 5555, EventLogEntryType.Warning);
@@ -579,8 +577,8 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                     }
                 }
 
-                // The base handler still runs for a terminating NOTIFY. It queues a second 200 OK
-                // and records the tag again after the removal.
+                // The base handler still runs for a terminating NOTIFY. It queues the 200 OK and
+                // records the tag again after the removal.
                 base.OnRequest(request);
             }
 
