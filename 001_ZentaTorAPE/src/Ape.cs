@@ -35,6 +35,8 @@ namespace ZentaTor.APE
         #region RtpSettings
         private string _speakersDeviceName = null;
         private string _microphoneDeviceName = null;
+        private float _speakersVolume = 1.0f;
+        private float _microphoneVolume = 1.0f;
         private MediaPortRange _MediaPortRange;
         private List<SupportedCodec> _CodecPriorities = new List<SupportedCodec>();
         /// <summary>
@@ -54,11 +56,17 @@ namespace ZentaTor.APE
             _speakersDeviceName = name;
         }
 
+        /// <summary>
+        /// Applies to the calls in progress and, through IRtpSettings, to calls started later.
+        /// </summary>
         public void SetMicrophoneVolume(float volume)
         {
+            _microphoneVolume = volume;
             try
             {
                 _CCNMediaTerm.SetMicrophoneVolume(volume);
+                foreach (SipCall call in Calls)
+                    call.AccessRtp(delegate(Rtp rtp) { if (rtp != null) rtp.SetMicrophoneVolume(volume); });
             }
             catch (System.Exception ex)
             {
@@ -68,11 +76,17 @@ namespace ZentaTor.APE
             }
         }
 
+        /// <summary>
+        /// Applies to the calls in progress and, through IRtpSettings, to calls started later.
+        /// </summary>
         public void SetSpeakersVolume(float volume)
         {
+            _speakersVolume = volume;
             try
             {
                 _CCNMediaTerm.SetSpeakerVolume(volume);
+                foreach (SipCall call in Calls)
+                    call.AccessRtp(delegate(Rtp rtp) { if (rtp != null) rtp.SetSpeakersVolume(volume); });
             }
             catch (System.Exception ex)
             {
@@ -103,6 +117,8 @@ namespace ZentaTor.APE
         /// Valid only after the transaction layer is created in the constructor.
         /// </summary>
         IPAddress IRtpSettings.LocalIp { get { return _TransactionLayer.LocalIPEndPoint.Address; } }
+        float IRtpSettings.MicrophoneVolume { get { return _microphoneVolume; } }
+        float IRtpSettings.SpeakersVolume { get { return _speakersVolume; } }
         #endregion
         #endregion
         #region Dispose
@@ -1103,7 +1119,7 @@ namespace ZentaTor.APE
                 SipDialog dialog = new SipDialog(response_args.Request);
                 // An INVITE without a To tag has no dialog yet, so a tag is generated for the 302
                 // response.
-                if (dialog.DialogState == Independentsoft.Sip.DialogState.None)
+                if (dialog.DialogState == Independentsoft.Sip.DialogState.Early)
                     dialog.ToTag = SipDialog.GenerateTag();
 
                 Independentsoft.Sip.Response response = new Independentsoft.Sip.Response();

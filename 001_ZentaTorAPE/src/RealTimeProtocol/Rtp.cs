@@ -17,6 +17,8 @@ namespace ZentaTor.APE.RealTimeProtocol
         string MicrophoneDeviceName { get; }
         string SpeakersDeviceName { get; }
         IPAddress LocalIp { get; }
+        float MicrophoneVolume { get; }
+        float SpeakersVolume { get; }
     }
 
     public enum RtpSessionMode
@@ -63,6 +65,8 @@ namespace ZentaTor.APE.RealTimeProtocol
 
             _settings = settings;
             _port = -1;
+            _micVol = settings.MicrophoneVolume;
+            _spkVol = settings.SpeakersVolume;
 
             _CCNMediaTerm.Initialize();            
             _CCNMediaTerm.SetAudioCodecRX( 0, 20, 0, 0 );

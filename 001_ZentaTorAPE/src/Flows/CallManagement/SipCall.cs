@@ -643,8 +643,9 @@ namespace ZentaTor.APE.Flows.CallManagement
                 ApplicationLog<ApeLogCategories>.WriteEntry("_InviteClientTransaction_Cancelled. This means DoDial is cancelled. " + 
                         (_PendingInviteReplaces ? "RemoveDialog" : "Dropping the call."), LogDetailLevel.ExternalMessage, ApeLogCategories.SIPProtocol, 0, EventLogEntryType.Warning);
 
-                // check if the call is diverted: populate results for the end-user
-                if ((SipCall._InviteClientTransaction.LastResponse.StatusCode == 301) || (SipCall._InviteClientTransaction.LastResponse.StatusCode == 302))
+                // check if the call is diverted: populate results for the end-user (an INVITE that
+                // timed out has no response at all)
+                if (SipCall._InviteClientTransaction.LastResponse != null && ((SipCall._InviteClientTransaction.LastResponse.StatusCode == 301) || (SipCall._InviteClientTransaction.LastResponse.StatusCode == 302)))
                 {
                     SipCall._isDiverted = true;
                     SipCall._divertedTo = SipCall._InviteClientTransaction.DivertedNumber;
@@ -879,7 +880,9 @@ namespace ZentaTor.APE.Flows.CallManagement
 
             public override bool PickupCall(int timeout_ms, string call_id)
             {
-                return this._DoDial(timeout_ms, call_id) == DialResult.Ok;
+                DialResult result = this._DoDial(timeout_ms, call_id);
+                // A zero timeout dials asynchronously, so a started dial counts as success.
+                return result == DialResult.Ok || result == DialResult.AsynchronousCallResult;
             }
 
             public override DialResult Dial(int timeout_ms)
@@ -1189,7 +1192,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                 // dialog.
                 ByeRequestArgs arguments = new ByeRequestArgs(
                     SipCall._ReferServerTransaction.TransactionDialog,
-                    SipCall._ReferServerTransaction.TransactionRefer.Header[StandardHeader.ReferTo],
+                    SipCall._ReferServerTransaction.TransactionRefer.From.Address,
                     SipCall._ReferServerTransaction.RemoteUri,
                     SipCall.Direction,
                     new SipTransactionLayer.ReasonHeader(200, false, "REFER completed"));
@@ -1478,7 +1481,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                     {
                         ByeRequestArgs args = new ByeRequestArgs(
                             SipCall._MohInviteClientTransaction.TransactionDialog,
-                            Ape.MohExtension,
+                            "sip:" + Ape.MohExtension + '@' + Ape.UnresolvedDomain,
                             SipCall._MohInviteClientTransaction.RemoteContact.Address,
                             SipCallDirection.Outgoing,
                             new SipTransactionLayer.ReasonHeader(
@@ -1716,7 +1719,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                     SipCall._MohInviteClientTransaction.LodgeTransaction(args);
                     SipCall._MohInviteClientTransaction.TransactionCapsule.CallCompletedEvent.WaitOne(timeout_ms, false);
 
-                    return (this.State == SipCallState.Held);
+                    return (SipCall.State == SipCallState.Held);
                 }
                 else
                 {
@@ -1820,7 +1823,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                 {
                     ByeRequestArgs args = new ByeRequestArgs(
                         SipCall._MohInviteClientTransaction.TransactionDialog,
-                        Ape.MohExtension,
+                        "sip:" + Ape.MohExtension + '@' + Ape.UnresolvedDomain,
                         SipCall._MohInviteClientTransaction.RemoteContact.Address,
                         SipCallDirection.Outgoing,
                         new SipTransactionLayer.ReasonHeader(

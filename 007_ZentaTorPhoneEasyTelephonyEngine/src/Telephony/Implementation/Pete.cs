@@ -55,6 +55,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         private ISipCredentials _cachedSipCredentials = null;
         private string _lastDialedNumber = null;
         private bool _conferenceAvailable = false;
+        private bool _uninitializeWhenIdle = false;
         private string _musicOnHoldUri = string.Empty;
         private string _mwiExtension = string.Empty;
         private int? _mediaPortRangeLow = null;
@@ -329,7 +330,6 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 // Place APE call
 
                 bool res = Pete._ape.PickupCall(0, _callInfo.RemoteUrl, _callInfo.CallId);
-                res = true;
                 if (res == false)
                 {
                     _pendingDialtoneCall.StateChangeInternal -= _handleDialtoneCallStateChange;
@@ -947,16 +947,12 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                             // Invoke uninitialize
                             lock (_stateTransitionCritSection)
                             {
-                                // This waits under the lock until any running sequence finishes.
-                                // _executeSequence rejects a new sequence while Pete is Working,
-                                // so without this wait the un-initialization could be dropped with
-                                // only a log entry.
-                                while (State != PeteState.Idle)
-                                {
-                                    Monitor.Wait(_stateTransitionCritSection);
-                                }
+                                // _executeSequence rejects a new sequence while Pete is Working, so
+                                // then _handleSequenceTerminated starts the un-initialization (this
+                                // runs on the dispatcher, which must stay free to end that sequence).
+                                _uninitializeWhenIdle = State != PeteState.Idle;
                                 // We must only uninitialize if we're registered
-                                if (_ape != null)
+                                if (_ape != null && !_uninitializeWhenIdle)
                                 {
                                     AsyncInvokerSequence sequence = new AsyncInvokerSequence("Un-initialization sequence");
                                     _composeUnitilializationSequence(sequence);
@@ -1106,6 +1102,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     }
                     else
                     {
+                        // A call-waiting tone left from an active call that has ended stops.
+                        _mediaPlayer.StopCallWaiting();
                         _mediaPlayer.StartRingtone();
                     }
                 }
@@ -1133,6 +1131,13 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             _playAppropriateSound();
             _conferenceAvailable = _isConferenceAvailable();
             PeteCall ps = sender as PeteCall;
+            // An outgoing call ended unanswered while no command of the user runs (such as a
+            // hang-up): the far end refused it or did not answer.
+            if (e.OldState == PeteCallState.Ringing && e.NewState == PeteCallState.Terminated
+                && ((IPeteCall)ps).Direction == PeteCallDirection.Outgoing && _state == PeteState.Idle)
+            {
+                _mediaPlayer.PlayBusyTone();
+            }
             // Unsubscribe and remove terminated call.
             if (((IPeteCall)ps).State == PeteCallState.Terminated)
             {
@@ -1482,6 +1487,14 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         _fireCapabilitiesChange();
                         // Let waiters know about it as well
                         Monitor.PulseAll(_stateTransitionCritSection);
+                        // Audio devices vanished while the sequence ran (_handleAudioDevicesUpdated).
+                        if (_uninitializeWhenIdle && _status == PeteStatus.NoAudioDevices && _ape != null)
+                        {
+                            AsyncInvokerSequence uninitialization = new AsyncInvokerSequence("Un-initialization sequence");
+                            _composeUnitilializationSequence(uninitialization);
+                            _executeSequence(uninitialization);
+                        }
+                        _uninitializeWhenIdle = false;
 
                         // log failure if it is not a success.
                         AsyncInvokerSequence seq = sender as AsyncInvokerSequence;
@@ -1581,8 +1594,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         /// </summary>
         private void _initApeProps()
         {
-            // Initialize MOH URI string in APE
-            _ape.MohExtension = _musicOnHoldUri;
+            // Initialize MOH URI string in APE; APE takes the bare extension ("sip:500" gives "500")
+            _ape.MohExtension = System.Text.RegularExpressions.Regex.Replace(_musicOnHoldUri, "^sip:", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             _ape.MWIExtension = _mwiExtension;
             // A stored port bound is applied once and then cleared, so a later APE does not reuse
             // it. The setters write straight to a live APE instead.
@@ -2672,7 +2685,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     {
                         if (_ape != null && _ape.State == ApeState.Registered)
                         {
-                            _ape.MohExtension = _musicOnHoldUri;
+                            _ape.MohExtension = System.Text.RegularExpressions.Regex.Replace(_musicOnHoldUri, "^sip:", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         }
                     });
             }

@@ -907,8 +907,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 : base(call, pete, "BlindTransferInvokable")
             {
                 // Terminated is accepted so that the invocation can report failure instead of
-                // throwing.
-                if (((IPeteCall)call).State != PeteCallState.Held &&
+                // throwing; Active because Pete.BlindTransfer holds the call in the step before.
+                if (((IPeteCall)call).State != PeteCallState.Held && ((IPeteCall)call).State != PeteCallState.Active &&
                     ((IPeteCall)call).State != PeteCallState.Terminated)
                 {
                     throw new Bug(string.Concat(new string[] { "Attempt to blind transfer on call which is in the invalid state. State: ", ((IPeteCall)call).State.ToString(), "; direction: ", ((IPeteCall)call).Direction.ToString() }));

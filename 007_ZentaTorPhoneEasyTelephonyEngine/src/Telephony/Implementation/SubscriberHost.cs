@@ -282,7 +282,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         remote_number = APE.Misc.SipUriConverter.SIPContactToNumber(element.RemoteIdentity.Identity);
                     }
 
-                    result = new CallInfo(call_state, remote_number, element.CallId);
+                    // The CallId is the Replaces value of a pickup INVITE, which goes to the remote
+                    // party: RFC 3891 wants the recipient's own tag as to-tag.
+                    result = new CallInfo(call_state, remote_number, element.CallId + ";to-tag=" + element.RemoteTag + ";from-tag=" + element.LocalTag);
                 }
                 catch(Exception e)
                 {

@@ -268,9 +268,9 @@ namespace ZentaTor.APE.Flows.CallManagement.ClientTransaction
                     }
 
                     LastResponse = response;
-                    // The To-tag is taken only while the dialog is still initial, so an
+                    // The To-tag is taken only while the dialog is still early, so an
                     // established dialog keeps its tag.
-                    if (args.Dialog.DialogState == DialogState.Initial)
+                    if (args.Dialog.DialogState == DialogState.Early)
                     {
                         args.Dialog.ToTag = response.To.Tag;
                     }
