@@ -78,6 +78,7 @@ namespace ZentaTor.IPConsole
                 pete.AudioSettings.PeteAudioDevicesUpdated = sink;
                 pete.MediaPortRangeLow = int.Parse(Setting("mediaportlow", true));
                 pete.MediaPortRangeHigh = int.Parse(Setting("mediaporthigh", true));
+                pete.MusicOnHoldUri = Setting("musiconhold", false);
                 foreach (string tone in new[] { "dial", "ringback", "ring", "callwaiting", "busy" })
                 {
                     if (Setting(tone + "tone", false) != null)

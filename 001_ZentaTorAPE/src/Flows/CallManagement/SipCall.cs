@@ -1576,6 +1576,9 @@ namespace ZentaTor.APE.Flows.CallManagement
                 SipCall._MohInviteClientTransaction.Terminated -= this._MohInviteClientTransaction_Terminated;
                 SipCall._MohInviteClientTransaction.Hold -= this._MohInviteClientTransaction_Hold;
                 SipCall.DialogPool.RemoveDialog(SipCall._MohInviteClientTransaction.TransactionDialog);
+                // Out of the pool the music leg no longer keeps the call up, but the call still
+                // takes its requests, so the music server's own BYE gets 200 rather than 481.
+                SipCall.RequireRequest(SipCall._MohInviteClientTransaction.TransactionDialog);
             }
 
             private bool _MohInviteClientTransaction_Hold(Misc.UASSdpHandler uas_sdp_handler, out Independentsoft.Sip.Sdp.SessionDescription ack_sdp)
