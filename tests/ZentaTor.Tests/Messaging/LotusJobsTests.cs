@@ -29,27 +29,7 @@ namespace ZentaTor.Tests.Messaging
 
         string _Dir, _DataFile, _ConfigHome;
         ContentManager _Manager;
-        Sink _Folders, _Pages, _Calendars;
-
-        /// <summary>
-        /// Records what the manager reports; WaitFor takes reports until one matches.
-        /// </summary>
-        class Sink : IUpdatedEvent, ICalendarEvent
-        {
-            readonly BlockingCollection<object> _Reports = new BlockingCollection<object>();
-            public void Updated(IFolder folder, int page) { _Reports.Add(Tuple.Create(folder, page)); }
-            public void Updated(ICalendarCollection calendars) { _Reports.Add(calendars); }
-
-            public T WaitFor<T>(Func<T, bool> match) where T : class
-            {
-                object report;
-                while (_Reports.TryTake(out report, WaitMs))
-                    if (report is T && match((T)report))
-                        return (T)report;
-                Assert.Fail("No matching " + typeof(T).Name + " reported in time");
-                return null;
-            }
-        }
+        ReportSink _Folders, _Pages, _Calendars;
 
         static XElement Person(string name, int i, params object[] more)
         {
@@ -119,9 +99,9 @@ namespace ZentaTor.Tests.Messaging
             Environment.SetEnvironmentVariable("ZENTATOR_DOMINO_DATA", _DataFile);
             _Manager = new ContentManager();
             _Manager.ItemsPerPage = 10;
-            _Manager.FolderUpdated = _Folders = new Sink();
-            _Manager.PageUpdated = _Pages = new Sink();
-            _Manager.CalendarEvent = _Calendars = new Sink();
+            _Manager.FolderUpdated = _Folders = new ReportSink();
+            _Manager.PageUpdated = _Pages = new ReportSink();
+            _Manager.CalendarEvent = _Calendars = new ReportSink();
         }
 
         [TearDown]

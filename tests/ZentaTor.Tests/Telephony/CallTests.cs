@@ -33,7 +33,7 @@ namespace ZentaTor.Tests.Telephony
             session.StartPeer("call_callee", port, extra: MediaPort(port));
             session.StartConsole(port, extra: MediaPorts + extra);
             session.Initialize();
-            return int.Parse(Regex.Match(ConsoleSession.PeerMessages("call_callee", port), @"Contact: <sip:100@127\.0\.0\.1:(\d+)>").Groups[1].Value);
+            return ConsoleSession.ConsolePort("call_callee", port);
         }
 
         /// <summary>
@@ -59,31 +59,6 @@ namespace ZentaTor.Tests.Telephony
         }
 
         /// <summary>
-        /// Waits until one message the peer received or sent matches every pattern (^ and $
-        /// match at each line) and returns it; fails the test with the messages when none does
-        /// in time.
-        /// </summary>
-        private static string Message(string scenario, int port, params string[] patterns)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(10000);
-            List<string> messages;
-            do
-            {
-                messages = ConsoleSession.PeerMessages(scenario, port).Replace("\r", "")
-                    .Split(new[] { "-----------------------------------------------" }, StringSplitOptions.None).ToList();
-                string found = messages.FirstOrDefault(m => patterns.All(p => Regex.IsMatch(m, p, RegexOptions.Multiline)));
-                if (found != null)
-                {
-                    return found;
-                }
-                Thread.Sleep(100);
-            }
-            while (DateTime.UtcNow < end);
-            Assert.Fail("No message matching " + string.Join(" / ", patterns) + " in:\n" + string.Join("----", messages));
-            return null;
-        }
-
-        /// <summary>
         /// The Call-IDs of the requests whose request line starts so, in order, each once.
         /// </summary>
         private static List<string> CallIds(string scenario, int port, string request_line)
@@ -104,7 +79,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Ringing -> Active");
                 session.Send("hangup 1");
                 session.Expect("call 1: state Active -> Terminated");
-                Message("call_callee", 16200, "^SIP/2.0 200 OK", "^CSeq: 2 BYE");
+                ConsoleSession.WaitForMessage("call_callee", 16200, "^SIP/2.0 200 OK", "^CSeq: 2 BYE");
 
                 session.Send("redial");
                 session.Expect("pete: new call 2 Outgoing Dialtone");
@@ -125,11 +100,11 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("dial 201");
                 session.Expect("call 1: state Dialtone -> Ringing");
                 // The call shows Ringing as soon as it is dialed; the callee rings a little later.
-                Message("call_callee", 16201, "^SIP/2.0 180 Ringing", "^CSeq: 1 INVITE");
+                ConsoleSession.WaitForMessage("call_callee", 16201, "^SIP/2.0 180 Ringing", "^CSeq: 1 INVITE");
                 session.Send("hangup 1");
                 session.Expect("call 1: state Ringing -> Terminated");
-                Message("call_callee", 16201, "^CANCEL sip:201@");
-                Message("call_callee", 16201, "^ACK sip:201@", "^To: .*;tag=");
+                ConsoleSession.WaitForMessage("call_callee", 16201, "^CANCEL sip:201@");
+                ConsoleSession.WaitForMessage("call_callee", 16201, "^ACK sip:201@", "^To: .*;tag=");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -168,7 +143,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("divert 2 400");
                 session.Expect("call 2: state Ringing -> Terminated");
                 Completed(diverted, "call_refused", 16206);
-                Message("call_refused", 16206, "^SIP/2.0 302 ", "^Contact: <sip:400@127.0.0.1>");
+                ConsoleSession.WaitForMessage("call_refused", 16206, "^SIP/2.0 302 ", "^Contact: <sip:400@127.0.0.1>");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -188,7 +163,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("^APE state: Registered");
                 Completed(Caller(session, "call_refused", 16209, port), "call_refused", 16209);
                 // A final response needs a To-tag.
-                Message("call_refused", 16209, "^SIP/2.0 302 ", "^Contact: <sip:401@127.0.0.1>", "^To: <sip:100@[^>]*>;tag=");
+                ConsoleSession.WaitForMessage("call_refused", 16209, "^SIP/2.0 302 ", "^Contact: <sip:401@127.0.0.1>", "^To: <sip:100@[^>]*>;tag=");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -203,10 +178,10 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Ringing -> Active");
                 session.Send("hold 1");
                 session.Expect("call 1: state Active -> Held");
-                Message("call_callee", 16210, "^INVITE sip:200@", "^CSeq: 2 INVITE", "^a=sendonly");
+                ConsoleSession.WaitForMessage("call_callee", 16210, "^INVITE sip:200@", "^CSeq: 2 INVITE", "^a=sendonly");
                 session.Send("unhold 1");
                 session.Expect("call 1: state Held -> Active");
-                Message("call_callee", 16210, "^INVITE sip:200@", "^CSeq: 3 INVITE", "^a=sendrecv");
+                ConsoleSession.WaitForMessage("call_callee", 16210, "^INVITE sip:200@", "^CSeq: 3 INVITE", "^a=sendrecv");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -223,21 +198,21 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Active -> Held");
                 // The music server gets an INVITE without an offer; its offer goes to the peer in
                 // the re-INVITE and the peer's answer to the music server in the ACK.
-                Message("call_callee", 16211, "^INVITE sip:500@127.0.0.1 ", "^Content-Length: *0$");
-                Message("call_callee", 16211, "^INVITE sip:200@", "^CSeq: 2 INVITE", "^o=user1 ");
-                Message("call_callee", 16211, "^ACK ", "^To: <sip:500@127.0.0.1>;tag=", "^m=audio ");
+                ConsoleSession.WaitForMessage("call_callee", 16211, "^INVITE sip:500@127.0.0.1 ", "^Content-Length: *0$");
+                ConsoleSession.WaitForMessage("call_callee", 16211, "^INVITE sip:200@", "^CSeq: 2 INVITE", "^o=user1 ");
+                ConsoleSession.WaitForMessage("call_callee", 16211, "^ACK ", "^To: <sip:500@127.0.0.1>;tag=", "^m=audio ");
 
                 // Unhold and hang-up while held both release the music server's leg.
                 session.Send("unhold 1");
                 session.Expect("call 1: state Held -> Active");
-                Message("call_callee", 16211, "^BYE ", "^To: <sip:500@127.0.0.1>;tag=");
+                ConsoleSession.WaitForMessage("call_callee", 16211, "^BYE ", "^To: <sip:500@127.0.0.1>;tag=");
                 session.Send("hold 1");
                 session.Expect("call 1: state Active -> Held");
                 session.Send("hangup 1");
                 session.Expect("call 1: state Held -> Terminated");
                 List<string> music = CallIds("call_callee", 16211, @"INVITE sip:500@");
                 Assert.AreEqual(2, music.Count);
-                Message("call_callee", 16211, "^BYE ", "^Call-ID: " + Regex.Escape(music[1]) + "$", "^To: <sip:500@127.0.0.1>;tag=");
+                ConsoleSession.WaitForMessage("call_callee", 16211, "^BYE ", "^Call-ID: " + Regex.Escape(music[1]) + "$", "^To: <sip:500@127.0.0.1>;tag=");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -289,7 +264,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Ringing -> Active");
                 session.Send("hold 1");
                 session.Expect("call 1: state Active -> Held");
-                Message("call_callee", 16212, "^SIP/2.0 200 OK", "^CSeq: 1 BYE", "^From: <sip:502@");
+                ConsoleSession.WaitForMessage("call_callee", 16212, "^SIP/2.0 200 OK", "^CSeq: 1 BYE", "^From: <sip:502@");
                 session.Send("calls");
                 session.Expect("^1 Outgoing Held 200");
                 Assert.IsTrue(session.Quit());
@@ -307,10 +282,10 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Ringing -> Active");
                 session.Send("hold 1");
                 session.Expect("call 1: state Active -> Held");
-                Message("call_callee", 16213, "^INVITE sip:200@", "^CSeq: 2 INVITE", @"^To: <sip:200@127\.0\.0\.1>;tag=\d+inv\d+$");
+                ConsoleSession.WaitForMessage("call_callee", 16213, "^INVITE sip:200@", "^CSeq: 2 INVITE", @"^To: <sip:200@127\.0\.0\.1>;tag=\d+inv\d+$");
                 session.Send("hangup 1");
                 session.Expect("call 1: state Held -> Terminated");
-                Message("call_callee", 16213, "^BYE sip:200@", @"^To: <sip:200@127\.0\.0\.1>;tag=\d+inv\d+$");
+                ConsoleSession.WaitForMessage("call_callee", 16213, "^BYE sip:200@", @"^To: <sip:200@127\.0\.0\.1>;tag=\d+inv\d+$");
 
                 // Incoming: the caller's tag comes in its INVITE; the console's BYE goes through
                 // the registrar.
@@ -320,7 +295,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 2: state Ringing -> Active");
                 session.Send("hangup 2");
                 session.Expect("call 2: state Active -> Terminated");
-                Message("call_callee", 16213, "^BYE sip:300@", @"^To: <sip:300@[^>]*>;tag=\d+caller1$");
+                ConsoleSession.WaitForMessage("call_callee", 16213, "^BYE sip:300@", @"^To: <sip:300@[^>]*>;tag=\d+caller1$");
                 Assert.IsTrue(session.Quit());
             }
         }
@@ -335,14 +310,14 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("codecs \"G.711 PCMU\",\"G.711 PCMA\"");
                 session.Expect("priority \"G.711 PCMU\",\"G.711 PCMA\"$");
                 session.Initialize();
-                int port = int.Parse(Regex.Match(ConsoleSession.PeerMessages("call_callee", 16215), @"Contact: <sip:100@127\.0\.0\.1:(\d+)>").Groups[1].Value);
+                int port = ConsoleSession.ConsolePort("call_callee", 16215);
 
                 Process pcma = Caller(session, "call_caller", 16216, port, "-key codecs 8 -d 500");
                 session.Expect("pete: new call 1 Incoming Ringing");
                 session.Send("answer 1");
                 session.Expect("call 1: state Active -> Terminated");
                 Completed(pcma, "call_caller", 16216);
-                Message("call_caller", 16216, "^SIP/2.0 200 OK", "^CSeq: 1 INVITE", @"^m=audio \d+ RTP/AVP 8( 101)?$", "^a=rtpmap:8 pcma/8000");
+                ConsoleSession.WaitForMessage("call_caller", 16216, "^SIP/2.0 200 OK", "^CSeq: 1 INVITE", @"^m=audio \d+ RTP/AVP 8( 101)?$", "^a=rtpmap:8 pcma/8000");
 
                 // call_nooffer checks the offer in the 200 and answers in its ACK.
                 Process nooffer = Caller(session, "call_nooffer", 16217, port, "-d 500");

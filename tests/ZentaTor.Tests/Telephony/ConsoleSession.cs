@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using NUnit.Framework;
@@ -58,6 +59,39 @@ namespace ZentaTor.Tests.Telephony
             using (FileStream stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader reader = new StreamReader(stream))
                 return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// The console's SIP port, from the Contact of the REGISTER that the peer on that port got.
+        /// </summary>
+        public static int ConsolePort(string scenario, int port)
+        {
+            return int.Parse(Regex.Match(PeerMessages(scenario, port), @"Contact: <sip:100@127\.0\.0\.1:(\d+)>").Groups[1].Value);
+        }
+
+        /// <summary>
+        /// Waits until one message the peer received or sent matches every pattern (^ and $
+        /// match at each line) and returns it; fails the test with the messages when none does
+        /// in time.
+        /// </summary>
+        public static string WaitForMessage(string scenario, int port, params string[] patterns)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(10000);
+            List<string> messages;
+            do
+            {
+                messages = PeerMessages(scenario, port).Replace("\r", "")
+                    .Split(new[] { "-----------------------------------------------" }, StringSplitOptions.None).ToList();
+                string found = messages.FirstOrDefault(m => patterns.All(p => Regex.IsMatch(m, p, RegexOptions.Multiline)));
+                if (found != null)
+                {
+                    return found;
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            while (DateTime.UtcNow < end);
+            Assert.Fail("No message matching " + string.Join(" / ", patterns) + " in:\n" + string.Join("----", messages));
+            return null;
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace ZentaTor.Tests.Telephony
                 " -mp " + (port + 160) + " " + extra);
             session.StartConsole(port, extra: MediaPorts);
             session.Initialize();
-            return int.Parse(Regex.Match(ConsoleSession.PeerMessages(Server, port), @"Contact: <sip:100@127\.0\.0\.1:(\d+)>").Groups[1].Value);
+            return ConsoleSession.ConsolePort(Server, port);
         }
 
         /// <summary>
@@ -185,8 +185,11 @@ namespace ZentaTor.Tests.Telephony
                 string dialog_notify = "^NOTIFY sip:300@127\\.0\\.0\\.1:16640 SIP/2\\.0";
                 List<string> messages = WaitForMessages(Server, 16616, m => Has(m, dialog_notify, "<state>terminated</state>"), 5000);
                 // Both watchers got 200 for the SUBSCRIBE and for its refresh.
-                Assert.AreEqual(2, Regex.Matches(ConsoleSession.PeerMessages(Watcher, 16640), @"SIP/2\.0 200 OK").Count);
-                Assert.AreEqual(2, Regex.Matches(ConsoleSession.PeerMessages(Watcher, 16644), @"SIP/2\.0 200 OK").Count);
+                foreach (int watcher_port in new[] { 16640, 16644 })
+                {
+                    Func<List<string>, int> answers = m => m.Count(x => x.Contains("SIP/2.0 200 OK"));
+                    Assert.AreEqual(2, answers(WaitForMessages(Watcher, watcher_port, m => answers(m) >= 2, 5000)));
+                }
                 Assert.IsTrue(Has(messages, "^NOTIFY sip:300@127\\.0\\.0\\.1:16644", "Content-Type: application/pidf\\+xml", "<basic>open</basic>"), "presence NOTIFY");
                 Assert.IsTrue(Has(messages, dialog_notify, "Content-Type: application/dialog-info\\+xml", "<dialog-info "), "first dialog NOTIFY");
                 foreach (string state in new[] { "early", "confirmed", "terminated" })

@@ -150,7 +150,7 @@ namespace ZentaTor.Tests.Telephony
                 StringAssert.IsMatch(@"(?s)INVITE sip:200@.*\nm=audio \d+ RTP/AVP 18 8 101\r?\n", ConsoleSession.PeerMessages("net_callee", 16020));
 
                 // A call comes in during the active call, then the active call ends.
-                string port = Regex.Match(ConsoleSession.PeerMessages("net_callee", 16020), @"Contact: <sip:100@127\.0\.0\.1:(\d+)").Groups[1].Value;
+                int port = ConsoleSession.ConsolePort("net_callee", 16020);
                 session.StartPeer("net_caller", 16021, "127.0.0.1:" + port, "-m 1 -mp 16166");
                 session.Expect("pete: new call 2 Incoming Ringing");
                 session.Expect(Played("callwaiting", "Speakers"));

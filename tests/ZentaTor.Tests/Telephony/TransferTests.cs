@@ -28,32 +28,7 @@ namespace ZentaTor.Tests.Telephony
             session.StartPeer(scenario, port, extra: "-mp " + (port + 100));
             session.StartConsole(port, extra: MediaPorts);
             session.Initialize();
-            return int.Parse(Regex.Match(ConsoleSession.PeerMessages(scenario, port), @"Contact: <sip:100@127\.0\.0\.1:(\d+)>").Groups[1].Value);
-        }
-
-        /// <summary>
-        /// Waits until one message the peer received or sent matches every pattern (^ and $
-        /// match at each line) and returns it; fails the test with the messages when none does
-        /// in time.
-        /// </summary>
-        private static string WaitForMessage(string scenario, int port, params string[] patterns)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(10000);
-            List<string> messages;
-            do
-            {
-                messages = ConsoleSession.PeerMessages(scenario, port).Replace("\r", "")
-                    .Split(new[] { "-----------------------------------------------" }, StringSplitOptions.None).ToList();
-                string found = messages.FirstOrDefault(m => patterns.All(p => Regex.IsMatch(m, p, RegexOptions.Multiline)));
-                if (found != null)
-                {
-                    return found;
-                }
-                Thread.Sleep(100);
-            }
-            while (DateTime.UtcNow < end);
-            Assert.Fail("No message matching " + string.Join(" / ", patterns) + " in:\n" + string.Join("----", messages));
-            return null;
+            return ConsoleSession.ConsolePort(scenario, port);
         }
 
         private static string Header(string message, string name)
@@ -73,19 +48,19 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("transfer 1 300");
                 session.Expect("call 1: state Active -> Held");
                 session.Expect("call 1: state Held -> Terminated");
-                string refer = WaitForMessage("xfer_referee", 16400, "^REFER ", "^Refer-To: <sip:300@127\\.0\\.0\\.1>$", "^Referred-By: <sip:100@127\\.0\\.0\\.1>$");
-                WaitForMessage("xfer_referee", 16400, "^BYE ", "^Call-ID: " + Regex.Escape(Header(refer, "Call-ID")) + "$", "REFER was successful");
+                string refer = ConsoleSession.WaitForMessage("xfer_referee", 16400, "^REFER ", "^Refer-To: <sip:300@127\\.0\\.0\\.1>$", "^Referred-By: <sip:100@127\\.0\\.0\\.1>$");
+                ConsoleSession.WaitForMessage("xfer_referee", 16400, "^BYE ", "^Call-ID: " + Regex.Escape(Header(refer, "Call-ID")) + "$", "REFER was successful");
 
                 session.Send("dial 200");
                 session.Expect("call 2: state Ringing -> Active");
                 session.Send("park 2 700");
                 session.Expect("call 2: state Held -> Terminated");
-                WaitForMessage("xfer_referee", 16400, "^REFER ", "^Refer-To: <sip:700@127\\.0\\.0\\.1>$");
+                ConsoleSession.WaitForMessage("xfer_referee", 16400, "^REFER ", "^Refer-To: <sip:700@127\\.0\\.0\\.1>$");
 
                 session.Send("unpark 700");
                 session.Expect("call 3: remote number 700");
                 session.Expect("call 3: state Ringing -> Active");
-                WaitForMessage("xfer_referee", 16400, "^INVITE sip:700@127\\.0\\.0\\.1 SIP/2\\.0$");
+                ConsoleSession.WaitForMessage("xfer_referee", 16400, "^INVITE sip:700@127\\.0\\.0\\.1 SIP/2\\.0$");
             }
         }
 
@@ -106,8 +81,8 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 2: state Ringing -> Active");
                 session.Send("transfer 2 486");
                 session.Expect("call 2: state Active -> Held");
-                string notify = WaitForMessage("xfer_referee", 16402, "^NOTIFY ", "^SIP/2\\.0 486 Transfer Failed$");
-                WaitForMessage("xfer_referee", 16402, "^SIP/2\\.0 200 OK$", "^CSeq: " + Regex.Escape(Header(notify, "CSeq")) + "$",
+                string notify = ConsoleSession.WaitForMessage("xfer_referee", 16402, "^NOTIFY ", "^SIP/2\\.0 486 Transfer Failed$");
+                ConsoleSession.WaitForMessage("xfer_referee", 16402, "^SIP/2\\.0 200 OK$", "^CSeq: " + Regex.Escape(Header(notify, "CSeq")) + "$",
                     "^Call-ID: " + Regex.Escape(Header(notify, "Call-ID")) + "$");
                 session.Send("unhold 2");
                 session.Expect("call 2: state Held -> Active", 8000);
@@ -131,10 +106,10 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call [12]: state .* -> Terminated");
                 session.Expect("call [12]: state .* -> Terminated");
 
-                string ack = WaitForMessage("xfer_referee", 16404, "^ACK ", "^To: <sip:300@127\\.0\\.0\\.1>;tag=");
+                string ack = ConsoleSession.WaitForMessage("xfer_referee", 16404, "^ACK ", "^To: <sip:300@127\\.0\\.0\\.1>;tag=");
                 string replaces = Header(ack, "Call-ID") + ";to-tag=" + Regex.Match(Header(ack, "To"), "tag=(.*)").Groups[1].Value +
                     ";from-tag=" + Regex.Match(Header(ack, "From"), "tag=(.*)").Groups[1].Value;
-                string refer = WaitForMessage("xfer_referee", 16404, "^REFER ", "^Refer-To: ");
+                string refer = ConsoleSession.WaitForMessage("xfer_referee", 16404, "^REFER ", "^Refer-To: ");
                 Assert.AreEqual("<sip:300@127.0.0.1?Replaces=" + replaces.Replace(";", "%3b").Replace("=", "%3d").Replace(".", "%2e") + ">",
                     Header(refer, "Refer-To"));
                 StringAssert.Contains("sip:200@127.0.0.1", Header(refer, "To"));
@@ -151,16 +126,16 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("dial 200");
                 session.Expect("call 1: state Ringing -> Active");
                 session.Expect("call 1: remote number 300");
-                WaitForMessage("xfer_referrer", 16406, "^SIP/2\\.0 202 Accepted$", "^CSeq: \\d+ REFER$");
-                string invite = WaitForMessage("xfer_referrer", 16406, "^INVITE sip:300@127\\.0\\.0\\.1 SIP/2\\.0$");
-                WaitForMessage("xfer_referrer", 16406, "^NOTIFY ", "^Event: refer$", "^SIP/2\\.0 100 Trying$");
-                string notify = WaitForMessage("xfer_referrer", 16406, "^NOTIFY ", "^Subscription-State: terminated", "^SIP/2\\.0 200 OK$");
+                ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^SIP/2\\.0 202 Accepted$", "^CSeq: \\d+ REFER$");
+                string invite = ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^INVITE sip:300@127\\.0\\.0\\.1 SIP/2\\.0$");
+                ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^NOTIFY ", "^Event: refer$", "^SIP/2\\.0 100 Trying$");
+                string notify = ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^NOTIFY ", "^Subscription-State: terminated", "^SIP/2\\.0 200 OK$");
                 // The BYE ends the referrer's dialog, so it is addressed to the referrer.
-                WaitForMessage("xfer_referrer", 16406, "^BYE ", "^Call-ID: " + Regex.Escape(Header(notify, "Call-ID")) + "$",
+                ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^BYE ", "^Call-ID: " + Regex.Escape(Header(notify, "Call-ID")) + "$",
                     "^To: <sip:200@127\\.0\\.0\\.1>;tag=");
                 session.Send("hangup 1");
                 session.Expect("call 1: state Active -> Terminated");
-                WaitForMessage("xfer_referrer", 16406, "^BYE ", "^Call-ID: " + Regex.Escape(Header(invite, "Call-ID")) + "$",
+                ConsoleSession.WaitForMessage("xfer_referrer", 16406, "^BYE ", "^Call-ID: " + Regex.Escape(Header(invite, "Call-ID")) + "$",
                     "^To: <sip:300@127\\.0\\.0\\.1>;tag=");
             }
         }
@@ -174,7 +149,7 @@ namespace ZentaTor.Tests.Telephony
                 Start(session, "xfer_referrer", 16408);
                 session.Send("dial 201");
                 session.Expect("call 1: state Ringing -> Active");
-                WaitForMessage("xfer_referrer", 16408, "^SIP/2\\.0 400 Bad Request$", "^CSeq: \\d+ REFER$");
+                ConsoleSession.WaitForMessage("xfer_referrer", 16408, "^SIP/2\\.0 400 Bad Request$", "^CSeq: \\d+ REFER$");
                 session.Send("calls");
                 session.Expect(@"^1 Outgoing Active \d+ ");
                 Assert.IsFalse(ConsoleSession.PeerMessages("xfer_referrer", 16408).Contains("INVITE sip:300@"));
@@ -193,7 +168,7 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect(@"pete: blf 200 .*\[0\] EarlyAlerting 300");
                 session.Send("pickup 200 0");
                 session.Expect("call 1: state Ringing -> Active");
-                WaitForMessage("xfer_pickup", 16410, "^INVITE sip:300@127\\.0\\.0\\.1 SIP/2\\.0$",
+                ConsoleSession.WaitForMessage("xfer_pickup", 16410, "^INVITE sip:300@127\\.0\\.0\\.1 SIP/2\\.0$",
                     "^Replaces: pickme@127\\.0\\.0\\.1;to-tag=callertag;from-tag=calleetag$");
 
                 // A second pickup of 300 is refused, as a call to 300 exists: its dial tone call
@@ -211,14 +186,14 @@ namespace ZentaTor.Tests.Telephony
                 int console_port = Start(session, "xfer_referee", 16412);
                 session.Send("dial 200");
                 session.Expect("call 1: state Ringing -> Active");
-                string ack = WaitForMessage("xfer_referee", 16412, "^ACK ", "^To: <sip:200@127\\.0\\.0\\.1>;tag=");
+                string ack = ConsoleSession.WaitForMessage("xfer_referee", 16412, "^ACK ", "^To: <sip:200@127\\.0\\.0\\.1>;tag=");
                 // The console dialed, so its own tag is the From tag of the dialog.
                 session.StartPeer("xfer_replacer", 16414, "127.0.0.1:" + console_port, "-m 1 -mp 16530 -key callid " + Header(ack, "Call-ID") +
                     " -key totag " + Regex.Match(Header(ack, "From"), "tag=(.*)").Groups[1].Value +
                     " -key fromtag " + Regex.Match(Header(ack, "To"), "tag=(.*)").Groups[1].Value);
                 session.Expect("call 1: remote number 300");
-                WaitForMessage("xfer_replacer", 16414, "^SIP/2\\.0 200 OK$", "^CSeq: 1 INVITE$");
-                WaitForMessage("xfer_referee", 16412, "^BYE ", "^Call-ID: " + Regex.Escape(Header(ack, "Call-ID")) + "$", "Dialog replaced");
+                ConsoleSession.WaitForMessage("xfer_replacer", 16414, "^SIP/2\\.0 200 OK$", "^CSeq: 1 INVITE$");
+                ConsoleSession.WaitForMessage("xfer_referee", 16412, "^BYE ", "^Call-ID: " + Regex.Escape(Header(ack, "Call-ID")) + "$", "Dialog replaced");
                 session.Send("calls");
                 session.Expect(@"^1 \w+ Active 300 ");
                 session.Send("hangup 1");
