@@ -176,7 +176,7 @@ namespace Independentsoft.Sip.Methods
         }
     }
 
-    /// <summary>For the RFC 3903 publisher, which is not written yet.</summary>
+    /// <summary>The PUBLISH that ZentaTorAPE's Publisher sends (RFC 3903).</summary>
     public class Publish : Request
     {
         public Publish()

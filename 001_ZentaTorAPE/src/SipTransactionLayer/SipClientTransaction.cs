@@ -2203,25 +2203,10 @@ namespace ZentaTor.APE.SipTransactionLayer
 
 		private static string _MethodName(Request request)
 		{
-			switch (request.Method)
-			{
-				case SipMethod.Invite: return "INVITE";
-				case SipMethod.Ack: return "ACK";
-				case SipMethod.Bye: return "BYE";
-				case SipMethod.Cancel: return "CANCEL";
-				case SipMethod.Options: return "OPTIONS";
-				case SipMethod.Register: return "REGISTER";
-				case SipMethod.Subscribe: return "SUBSCRIBE";
-				case SipMethod.Notify: return "NOTIFY";
-				case SipMethod.Refer: return "REFER";
-				case SipMethod.Update: return "UPDATE";
-				case SipMethod.Publish: return "PUBLISH";
-				default:
-					// Another method keeps its token on the request line.
-					string line = request.ToString();
-					int space = line.IndexOf(' ');
-					return space > 0 ? line.Substring(0, space) : "UNKNOWN";
-			}
+			// The request line the message model writes starts with the method's token.
+			string line = request.ToString();
+			int space = line.IndexOf(' ');
+			return space > 0 ? line.Substring(0, space) : "UNKNOWN";
 		}
 
 		private static string _CSeqMethod(string cseq)
