@@ -132,15 +132,17 @@ namespace ZentaTor.APE.Misc {
 		public void RegisterCapsule(CallbackCapsule capsule, MultipleCounterTimerCounter counter) {
 			// Create new list if needed for current counter
 			SharedList<CallbackCapsule> capsule_list = null;
+			// The lookup and the Add share the lock, so two threads registering with equal counters
+			// at once cannot both add the counter.
 			try {
 				_CallbackList.Lock();
 				capsule_list = _CallbackList[counter];
+				if (capsule_list == null) {
+					capsule_list = new SharedList<CallbackCapsule>(_Terminate);
+					_CallbackList.Add(counter, capsule_list);
+				}
 			} finally {
 				_CallbackList.Unlock();
-			}
-			if (capsule_list == null) {
-				capsule_list = new SharedList<CallbackCapsule>(_Terminate);
-				_CallbackList.Add(counter, capsule_list);
 			}
 
 			// register the callback with its counter
