@@ -109,9 +109,7 @@ namespace ZentaTor.APE.Misc
 		{
             lock (this)
             {
-                // A range with MinPort equal to MaxPort hands out nothing, even though the loop
-                // below would cover that one port.
-                if ((_MaxPort - _MinPort) > 0)
+                if ((_MaxPort - _MinPort) >= 0)
                 {
                     for (int i = _MinPort; i <= _MaxPort; i++)
                     {

@@ -497,9 +497,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 				return String.Join(",", codecNames.ToArray());
 			}
 			set {
-				// Cleared before validation, so a rejected string leaves the list empty or partial
-				// rather than restoring the old order.
-				this._codecPriorities.Clear();
+				// Built aside and taken only when every name is valid, so a rejected string
+				// leaves the list as it was.
+				List<SupportedCodec> priorities = new List<SupportedCodec>();
 				
 				if (!String.IsNullOrEmpty(value))
 				{
@@ -529,7 +529,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 								"Bad codec name was passed into Set_CodecPrioritySequence. name '{0}', all sequence string: '{1}'",
 								listCodec, value));
 						}
-						else if (this._codecPriorities.Contains(resolvedCodec))
+						else if (priorities.Contains(resolvedCodec))
 						{
 							// check if the error is a bug
 							throw new Bug(String.Format(
@@ -537,14 +537,20 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
 								listCodec, value));
 						}
 
-						this._codecPriorities.Add(resolvedCodec);
+						priorities.Add(resolvedCodec);
 					}
+					this._codecPriorities.Clear();
+					this._codecPriorities.AddRange(priorities);
 					// Not raised for a null or empty string even though the list was cleared.
 					if (this._peteAudioCodecsPrioritiesUpdatedInternal != null) 
 					{
 						// Listeners receive the live list, not a copy.
 						this._peteAudioCodecsPrioritiesUpdatedInternal(this,new AudioCodecPrioritiesEventArgs(this._codecPriorities));
 					}
+				}
+				else
+				{
+					this._codecPriorities.Clear();
 				}
 			}
 		}

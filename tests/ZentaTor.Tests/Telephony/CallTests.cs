@@ -72,7 +72,8 @@ namespace ZentaTor.Tests.Telephony
         {
             using (ConsoleSession session = new ConsoleSession())
             {
-                Start(session, 16200);
+                // A one-port RTP range, kept by the APE of a later initialize too.
+                Start(session, 16200, "mediaportlow=16250\nmediaporthigh=16250\n");
                 session.Send("dial 200");
                 session.Expect("pete: new call 1 Outgoing Dialtone");
                 session.Expect("call 1: state Dialtone -> Ringing");
@@ -81,10 +82,14 @@ namespace ZentaTor.Tests.Telephony
                 session.Expect("call 1: state Active -> Terminated");
                 ConsoleSession.WaitForMessage("call_callee", 16200, "^SIP/2.0 200 OK", "^CSeq: 2 BYE");
 
+                session.Send("uninitialize");
+                session.Expect("pete: status Initialized -> Uninitialized");
+                session.Initialize();
                 session.Send("redial");
                 session.Expect("pete: new call 2 Outgoing Dialtone");
                 session.Expect("call 2: state Ringing -> Active");
                 Assert.AreEqual(2, CallIds("call_callee", 16200, @"INVITE sip:200@127\.0\.0\.1 ").Count);
+                Assert.AreEqual(2, Regex.Matches(ConsoleSession.PeerMessages("call_callee", 16200), "^m=audio 16250 ", RegexOptions.Multiline).Count);
                 session.Send("hangup 2");
                 session.Expect("call 2: state Active -> Terminated");
                 Assert.IsTrue(session.Quit());
@@ -182,6 +187,16 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("unhold 1");
                 session.Expect("call 1: state Held -> Active");
                 ConsoleSession.WaitForMessage("call_callee", 16210, "^INVITE sip:200@", "^CSeq: 3 INVITE", "^a=sendrecv");
+
+                // A refused hold drops the call at both ends, and Pete takes commands again.
+                session.Send("dial 203");
+                session.Expect("call 2: state Ringing -> Active");
+                session.Send("hold 2");
+                session.Expect("call 2: state Active -> Terminated");
+                string refused = CallIds("call_callee", 16210, "INVITE sip:203@")[0];
+                ConsoleSession.WaitForMessage("call_callee", 16210, "^BYE ", "^Call-ID: " + Regex.Escape(refused) + "$");
+                session.Send("redial");
+                session.Expect("call 3: state Ringing -> Active");
                 Assert.IsTrue(session.Quit());
             }
         }

@@ -36,12 +36,13 @@ namespace ZentaTor.Tests.Telephony
 
         /// <summary>
         /// Starts evt_watcher on the port: it subscribes to the console and refreshes after
-        /// refresh_after_ms.
+        /// refresh_after_ms, without an Expires header when expires is 0.
         /// </summary>
         private static void StartWatcher(ConsoleSession session, int port, int console_port, string package, int expires, int refresh_after_ms)
         {
             session.StartPeer(Watcher, port, "127.0.0.1:" + console_port,
-                "-m 1 -mp " + (port + 100) + " -d " + refresh_after_ms + " -key event " + package + " -key subexpires " + expires);
+                "-m 1 -mp " + (port + 100) + " -d " + refresh_after_ms + " -key event " + package + " -key subexpires " + expires +
+                " -key expiresheader " + (expires == 0 ? "Subject" : "Expires"));
         }
 
         /// <summary>
@@ -175,7 +176,8 @@ namespace ZentaTor.Tests.Telephony
                 int console_port = Start(session, 16616);
                 // The console sends its NOTIFYs through its SIP server, evt_server.
                 StartWatcher(session, 16640, console_port, "dialog", 3600, 0);
-                StartWatcher(session, 16644, console_port, "presence", 3600, 0);
+                // An Expires header is optional: the presence watcher sends none.
+                StartWatcher(session, 16644, console_port, "presence", 0, 0);
                 WaitForMessages(Server, 16616, m => Has(m, "^NOTIFY sip:300@127\\.0\\.0\\.1:16644", "<presence ")
                     && Has(m, "^NOTIFY sip:300@127\\.0\\.0\\.1:16640", "<dialog-info "), 5000);
                 session.Send("dial 200");

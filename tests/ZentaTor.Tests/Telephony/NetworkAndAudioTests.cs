@@ -142,6 +142,11 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("select ringing Headset");
                 session.Send("codecs \"G.729A\",\"G.711 PCMA\"");
                 session.Expect("priority \"G.729A\",\"G.711 PCMA\"$");
+                // A refused list leaves the list as it was.
+                session.Send("codecs \"G.711 PCMU\",foo");
+                session.Expect("^error: Bad codec name");
+                session.Send("codecs");
+                session.Expect("priority \"G.729A\",\"G.711 PCMA\"$");
 
                 session.Send("dial 200");
                 session.Expect(Played("dial", "Speakers"));
@@ -297,6 +302,8 @@ namespace ZentaTor.Tests.Telephony
             ProcessStartInfo info = new ProcessStartInfo("dnsmasq",
                 "--conf-file=/dev/null --keep-in-foreground --pid-file= --listen-address=127.0.0.1 --bind-interfaces --port=53 " +
                 "--no-resolv --no-hosts --log-queries --log-facility=" + log +
+                // A worse (higher priority number) record listed first, on 127.0.0.2.
+                " --srv-host=_sip._udp.zentator.test,slow.zentator.test," + (sip_port + 1) + ",20,0 --address=/slow.zentator.test/127.0.0.2" +
                 " --srv-host=_sip._udp.zentator.test,sip.zentator.test," + sip_port + ",0,0 --address=/sip.zentator.test/127.0.0.1");
             info.UseShellExecute = false;
             info.RedirectStandardError = true;

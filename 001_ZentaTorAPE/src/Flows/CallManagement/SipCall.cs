@@ -1684,7 +1684,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                         EventLogEntryType.Error);
 
                     // If no dialog is left, or a transaction is already running, the hold fails,
-                    // and OnHoldFailure terminates the call.
+                    // and OnHoldFailure hangs up the call.
                     OnHoldFailure();
                     return false;
                 }
@@ -1759,8 +1759,8 @@ namespace ZentaTor.APE.Flows.CallManagement
             protected virtual void OnHoldFailure()
             {
                 ApplicationLog<ApeLogCategories>.WriteEntry("Dropping call due to hold attempt failing.", LogDetailLevel.ExternalMessage, ApeLogCategories.SIPProtocol, 0, EventLogEntryType.Information);
-                // A failed hold drops the whole call, not just the hold.
-                ChangeState(SipCall.StateContainer[SipCallState.Terminated]);
+                // A failed hold drops the whole call, not just the hold: the peer gets a BYE.
+                HangUp(0);
             }
             #endregion
 
@@ -2030,7 +2030,7 @@ namespace ZentaTor.APE.Flows.CallManagement
             {
                 ApplicationLog<ApeLogCategories>.WriteEntry("_ReInviteClientTran_Cancelled. This means Unhold or _DoMohHold is cancelled. Dropping the call.", LogDetailLevel.ExternalMessage, ApeLogCategories.SIPProtocol, 0, EventLogEntryType.Warning);
                 _Cleanup();
-                ChangeState(SipCall.StateContainer[SipCallState.Terminated]);
+                HangUp(0);
             }
 
 
@@ -2091,8 +2091,8 @@ namespace ZentaTor.APE.Flows.CallManagement
             private void _HoldInviteClientTran_Teminated()
             {
                 _Cleanup();
-                // Music is stopped only after the unhold re-INVITE succeeded, so a failed unhold
-                // leaves the call on music.
+                // Music is stopped only after the unhold re-INVITE succeeded; a failed unhold hangs
+                // up the call, music leg included.
                 _TerminateMohSession();
                 ChangeState(SipCall.StateContainer[SipCallState.Active]);
             }
@@ -2508,7 +2508,7 @@ namespace ZentaTor.APE.Flows.CallManagement
             private void _ReInviteClientTran_Cancelled()
             {
                 this._Cleanup();
-                ChangeState(SipCall.StateContainer[SipCallState.Terminated]);
+                HangUp(0);
             }
 
             /// <summary>

@@ -140,8 +140,7 @@ namespace ZentaTor.APE.Misc.Networking
 
 
 		/// <summary>
-		/// Returns the first answer's host name without priority or weight selection, or an empty
-		/// string.
+		/// Returns the host name of the record ChooseBestFirstSrvRecord picks, or an empty string.
 		/// </summary>
 		public static string ResolveSrvHost( string domain_name, IPAddress gateway_or_dns )
 		{
@@ -151,7 +150,7 @@ namespace ZentaTor.APE.Misc.Networking
 				DnsQueryResponse response = _Request.Resolve( gateway_or_dns.ToString(), "_sip._udp." + domain_name, NsType.SRV, NsClass.INET, ProtocolType.Udp );
 				if( response.Answers != null && response.Answers.Length > 0 )
 				{
-					SrvRecord first_available = response.Answers[0] as SrvRecord;
+					SrvRecord first_available = ChooseBestFirstSrvRecord( response.Answers );
 					if( first_available != null )
 					{
 						ret = first_available.HostName;

@@ -1597,17 +1597,15 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             // Initialize MOH URI string in APE; APE takes the bare extension ("sip:500" gives "500")
             _ape.MohExtension = System.Text.RegularExpressions.Regex.Replace(_musicOnHoldUri, "^sip:", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             _ape.MWIExtension = _mwiExtension;
-            // A stored port bound is applied once and then cleared, so a later APE does not reuse
-            // it. The setters write straight to a live APE instead.
+            // A stored port bound is applied to every new APE. The setters write straight to a
+            // live APE instead.
             if (_mediaPortRangeLow != null)
             {
                 _ape.MediaPortRange.MinPort = (int)_mediaPortRangeLow;
-                _mediaPortRangeLow = null;
             }
             if (_mediaPortRangeHigh != null)
             {
                 _ape.MediaPortRange.MaxPort = (int)_mediaPortRangeHigh;
-                _mediaPortRangeHigh = null;
             }
         }
         #endregion APE properties support

@@ -55,8 +55,8 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server {
 		}
 
 		/// <summary>
-		/// A request is valid only if it is a SUBSCRIBE and carries an integer Expires of zero or
-		/// more; a missing or non-numeric Expires fails and is logged.
+		/// A request is valid only if it is a SUBSCRIBE whose Expires, when present, is an integer
+		/// of zero or more; a non-numeric Expires fails and is logged.
 		/// </summary>
 		protected static bool ValidateSubscriptionRequest(Request subscribe) {
 			bool result = true;
@@ -71,7 +71,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server {
 				if (subscribe_expires_int < 0) {
 					result = false;
 				}
-			} else {
+			} else if (subscribe.Header[StandardHeader.Expires] != null) {
 				ApplicationLog<ApeLogCategories>.WriteEntry("SUBSCRIBE request has malformed Expires header: " + subscribe, LogDetailLevel.Exceptional, ApeLogCategories.ProcessControl, 0, EventLogEntryType.Information);
 				result = false;
 			}
