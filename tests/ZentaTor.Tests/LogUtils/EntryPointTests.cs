@@ -6,6 +6,12 @@ using ZentaTor.LogUtils;
 
 namespace ZentaTor.Tests.LogUtils
 {
+    // A marked type that is no enum comes first: LogUtils.exe reports it and goes on to the enum.
+    [EventLogCategory]
+    public class NotACategory
+    {
+    }
+
     // The first marked Int16 enum of this assembly: what LogUtils.exe turns into categories.
     [EventLogCategory]
     public enum SampleCategories : short
@@ -54,7 +60,7 @@ namespace ZentaTor.Tests.LogUtils
         {
             string mc = _Assembly + ".categories.mc";
             File.Delete(mc);
-            _Run(_Assembly);
+            StringAssert.Contains("Type NotACategory is not valid.", _Run(_Assembly));
             Assert.AreEqual(new[]
             {
                 "MessageId=0xA", "Language=English", "Disk Error", ".",

@@ -42,10 +42,7 @@ namespace ZentaTor.LogUtils
                     // Check the underlying type of the enum
                     //
                     bool is_enum = type.IsSubclassOf(typeof(System.Enum));
-                    // This call throws for a type that is not an enum, so the is_enum check below
-                    // never guards it.
-                    Type underlying_type = Enum.GetUnderlyingType(type);
-                    if (is_enum && underlying_type == typeof(Int16))
+                    if (is_enum && Enum.GetUnderlyingType(type) == typeof(Int16))
                     {
                         string[] names = Enum.GetNames(type);
                         // GetNames and GetValues are both sorted by value, so index i pairs each
