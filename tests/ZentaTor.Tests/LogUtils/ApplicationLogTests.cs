@@ -50,7 +50,7 @@ namespace ZentaTor.Tests.LogUtils
         }
 
         [Test]
-        public void AnEntryKeepsItsCategoryIdAndType()
+        public void AnEntryKeepsItsCategoryIdAndTypeAndAnEmptyOneIsDropped()
         {
             ApplicationLog<LogTestCategories>.LogLevel = LogDetailLevel.Basic;
             string tag = Guid.NewGuid().ToString("N");
@@ -60,6 +60,7 @@ namespace ZentaTor.Tests.LogUtils
             Assert.AreEqual(1, entry.CategoryNumber);
             Assert.AreEqual(42, entry.InstanceId);
             Assert.AreEqual(EventLogEntryType.Warning, entry.EntryType);
+            Assert.IsFalse(new EventLog("ZentaTor Applications").Entries.Cast<EventLogEntry>().Any(e => e.Message == ""));
         }
     }
 }

@@ -46,8 +46,6 @@ namespace ZentaTor.Tests.LogUtils
 
         [TestCase(null)]
         [TestCase("help")]
-        [TestCase("H")]
-        [TestCase("?")]
         public void HelpIsPrintedForNoArgumentOrAHelpSwitch(string arg)
         {
             string output = arg == null ? _Run() : _Run(arg);

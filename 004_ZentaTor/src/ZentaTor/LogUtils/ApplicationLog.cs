@@ -12,10 +12,24 @@ namespace ZentaTor.LogUtils
         Extended= 2, /* Log all */
 
         // Names the callers use; each is one of the three levels above.
-        Minimal = Basic, Normal = Basic, Info = Basic, Level1 = Basic, Critical = Basic, Error = Basic,
-        Problem = Basic, Major = Basic, Medium = Basic, ExternalMessage = Basic,
-        Level2 = Extended, Debug = Extended, Debug_3 = Extended, Details = Extended, DetailedSummary = Extended,
-        Verbose = Extended, High = Extended, Exceptional = Extended,
+        Minimal = Basic,
+        Normal = Basic,
+        Info = Basic,
+        Level1 = Basic,
+        Critical = Basic,
+        Error = Basic,
+        Problem = Basic,
+        Major = Basic,
+        Medium = Basic,
+        ExternalMessage = Basic,
+        Level2 = Extended,
+        Debug = Extended,
+        Debug_3 = Extended,
+        Details = Extended,
+        DetailedSummary = Extended,
+        Verbose = Extended,
+        High = Extended,
+        Exceptional = Extended,
     };
 
     /// <summary>
