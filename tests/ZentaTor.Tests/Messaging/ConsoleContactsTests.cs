@@ -21,24 +21,28 @@ namespace ZentaTor.Tests.Messaging
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
             try
             {
-                using (ConsoleSession session = new ConsoleSession())
+                // The second start reads the view tracker that the first one wrote.
+                for (int start = 0; start < 2; start++)
                 {
-                    session.StartConsole(15090, extra: "dominodata=" + Path.Combine(ConsoleSession.Directory, "DominoData.xml") + "\n");
-                    session.Send("connect lotus Srv1 secret alice");
-                    session.Expect(@"^contacts: page updated Srv1\\Acme Partners page 0$");
-                    session.Send("folders");
-                    session.Expect(@"^1 Srv1$");
-                    session.Expect(@"^2 Srv1\\Acme Directory, 3 contacts$");
-                    session.Expect(@"^3 Srv1\\Acme Partners, 1 contacts$");
-                    session.Send("page 2");
-                    session.Expect(@"^Srv1\\Acme Directory page 0 of 0-0, 3 contacts$");
-                    session.Expect(@"^1 Alice Smith, Acme, office \+44 20 7946 0101, mobile \+44 7700 900101, asmith@Acme$");
-                    session.Expect(@"^3 Carol O'Neil");
-                    session.Send(@"lookup ""7946 0102"" ""Srv1\Acme Directory""");
-                    session.Expect(@"^caller Bob Jones, Acme, office \+44 20 7946 0102");
-                    session.Send("disconnect");
-                    session.Expect("^disconnected$");
-                    Assert.IsTrue(session.Quit());
+                    using (ConsoleSession session = new ConsoleSession())
+                    {
+                        session.StartConsole(15090, extra: "dominodata=" + Path.Combine(ConsoleSession.Directory, "DominoData.xml") + "\n");
+                        session.Send("connect lotus Srv1 secret alice");
+                        session.Expect(@"^contacts: page updated Srv1\\Acme Partners page 0$");
+                        session.Send("folders");
+                        session.Expect(@"^1 Srv1$");
+                        session.Expect(@"^2 Srv1\\Acme Directory, 3 contacts$");
+                        session.Expect(@"^3 Srv1\\Acme Partners, 1 contacts$");
+                        session.Send("page 2");
+                        session.Expect(@"^Srv1\\Acme Directory page 0 of 0-0, 3 contacts$");
+                        session.Expect(@"^1 Alice Smith, Acme, office \+44 20 7946 0101, mobile \+44 7700 900101, asmith@Acme$");
+                        session.Expect(@"^3 Carol O'Neil");
+                        session.Send(@"lookup ""7946 0102"" ""Srv1\Acme Directory""");
+                        session.Expect(@"^caller Bob Jones, Acme, office \+44 20 7946 0102");
+                        session.Send("disconnect");
+                        session.Expect("^disconnected$");
+                        Assert.IsTrue(session.Quit());
+                    }
                 }
             }
             finally

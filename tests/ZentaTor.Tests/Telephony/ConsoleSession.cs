@@ -107,6 +107,7 @@ namespace ZentaTor.Tests.Telephony
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
             info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "null";
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             _Console = Process.Start(info);
             _Console.OutputDataReceived += (sender, e) =>
             {
