@@ -59,14 +59,14 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 			return result;
 		}
 
-        public Restriction ToRestriction()
+        public Restriction ToRestriction(Tags email_tag)
         {
             if (_InnerList.Count > 0)
             {
                 Restriction[] restrictions = new Restriction[_InnerList.Count];
                 for (int i = 0; i < restrictions.Length ;i++)
                 {
-                    restrictions[i] = ((OOMSimpleFilterItem)_InnerList[i]).ToRestriction();
+                    restrictions[i] = ((OOMSimpleFilterItem)_InnerList[i]).ToRestriction(email_tag);
                 }
 
                 return new And(restrictions);
@@ -111,7 +111,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
             return content;
         }
 
-        public Restriction ToRestriction()
+        public Restriction ToRestriction(Tags email_tag)
         {
             // Unlisted filter types keep the default tag, which matches nothing useful.
             Tags mapi_tag = default(Tags);
@@ -131,8 +131,8 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                     mapi_tag = Tags.PR_BUSINESS_TELEPHONE_NUMBER;
                     break;
                 case FilterItemType.email:
-                    // Uses PR_SMTP_ADDRESS, not the folder's resolved email tag that sorting uses.
-                    mapi_tag = Tags.PR_SMTP_ADDRESS;
+                    // The folder's e-mail tag, as the page columns and sorting use.
+                    mapi_tag = email_tag;
                     break;
                 case FilterItemType.mobileTelephoneNumber:
                     mapi_tag = Tags.PR_MOBILE_TELEPHONE_NUMBER;

@@ -265,6 +265,9 @@ namespace ZentaTor.Tests.Messaging
             IFilterItem company = filter.CreateFilterItem(FilterItemType.companyName);
             company.SearchArgument = "acme";
             filter.Add(company);
+            // The e-mail address is the one the page shows.
+            filter.Add(filter.CreateFilterItem(FilterItemType.email));
+            filter[2].SearchArgument = "SMITH@acme.";
             contacts.SimpleFilter = filter;
             WaitForPage(Contacts, 0);
             CollectionAssert.AreEqual(new[] { "Gina Smith" }, Names(contacts.Items));
