@@ -282,7 +282,6 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
             DateTime? nextend = null;
             DateTime start = DateTime.MinValue;
             DateTime end = DateTime.MinValue;
-            Boolean bWasGluedToPrevious = false;
 
             // Months and events are paired by index, so the two arrays must have the same length.
             Trace.Assert((months.Value.Length == events.Value.Length), "Invalid Free/Busy data");
@@ -312,21 +311,20 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                     start = nextstart.Value;         
                     nextstart = new DateTime?(start); 
                     nextend = new DateTime?(end);     
-                    bWasGluedToPrevious = true;
                 }
                 else
                 {
-                    // else it's a new event, so just add it
+                    // else a new run begins, so the run before it is whole: add that
+                    if (nextend.HasValue)
+                        _addCalendarEntry(nextstart.Value, nextend.Value, calendar_time, calendar, status);
                     nextstart = new DateTime?(start); 
                     nextend = new DateTime?(end);    
-                    bWasGluedToPrevious = false;
-                    _addCalendarEntry(start, end, calendar_time, calendar, status);
                 }
             }
 
-            if (bWasGluedToPrevious)
+            if (nextend.HasValue)
             {
-                // If we join up the entries, we need to add them to the list at the end.
+                // The last run is added at the end.
                 _addCalendarEntry(start, end, calendar_time, calendar, status);
             }
         }
@@ -356,7 +354,6 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
             DateTime? nextend = null;
             DateTime start = DateTime.MinValue;
             DateTime end = DateTime.MinValue;
-            Boolean bWasGluedToPrevious = false;
 
             Trace.Assert((months.Value.Length == events.Value.Length), "Invalid Free/Busy data");
             for (int i = 0; i < months.Value.Length; i++)
@@ -390,22 +387,21 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                         j += 4;
                         nextstart = new DateTime?(start); // save start time for next event
                         nextend = new DateTime?(end);     // save end time for next event
-                        bWasGluedToPrevious = true;
                     }
                     else
                     {
-                        // else it's a new event, so just add it
+                        // else a new run begins, so the run before it is whole: add that
+                        if (nextend.HasValue)
+                            _addCalendarEntry(nextstart.Value, nextend.Value, calendar_time, calendar, status);
                         nextstart = new DateTime?(start); // save start time for next event
                         nextend = new DateTime?(end);     // save end time for next event
-                        bWasGluedToPrevious = false;
-                        _addCalendarEntry(start, end, calendar_time, calendar, status);
                         j += 4;
                     }
                 }
             }
-            if (bWasGluedToPrevious)
+            if (nextend.HasValue)
             {
-                // If we join up the entries, we need to add them to the list at the end.
+                // The last run is added at the end.
                 _addCalendarEntry(start, end, calendar_time, calendar, status);
             }
         }

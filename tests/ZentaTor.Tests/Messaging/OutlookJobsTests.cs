@@ -78,7 +78,8 @@ namespace ZentaTor.Tests.Messaging
         {
             // Alice's calendar gets, around now: a single appointment, a weekly one, a daily one
             // whose today's occurrence moved to now, and a daily one whose today's occurrence was
-            // deleted. Bob is busy now by the free/busy data. Today's window stays inside today.
+            // deleted. Bob is busy now by the free/busy data, whose blocks [now-60m, now-30m],
+            // [now-30m, now+30m] and [now+2h, now+2h30m] make one entry. Today's window stays inside today.
             DateTime now = DateTime.Now, today = now.Date, start = today.AddMinutes(Math.Max(0, (int)now.TimeOfDay.TotalMinutes - 60));
             DateTime end = today.AddMinutes(Math.Min(1439, (int)now.TimeOfDay.TotalMinutes + 60));
             // Lunch's series lies in the other half of the day.
@@ -92,11 +93,11 @@ namespace ZentaTor.Tests.Messaging
                     new XAttribute("RecurrenceUnmodified", false),
                     new XElement("Attachment", new XAttribute("PR_EXCEPTION_STARTTIME", start.ToString("s")), new XAttribute("PR_EXCEPTION_ENDTIME", end.ToString("s")))),
                 Recurring("Cancelled", 2, start, end, 1, Recurrence(0x200A, 0, 1440, new int[0], new[] { today }, None), new XAttribute("RecurrenceUnmodified", false)));
-            DateTime busy = DateTime.UtcNow.AddMinutes(-30), month = new DateTime(busy.Year, busy.Month, 1);
+            DateTime busy = DateTime.UtcNow.AddMinutes(-60), month = new DateTime(busy.Year, busy.Month, 1);
             XElement bob = data.Descendants("Message").Single(m => (string)m.Attribute("PR_SUBJECT") == "USER-/cn=Recipients/cn=bob");
             bob.SetAttributeValue("PR_FREEBUSY_BUSY_MONTHS", (busy.Year << 4) | busy.Month);
-            bob.SetAttributeValue("PR_FREEBUSY_BUSY_EVENTS", BitConverter.ToString(BitConverter.GetBytes((ushort)(busy - month).TotalMinutes)
-                .Concat(BitConverter.GetBytes((ushort)((busy - month).TotalMinutes + 60))).ToArray()).Replace("-", ""));
+            bob.SetAttributeValue("PR_FREEBUSY_BUSY_EVENTS", BitConverter.ToString(new[] { 0, 30, 30, 90, 180, 210 }
+                .SelectMany(m => BitConverter.GetBytes((ushort)((busy - month).TotalMinutes + m))).ToArray()).Replace("-", ""));
 
             _Dir = Path.Combine(Path.GetTempPath(), "zentator-outlook-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_Dir);
@@ -317,7 +318,7 @@ namespace ZentaTor.Tests.Messaging
 
             ICalendarEntry bob = calendars.GetCalendar("bob@acme.example").GetEntry(0);
             Assert.AreEqual(FreeBusyType.Busy, bob.GetFreeBusyType());
-            Assert.That(bob.GetEndTime() - bob.GetStartTime(), Is.EqualTo(TimeSpan.FromHours(1)));
+            Assert.That(bob.GetEndTime() - bob.GetStartTime(), Is.EqualTo(TimeSpan.FromMinutes(90)));
         }
 
         [Test]
@@ -452,6 +453,21 @@ namespace ZentaTor.Tests.Messaging
             Func<DateTime, bool> occurs = day => Occurs("Yearly", last_friday_of_march, new DateTime(2024, 3, 29, 9, 0, 0), new DateTime(2024, 3, 29, 10, 0, 0), last_day, day.AddHours(9.5));
             Assert.IsTrue(occurs(new DateTime(2025, 3, 28)));
             Assert.IsFalse(occurs(new DateTime(2025, 3, 21)));
+        }
+
+        [Test]
+        public void SixteenBitFreeBusyDataJoinsAdjacentBlocks()
+        {
+            // January 2025 as (25 << 4) | 1, one block an element: 9:00-9:30, 9:30-10:30 and 12:00-12:30 UTC.
+            int[] minutes = { 540, 570, 570, 630, 720, 750 };
+            byte[][] events = Enumerable.Range(0, 3).Select(i => BitConverter.GetBytes((short)minutes[2 * i]).Concat(BitConverter.GetBytes((short)minutes[2 * i + 1])).ToArray()).ToArray();
+            OOMCalendar calendar = new OOMCalendar("bob@acme.example", null, null);
+            typeof(OOMCalendarEntry).GetMethod("FromFreeBusyData", BindingFlags.NonPublic | BindingFlags.Static, null,
+                new[] { typeof(DateTime), typeof(MapiInt16Array), typeof(MapiBinaryArray), typeof(OOMCalendar), typeof(OlBusyStatus) }, null)
+                .Invoke(null, new object[] { new DateTime(2025, 1, 1, 9, 15, 0, DateTimeKind.Utc).ToLocalTime(), new MapiInt16Array(0, new short[] { 401, 401, 401 }),
+                    new MapiBinaryArray(0, events), calendar, OlBusyStatus.olBusy });
+            Assert.AreEqual(1, calendar.GetEntryCount());
+            Assert.AreEqual(TimeSpan.FromMinutes(90), calendar.GetEntry(0).GetEndTime() - calendar.GetEntry(0).GetStartTime());
         }
 
         /// <summary>
