@@ -16,7 +16,7 @@ namespace ZentaTor.Tests.Messaging
     /// stand-in: the shipped sample (DominoData.xml) or the file written here.
     /// </summary>
     [TestFixture, Timeout(60000)]
-    public class LotusJobsTests
+    public class LotusJobsTests : ContentManagerTests
     {
         const int WaitMs = 10000;
         const string Book = @"Srv1\Acme Directory";
@@ -27,9 +27,11 @@ namespace ZentaTor.Tests.Messaging
             "Mia O'Neil", "Ned Nash", "Ola Moss", "Pam Lee", "Quin King", "Rob Jones", "Sue Irwin", "Tom Hill",
             "Uma Grant", "Vic Fox", "Wes Evans" };
 
-        string _Dir, _DataFile, _ConfigHome;
-        ContentManager _Manager;
-        ReportSink _Folders, _Pages, _Calendars;
+        string _Dir, _ConfigHome;
+
+        public LotusJobsTests() : base("ZENTATOR_DOMINO_DATA", 10)
+        {
+        }
 
         static XElement Person(string name, int i, params object[] more)
         {
@@ -91,23 +93,6 @@ namespace ZentaTor.Tests.Messaging
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _ConfigHome);
             Directory.Delete(_Dir, true);
-        }
-
-        [SetUp]
-        public void CreateTheManager()
-        {
-            Environment.SetEnvironmentVariable("ZENTATOR_DOMINO_DATA", _DataFile);
-            _Manager = new ContentManager();
-            _Manager.ItemsPerPage = 10;
-            _Manager.FolderUpdated = _Folders = new ReportSink();
-            _Manager.PageUpdated = _Pages = new ReportSink();
-            _Manager.CalendarEvent = _Calendars = new ReportSink();
-        }
-
-        [TearDown]
-        public void Disconnect()
-        {
-            _Manager.Disconnect();
         }
 
         /// <summary>

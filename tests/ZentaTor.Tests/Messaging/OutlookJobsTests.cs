@@ -23,15 +23,17 @@ namespace ZentaTor.Tests.Messaging
     /// stands for a running Outlook is started by the Outlook stand-in's outlook.sh.
     /// </summary>
     [TestFixture, Timeout(60000)]
-    public class OutlookJobsTests
+    public class OutlookJobsTests : ContentManagerTests
     {
         const int WaitMs = 10000;
         const string Mailbox = @"\\Mailbox - Alice Smith", Contacts = Mailbox + @"\Contacts", Suppliers = Contacts + @"\Suppliers";
 
-        string _Dir, _DataFile, _NoPublicStoreFile;
+        string _Dir, _NoPublicStoreFile;
         Process _Outlook;
-        ContentManager _Manager;
-        ReportSink _Folders, _Pages, _Calendars;
+
+        public OutlookJobsTests() : base("ZENTATOR_MAPI_DATA", 5)
+        {
+        }
 
         static readonly DateTime[] None = new DateTime[0];
 
@@ -120,23 +122,6 @@ namespace ZentaTor.Tests.Messaging
             if (!_Outlook.HasExited)
                 _Outlook.Kill();
             Directory.Delete(_Dir, true);
-        }
-
-        [SetUp]
-        public void CreateTheManager()
-        {
-            Environment.SetEnvironmentVariable("ZENTATOR_MAPI_DATA", _DataFile);
-            _Manager = new ContentManager();
-            _Manager.ItemsPerPage = 5;
-            _Manager.FolderUpdated = _Folders = new ReportSink();
-            _Manager.PageUpdated = _Pages = new ReportSink();
-            _Manager.CalendarEvent = _Calendars = new ReportSink();
-        }
-
-        [TearDown]
-        public void Disconnect()
-        {
-            _Manager.Disconnect();
         }
 
         IFolder ConnectToTheMailbox()

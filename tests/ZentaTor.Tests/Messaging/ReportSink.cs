@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using NUnit.Framework;
+using ZentaTor.MessagingSystemCollaboration;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
 
 namespace ZentaTor.Tests.Messaging
@@ -8,7 +9,7 @@ namespace ZentaTor.Tests.Messaging
     /// <summary>
     /// Records what a ContentManager reports to its host; WaitFor takes reports until one matches.
     /// </summary>
-    class ReportSink : IUpdatedEvent, ICalendarEvent
+    public class ReportSink : IUpdatedEvent, ICalendarEvent
     {
         const int WaitMs = 10000;
         readonly BlockingCollection<object> _Reports = new BlockingCollection<object>();
@@ -23,6 +24,42 @@ namespace ZentaTor.Tests.Messaging
                     return (T)report;
             Assert.Fail("No matching " + typeof(T).Name + " reported in time");
             return null;
+        }
+    }
+
+    /// <summary>
+    /// The fixtures' ContentManager, made before each test as a host makes it, on the data file
+    /// that the variable names, its reports recorded; disconnected after the test.
+    /// </summary>
+    public abstract class ContentManagerTests
+    {
+        readonly string _DataVariable;
+        readonly int _ItemsPerPage;
+        protected string _DataFile;
+        protected ContentManager _Manager;
+        protected ReportSink _Folders, _Pages, _Calendars;
+
+        protected ContentManagerTests(string data_variable, int items_per_page)
+        {
+            _DataVariable = data_variable;
+            _ItemsPerPage = items_per_page;
+        }
+
+        [SetUp]
+        public void CreateTheManager()
+        {
+            Environment.SetEnvironmentVariable(_DataVariable, _DataFile);
+            _Manager = new ContentManager();
+            _Manager.ItemsPerPage = _ItemsPerPage;
+            _Manager.FolderUpdated = _Folders = new ReportSink();
+            _Manager.PageUpdated = _Pages = new ReportSink();
+            _Manager.CalendarEvent = _Calendars = new ReportSink();
+        }
+
+        [TearDown]
+        public void Disconnect()
+        {
+            _Manager.Disconnect();
         }
     }
 }
