@@ -117,7 +117,7 @@ namespace ZentaTor.IPConsole
                     break;
                 case "search":
                     IItemCollection found = _Manager.GetContactsByKeyword(w[1], w.Skip(2).ToArray());
-                    Console.WriteLine("found " + (found == null ? "nothing" : found.TotalItemCount + " contacts"));
+                    Console.WriteLine("found " + (found == null ? "nothing" : found.PageItemCount + " contacts"));
                     ListItems(found);
                     break;
                 case "mine":

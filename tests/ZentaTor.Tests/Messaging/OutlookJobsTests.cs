@@ -107,13 +107,7 @@ namespace ZentaTor.Tests.Messaging
             data.Root.Elements("Store").Single(s => (string)s.Attribute("PR_DISPLAY_NAME") == "Public Folders").Remove();
             data.Save(_NoPublicStoreFile = Path.Combine(_Dir, "mapi-no-public.xml"));
 
-            ProcessStartInfo script_start = new ProcessStartInfo("sh", "\"" + Path.Combine(TestContext.CurrentContext.TestDirectory, "outlook.sh") + "\" 300")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process script = Process.Start(script_start))
-            {
-                _Outlook = Process.GetProcessById(int.Parse(script.StandardOutput.ReadLine()));
-                script.WaitForExit(WaitMs);
-            }
+            _Outlook = StartOutlook(300);
         }
 
         [OneTimeTearDown]

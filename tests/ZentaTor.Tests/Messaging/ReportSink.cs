@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using NUnit.Framework;
 using ZentaTor.MessagingSystemCollaboration;
 using ZentaTor.MessagingSystemCollaboration.CommonInterfaces;
@@ -60,6 +62,21 @@ namespace ZentaTor.Tests.Messaging
         public void Disconnect()
         {
             _Manager.Disconnect();
+        }
+
+        /// <summary>
+        /// Starts the process that stands for a running Outlook (outlook.sh); it lasts the seconds given.
+        /// </summary>
+        internal static Process StartOutlook(int seconds)
+        {
+            ProcessStartInfo script_start = new ProcessStartInfo("sh", "\"" + Path.Combine(TestContext.CurrentContext.TestDirectory, "outlook.sh") + "\" " + seconds)
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process script = Process.Start(script_start))
+            {
+                Process outlook = Process.GetProcessById(int.Parse(script.StandardOutput.ReadLine()));
+                script.WaitForExit(10000);
+                return outlook;
+            }
         }
     }
 }
