@@ -16,7 +16,6 @@ namespace Domino
 {
     public class NotesSession
     {
-        public const string DataFileVariable = "ZENTATOR_DOMINO_DATA";
         internal const int E_FAIL = unchecked((int)0x80004005);
 
         private readonly List<Database> _Databases = new List<Database>();
@@ -25,9 +24,9 @@ namespace Domino
 
         public void Initialize(string password)
         {
-            string path = Environment.GetEnvironmentVariable(DataFileVariable);
+            string path = Environment.GetEnvironmentVariable("ZENTATOR_DOMINO_DATA");
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
-                throw new COMException("Notes error: no Notes data; set " + DataFileVariable + " to a data file", E_FAIL);
+                throw new COMException("Notes error: no Notes data; set ZENTATOR_DOMINO_DATA to a data file", E_FAIL);
 
             XElement root = XDocument.Load(path).Root;
             XElement id = root.Element("Id");

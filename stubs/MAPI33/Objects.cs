@@ -358,7 +358,7 @@ namespace MAPI33
         /// </summary>
         public static Error LogonEx(IntPtr ui_param, string profile, string password, FLAGS flags, ref IMAPISession session)
         {
-            string path = Environment.GetEnvironmentVariable(World.DataFileVariable);
+            string path = Environment.GetEnvironmentVariable("ZENTATOR_MAPI_DATA");
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return Error.LOGON_FAILED;
             World world = World.Load(path);

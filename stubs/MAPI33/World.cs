@@ -119,7 +119,6 @@ namespace MAPI33
 
     internal class World
     {
-        internal const string DataFileVariable = "ZENTATOR_MAPI_DATA";
         internal static readonly object Sync = new object();
         internal static World Current;
 

@@ -4,8 +4,8 @@
 // (the one the last MAPI.LogonEx loaded from ZENTATOR_MAPI_DATA), so that GetItemFromID,
 // GetFolderFromID and MAPIOBJECT reach the same objects by hex entry id.
 //
-// The last application made is Running; what it Displays stays in Shown until the user closes
-// it (OutlookItem.Close, which raises the item's Close event), and sent mail goes to its Outbox.
+// What the application Displays stays in Shown until the user closes it (OutlookItem.Close,
+// which raises the item's Close event), and sent mail goes to its Outbox.
 // It has one explorer (its main window) and an inspector per shown item; a search completes at
 // once, so AdvancedSearchStopped is never raised (nothing stops one). The process that
 // StartUpOutlook looks for (one named OUTLOOK) is started by outlook.sh beside this file.
@@ -26,9 +26,6 @@ namespace Microsoft.Office.Interop.Outlook
         public event ApplicationEvents_10_AdvancedSearchCompleteEventHandler AdvancedSearchComplete;
         public event ApplicationEvents_10_AdvancedSearchStoppedEventHandler AdvancedSearchStopped;
 
-        /// <summary>The Outlook the last host created.</summary>
-        public static ApplicationClass Running { get; private set; }
-
         /// <summary>Items displayed and not yet closed, oldest first (lock it to read).</summary>
         public readonly List<OutlookItem> Shown = new List<OutlookItem>();
 
@@ -40,7 +37,6 @@ namespace Microsoft.Office.Interop.Outlook
         public ApplicationClass()
         {
             _Session = new Session(this);
-            Running = this;
         }
 
         public NameSpace Session => _Session;

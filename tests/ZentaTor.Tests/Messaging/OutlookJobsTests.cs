@@ -156,10 +156,17 @@ namespace ZentaTor.Tests.Messaging
             return calendars;
         }
 
-        /// <summary>What Outlook shows first, once it shows something.</summary>
-        static OutlookItem Shown()
+        /// <summary>The Outlook that the manager's dispatcher made.</summary>
+        ApplicationClass Application()
         {
-            ApplicationClass outlook = ApplicationClass.Running;
+            object dispatcher = typeof(ContentManager).GetField("_Dispatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_Manager);
+            return (ApplicationClass)typeof(OutlookDispatcher).GetField("_Outlook", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dispatcher);
+        }
+
+        /// <summary>What Outlook shows first, once it shows something.</summary>
+        OutlookItem Shown()
+        {
+            ApplicationClass outlook = Application();
             for (int i = 0; i < WaitMs / 100; i++, Thread.Sleep(100))
                 lock (outlook.Shown)
                     if (outlook.Shown.Count > 0)
@@ -318,7 +325,7 @@ namespace ZentaTor.Tests.Messaging
         {
             ConnectToTheMailbox();
             Assert.IsTrue(_Manager.SendEmail("Bob Jones", "Call back", "Anna called."));
-            MailItem sent = ApplicationClass.Running.Outbox.Single();
+            MailItem sent = Application().Outbox.Single();
             Assert.AreEqual(new[] { "Bob Jones", "Call back", "Anna called." }, new[] { sent.To, sent.Subject, sent.Body });
             Assert.AreEqual(OlBodyFormat.olFormatPlain, sent.BodyFormat);
         }
