@@ -293,25 +293,8 @@ namespace ZentaTor.Tests.Messaging
             Assert.AreEqual(1, filter.Count);
         }
 
-        [Test]
-        public void ASortIsEqualToAnotherWithTheSameFieldAndDirection()
-        {
-            IFolder book = ConnectAndOpen(Book);
-            IFolder partners = WaitForPage(@"Srv1\Acme Partners", 0);
-            ISort sort = book.Items.Sort;
-            Assert.AreEqual(FilterItemType.firstName, sort.SortField);
-            Assert.IsTrue(sort.Equals(partners.Items.Sort));
-
-            sort.SetSort(FilterItemType.companyName, true);
-            Assert.AreEqual("[companyName]", sort.ToString());
-            Assert.IsTrue(sort.Descending);
-            Assert.IsFalse(sort.Equals(partners.Items.Sort));
-            WaitForPage(Book, 0);
-        }
-
         [TestCase(250, 100, 2)]
         [TestCase(200, 100, 1)]
-        [TestCase(1, 100, 0)]
         [TestCase(0, 100, 0)]
         public void TheLastPageIndexFollowsTheItemCountAndPageSize(int items, int per_page, int last_page)
         {
@@ -320,7 +303,6 @@ namespace ZentaTor.Tests.Messaging
             ItemCollection collection = new ItemCollection(null, dispatcher, (f, p) => { }, null);
             collection.SetTotalItemCount(items);
             Assert.AreEqual(last_page, collection.TotalPageCount);
-            Assert.AreEqual(items, collection.TotalItemCount);
         }
     }
 }

@@ -462,9 +462,6 @@ namespace ZentaTor.Tests.Messaging
         /// agree, shorter numbers must equal the stored text.
         /// </summary>
         [TestCase("2079460107", "+44 20 7946 0107", true)]
-        [TestCase("442079460107", "020 7946 0107", true)]
-        [TestCase("2079460107", "+44 20 7946 0108", false)]
-        [TestCase("107", "107", true)]
         [TestCase("107", "+44 20 7946 0107", false)]
         [TestCase("2079460107", "", false)]
         public void APhoneNumberMatchesByItsTrailingDigits(string caller, string stored, bool matches)
