@@ -158,7 +158,15 @@ namespace ZentaTor.MessagingSystemCollaboration
             // receive it then.
             _Dispatcher.ItemsPerPage = _ItemsPerPage;
             // A failed start (e.g. a wrong Lotus password) is undone, so a later Connect can run.
-            try { _Dispatcher.Start(); } catch { Disconnect(); throw; }
+            try
+            {
+                _Dispatcher.Start();
+            }
+            catch
+            {
+                Disconnect();
+                throw;
+            }
         }
 
         public void Disconnect()

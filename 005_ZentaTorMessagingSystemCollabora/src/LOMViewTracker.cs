@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
@@ -43,7 +44,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         }
 
         // Synchronized: the worker thread and the host thread (LOMSort.SetSort) both build views.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddViewName(string view_name)
         {
             _InitIfNeeded();
@@ -61,7 +62,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RemoveViewName(string view_name)
         {
             _InitIfNeeded();
@@ -83,7 +84,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
         public static int Count
         {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 _InitIfNeeded();
@@ -95,7 +96,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         /// <summary>
         /// An index out of range yields an empty string.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string GetViewName(int i)
         {
             _InitIfNeeded();
