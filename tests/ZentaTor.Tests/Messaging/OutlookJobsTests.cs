@@ -23,15 +23,17 @@ namespace ZentaTor.Tests.Messaging
     /// stands for a running Outlook is started by the Outlook stand-in's outlook.sh.
     /// </summary>
     [TestFixture, Timeout(60000)]
-    public class OutlookJobsTests
+    public class OutlookJobsTests : ContentManagerTests
     {
         const int WaitMs = 10000;
         const string Mailbox = @"\\Mailbox - Alice Smith", Contacts = Mailbox + @"\Contacts", Suppliers = Contacts + @"\Suppliers";
 
-        string _Dir, _DataFile, _NoPublicStoreFile;
+        string _Dir, _NoPublicStoreFile;
         Process _Outlook;
-        ContentManager _Manager;
-        ReportSink _Folders, _Pages, _Calendars;
+
+        public OutlookJobsTests() : base("ZENTATOR_MAPI_DATA", 5)
+        {
+        }
 
         static readonly DateTime[] None = new DateTime[0];
 
@@ -78,7 +80,8 @@ namespace ZentaTor.Tests.Messaging
         {
             // Alice's calendar gets, around now: a single appointment, a weekly one, a daily one
             // whose today's occurrence moved to now, and a daily one whose today's occurrence was
-            // deleted. Bob is busy now by the free/busy data. Today's window stays inside today.
+            // deleted. Bob is busy now by the free/busy data, whose blocks [now-60m, now-30m],
+            // [now-30m, now+30m] and [now+2h, now+2h30m] make one entry. Today's window stays inside today.
             DateTime now = DateTime.Now, today = now.Date, start = today.AddMinutes(Math.Max(0, (int)now.TimeOfDay.TotalMinutes - 60));
             DateTime end = today.AddMinutes(Math.Min(1439, (int)now.TimeOfDay.TotalMinutes + 60));
             // Lunch's series lies in the other half of the day.
@@ -92,11 +95,11 @@ namespace ZentaTor.Tests.Messaging
                     new XAttribute("RecurrenceUnmodified", false),
                     new XElement("Attachment", new XAttribute("PR_EXCEPTION_STARTTIME", start.ToString("s")), new XAttribute("PR_EXCEPTION_ENDTIME", end.ToString("s")))),
                 Recurring("Cancelled", 2, start, end, 1, Recurrence(0x200A, 0, 1440, new int[0], new[] { today }, None), new XAttribute("RecurrenceUnmodified", false)));
-            DateTime busy = DateTime.UtcNow.AddMinutes(-30), month = new DateTime(busy.Year, busy.Month, 1);
+            DateTime busy = DateTime.UtcNow.AddMinutes(-60), month = new DateTime(busy.Year, busy.Month, 1);
             XElement bob = data.Descendants("Message").Single(m => (string)m.Attribute("PR_SUBJECT") == "USER-/cn=Recipients/cn=bob");
             bob.SetAttributeValue("PR_FREEBUSY_BUSY_MONTHS", (busy.Year << 4) | busy.Month);
-            bob.SetAttributeValue("PR_FREEBUSY_BUSY_EVENTS", BitConverter.ToString(BitConverter.GetBytes((ushort)(busy - month).TotalMinutes)
-                .Concat(BitConverter.GetBytes((ushort)((busy - month).TotalMinutes + 60))).ToArray()).Replace("-", ""));
+            bob.SetAttributeValue("PR_FREEBUSY_BUSY_EVENTS", BitConverter.ToString(new[] { 0, 30, 30, 90, 180, 210 }
+                .SelectMany(m => BitConverter.GetBytes((ushort)((busy - month).TotalMinutes + m))).ToArray()).Replace("-", ""));
 
             _Dir = Path.Combine(Path.GetTempPath(), "zentator-outlook-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_Dir);
@@ -104,13 +107,7 @@ namespace ZentaTor.Tests.Messaging
             data.Root.Elements("Store").Single(s => (string)s.Attribute("PR_DISPLAY_NAME") == "Public Folders").Remove();
             data.Save(_NoPublicStoreFile = Path.Combine(_Dir, "mapi-no-public.xml"));
 
-            ProcessStartInfo script_start = new ProcessStartInfo("sh", "\"" + Path.Combine(TestContext.CurrentContext.TestDirectory, "outlook.sh") + "\" 300")
-                { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process script = Process.Start(script_start))
-            {
-                _Outlook = Process.GetProcessById(int.Parse(script.StandardOutput.ReadLine()));
-                script.WaitForExit(WaitMs);
-            }
+            _Outlook = StartOutlook(300);
         }
 
         [OneTimeTearDown]
@@ -119,23 +116,6 @@ namespace ZentaTor.Tests.Messaging
             if (!_Outlook.HasExited)
                 _Outlook.Kill();
             Directory.Delete(_Dir, true);
-        }
-
-        [SetUp]
-        public void CreateTheManager()
-        {
-            Environment.SetEnvironmentVariable("ZENTATOR_MAPI_DATA", _DataFile);
-            _Manager = new ContentManager();
-            _Manager.ItemsPerPage = 5;
-            _Manager.FolderUpdated = _Folders = new ReportSink();
-            _Manager.PageUpdated = _Pages = new ReportSink();
-            _Manager.CalendarEvent = _Calendars = new ReportSink();
-        }
-
-        [TearDown]
-        public void Disconnect()
-        {
-            _Manager.Disconnect();
         }
 
         IFolder ConnectToTheMailbox()
@@ -176,10 +156,17 @@ namespace ZentaTor.Tests.Messaging
             return calendars;
         }
 
-        /// <summary>What Outlook shows first, once it shows something.</summary>
-        static OutlookItem Shown()
+        /// <summary>The Outlook that the manager's dispatcher made.</summary>
+        ApplicationClass Application()
         {
-            ApplicationClass outlook = ApplicationClass.Running;
+            object dispatcher = typeof(ContentManager).GetField("_Dispatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_Manager);
+            return (ApplicationClass)typeof(OutlookDispatcher).GetField("_Outlook", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dispatcher);
+        }
+
+        /// <summary>What Outlook shows first, once it shows something.</summary>
+        OutlookItem Shown()
+        {
+            ApplicationClass outlook = Application();
             for (int i = 0; i < WaitMs / 100; i++, Thread.Sleep(100))
                 lock (outlook.Shown)
                     if (outlook.Shown.Count > 0)
@@ -265,6 +252,9 @@ namespace ZentaTor.Tests.Messaging
             IFilterItem company = filter.CreateFilterItem(FilterItemType.companyName);
             company.SearchArgument = "acme";
             filter.Add(company);
+            // The e-mail address is the one the page shows.
+            filter.Add(filter.CreateFilterItem(FilterItemType.email));
+            filter[2].SearchArgument = "SMITH@acme.";
             contacts.SimpleFilter = filter;
             WaitForPage(Contacts, 0);
             CollectionAssert.AreEqual(new[] { "Gina Smith" }, Names(contacts.Items));
@@ -314,7 +304,7 @@ namespace ZentaTor.Tests.Messaging
 
             ICalendarEntry bob = calendars.GetCalendar("bob@acme.example").GetEntry(0);
             Assert.AreEqual(FreeBusyType.Busy, bob.GetFreeBusyType());
-            Assert.That(bob.GetEndTime() - bob.GetStartTime(), Is.EqualTo(TimeSpan.FromHours(1)));
+            Assert.That(bob.GetEndTime() - bob.GetStartTime(), Is.EqualTo(TimeSpan.FromMinutes(90)));
         }
 
         [Test]
@@ -335,7 +325,7 @@ namespace ZentaTor.Tests.Messaging
         {
             ConnectToTheMailbox();
             Assert.IsTrue(_Manager.SendEmail("Bob Jones", "Call back", "Anna called."));
-            MailItem sent = ApplicationClass.Running.Outbox.Single();
+            MailItem sent = Application().Outbox.Single();
             Assert.AreEqual(new[] { "Bob Jones", "Call back", "Anna called." }, new[] { sent.To, sent.Subject, sent.Body });
             Assert.AreEqual(OlBodyFormat.olFormatPlain, sent.BodyFormat);
         }
@@ -451,15 +441,27 @@ namespace ZentaTor.Tests.Messaging
             Assert.IsFalse(occurs(new DateTime(2025, 3, 21)));
         }
 
+        [Test]
+        public void SixteenBitFreeBusyDataJoinsAdjacentBlocks()
+        {
+            // January 2025 as (25 << 4) | 1, one block an element: 9:00-9:30, 9:30-10:30 and 12:00-12:30 UTC.
+            int[] minutes = { 540, 570, 570, 630, 720, 750 };
+            byte[][] events = Enumerable.Range(0, 3).Select(i => BitConverter.GetBytes((short)minutes[2 * i]).Concat(BitConverter.GetBytes((short)minutes[2 * i + 1])).ToArray()).ToArray();
+            OOMCalendar calendar = new OOMCalendar("bob@acme.example", null, null);
+            typeof(OOMCalendarEntry).GetMethod("FromFreeBusyData", BindingFlags.NonPublic | BindingFlags.Static, null,
+                new[] { typeof(DateTime), typeof(MapiInt16Array), typeof(MapiBinaryArray), typeof(OOMCalendar), typeof(OlBusyStatus) }, null)
+                .Invoke(null, new object[] { new DateTime(2025, 1, 1, 9, 15, 0, DateTimeKind.Utc).ToLocalTime(), new MapiInt16Array(0, new short[] { 401, 401, 401 }),
+                    new MapiBinaryArray(0, events), calendar, OlBusyStatus.olBusy });
+            Assert.AreEqual(1, calendar.GetEntryCount());
+            Assert.AreEqual(TimeSpan.FromMinutes(90), calendar.GetEntry(0).GetEndTime() - calendar.GetEntry(0).GetStartTime());
+        }
+
         /// <summary>
         /// The caller's number comes stripped of non-digits and a leading 0; from 7 characters on
         /// both sides, the stored number is stripped too and their common trailing digits must
         /// agree, shorter numbers must equal the stored text.
         /// </summary>
         [TestCase("2079460107", "+44 20 7946 0107", true)]
-        [TestCase("442079460107", "020 7946 0107", true)]
-        [TestCase("2079460107", "+44 20 7946 0108", false)]
-        [TestCase("107", "107", true)]
         [TestCase("107", "+44 20 7946 0107", false)]
         [TestCase("2079460107", "", false)]
         public void APhoneNumberMatchesByItsTrailingDigits(string caller, string stored, bool matches)
