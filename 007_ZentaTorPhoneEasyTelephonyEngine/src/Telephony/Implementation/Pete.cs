@@ -876,7 +876,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             }
             else if (registration_error == RegistrationError.UnknownPermanentError)
             {
-                new_status = PeteStatus.ServerUnavailable;
+                new_status = PeteStatus.Bug;
             }
             _status = new_status;
             // The event fires only on a real change. Repeated registration refreshes with the same
