@@ -50,7 +50,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.MultiTimer
 
         private void _threadProc()
         {
-            // Reports running while the thread is alive. Start and Stop use it to avoid a second
+            // Reports running while the thread is alive. Start checks it to avoid a second
             // thread.
             _isRunning = true;
             try

@@ -139,8 +139,8 @@ namespace ZentaTor.APE.Flows.PublishingManagement
         {
             get
             {
-                // Uses the cached call as well, so the publish made when a call goes inactive
-                // still carries its details until it is terminated.
+                // Uses the cached call as well (the last one whose state changed), so a call that
+                // has left Ape.Calls is still described until it is terminated.
                 if ((Ape.Calls.Length > 0) || (_CachedCall != null && _CachedCall.State != SipCallState.Terminated) )
                 {
                     // Works on a clone so the encoded details never reach the shared
@@ -163,7 +163,7 @@ namespace ZentaTor.APE.Flows.PublishingManagement
         
         private void _CallActivityHandler(SipCall call, CallActivityType event_type)
         {
-            // Only the inactive event republishes; the call is kept so Body can describe it after
+            // Every call state change republishes; the call is kept so Body can describe it after
             // it leaves Ape.Calls.
             if (event_type == CallActivityType.StateChanged)
             {

@@ -476,7 +476,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         }
                         else
                         {
-                            // Reaching Uninitialized here means registration failed, so APE is
+                            // Reaching UnRegistered here means registration failed, so APE is
                             // disposed and Pete can later be initialized again from scratch.
                             Pete._ape.Dispose();
                             Pete._ape = null;
@@ -849,7 +849,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
             PeteStatus old_status = _status;
             PeteStatus new_status = _status;
-            // With no error, only Registered or Uninitialized change the status. Intermediate APE
+            // With no error, only Registered or UnRegistered change the status. Intermediate APE
             // states keep the previous status.
             if (registration_error == RegistrationError.Success)
             {
@@ -1168,7 +1168,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         /// <param name="event_type"></param>
         private void _handleApeCallActivity(SipCall ape_call, CallActivityType event_type)
         {
-            // All other activity types apart from RingbackStopped are ignored.
+            // Only StateChanged and StopRingbackTone are acted on; other types are ignored.
             if (event_type == CallActivityType.StateChanged)
             {
                 _dispatcher.BeginInvoke(

@@ -192,7 +192,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             PeteCapabilities cap = PeteCapabilities.Empty;
 
             // Calls inside a conference report no capabilities. Only the master acts for them, and
-            // nothing is offered unless the engine is Operational.
+            // nothing is offered unless the engine is Idle (no command sequence running).
             if (!(_confMaster != null) && _pete.State == PeteState.Idle)
             {
                 if (_direction == PeteCallDirection.ConferenceMaster)
@@ -568,7 +568,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 _apeCall.RemoteNumberChanged += new RemoteNumberIdChangedHandler(_fireRemoteNumberChange);
 
                 PeteCallState old_state = this._state;
-                // The state is taken from the new SipCall at once. Inactive maps to Ringing.
+                // The state is taken from the new SipCall at once. Early maps to Ringing.
                 this._state = _callStateMap[this._apeCall.State];
                 if (this._state != old_state)
                 {

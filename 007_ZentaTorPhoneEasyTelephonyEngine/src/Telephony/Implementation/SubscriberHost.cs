@@ -27,8 +27,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         private Dictionary<SubscriptionType, List<string>> _urlsByType;
         private List<APE.Flows.SubscriptionManagement.Client.Subscriber> _subscribers;
         /// <summary>
-        /// Subscribers already asked to terminate but not yet reported Stopped; they stay here
-        /// until their state change arrives.
+        /// Subscribers already asked to terminate but not yet reported Unsubscribed; they stay
+        /// here until their state change arrives.
         /// </summary>
         private List<APE.Flows.SubscriptionManagement.Client.Subscriber> _cleanup;
         /// <summary>
@@ -70,9 +70,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         }
 
         /// <summary>
-        /// Used when the Ape stops under live subscribers; disposes both lists without waiting for
-        /// Stopped and signals shutdown completion only if a shutdown was under way. The lists are
-        /// not cleared here.
+        /// Used when the Ape becomes UnRegistered under live subscribers; disposes both lists
+        /// without waiting for Unsubscribed and signals shutdown completion only if a shutdown was
+        /// under way. The lists are not cleared here.
         /// </summary>
         private void _disposeOfSubscribersWholesaleAndFireEvents()
         {
@@ -115,7 +115,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
                         case ZentaTor.APE.ApeState.Registered:
                             // Rebuilds every wanted subscription; _addNewSubscriber skips ones
-                            // that already exist, so a repeated Started does not duplicate them.
+                            // that already exist, so a repeated Registered does not duplicate
+                            // them.
                             foreach(SubscriptionType type in _urlsByType.Keys)
                                 foreach(string url in _urlsByType[type])
                                     _addNewSubscriber(url, type);
@@ -131,7 +132,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 {
                     APE.Flows.SubscriptionManagement.Client.Subscriber subscriber = (APE.Flows.SubscriptionManagement.Client.Subscriber)sender;
 
-                    // Only Stopped is acted on; other transitions are ignored here.
+                    // Only Unsubscribed is acted on; other transitions are ignored here.
                     if(subscriber.State == SubscriberState.Unsubscribed)
                     {
                         subscriber.StateChanged -= new EventHandler(this._handleSubscriberStateChanged);
@@ -198,7 +199,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
         /// <summary>
         /// Moves the subscriber to the clean-up list before Terminate; it is disposed later when it
-        /// reports Stopped.
+        /// reports Unsubscribed.
         /// </summary>
         private void _removeSubscriber(string url, SubscriptionType type)
         {
@@ -268,7 +269,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             ICallInfo result = null;
             if(element.State.Value != ZentaTor.APE.Flows.SipDialogState.Terminated)
             {
-                // Every state other than Proceeding and Terminated counts as Active.
+                // Every state other than Early and Terminated counts as Active.
                 PeteBlfCallState call_state = PeteBlfCallState.Active;
                 if(element.State.Value == ZentaTor.APE.Flows.SipDialogState.Early)
                     call_state = PeteBlfCallState.EarlyAlerting;
@@ -430,7 +431,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
         /// <summary>
         /// Starts shutdown: every live subscriber moves to the clean-up list and is terminated, and
-        /// completion is signalled once the last one reports Stopped. With nothing alive it
+        /// completion is signalled once the last one reports Unsubscribed. With nothing alive it
         /// completes at once and releases the Ape.
         /// </summary>
         void AsynchronousModel.IAsyncInvokable.Invoke()
