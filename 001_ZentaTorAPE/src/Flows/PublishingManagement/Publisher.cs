@@ -25,14 +25,12 @@ namespace ZentaTor.APE.Flows.PublishingManagement
 
         private const string SipETagHeader = "SIP-ETag";
         private const string SipIfMatchHeader = "SIP-If-Match";
-        private const string MinExpiresHeader = "Min-Expires";
 
         private readonly object _SyncRoot = new object();
         private readonly PublisherResponseCriterion _Criterion = new PublisherResponseCriterion();
         private PublisherState _State = PublisherState.Initial;
         private string _ETag;
         private string _PublishedBody;
-        private int _Expires = ExpiresSeconds;
         private volatile bool _Publishing;
         private volatile bool _Terminated;
 
@@ -161,13 +159,13 @@ namespace ZentaTor.APE.Flows.PublishingManagement
 
         /// <summary>
         /// Sends body (null for a refresh) with the ETag held, if any, and follows the answer:
-        /// 412 drops the ETag and sends the whole state again, 423 retries with Min-Expires.
+        /// 412 drops the ETag and sends the whole state again.
         /// </summary>
         private void _Send(string body)
         {
             for (int attempt = 0; attempt < 3; attempt++)
             {
-                Response response = _SendPublish(_Expires, body);
+                Response response = _SendPublish(ExpiresSeconds, body);
                 if (response == null)
                 {
                     _Fail(PublisherState.Error, "no final response");
@@ -197,7 +195,6 @@ namespace ZentaTor.APE.Flows.PublishingManagement
                     return;
                 }
 
-                int min_expires;
                 if (code == 412)
                 {
                     // The server no longer knows the ETag: start over with the whole state.
@@ -207,10 +204,6 @@ namespace ZentaTor.APE.Flows.PublishingManagement
                     {
                         body = Body;
                     }
-                }
-                else if (code == 423 && int.TryParse(response.Header[MinExpiresHeader], out min_expires) && min_expires > _Expires)
-                {
-                    _Expires = min_expires;
                 }
                 else if (code == 405 || code == 489 || code == 501)
                 {
@@ -272,7 +265,7 @@ namespace ZentaTor.APE.Flows.PublishingManagement
             int granted;
             if (!int.TryParse(response.Header[StandardHeader.Expires], out granted) || granted <= 0)
             {
-                granted = _Expires;
+                granted = ExpiresSeconds;
             }
             int refresh_after = granted > 120 ? granted - 60 : Math.Max(1, granted / 2);
 
