@@ -8,7 +8,7 @@ namespace ZentaTor.APE.SipTransactionLayer
 {
 	/// <summary>
 	/// One Digest challenge from a WWW-Authenticate or Proxy-Authenticate header (RFC 2617 with
-	/// MD5 or MD5-sess), and the credentials that answer it.
+	/// MD5, qop auth or none), and the credentials that answer it.
 	/// </summary>
 	internal sealed class DigestChallenge
 	{
@@ -16,14 +16,14 @@ namespace ZentaTor.APE.SipTransactionLayer
 		public string Nonce = string.Empty;
 		public string Opaque;
 		public string Algorithm;
-		/// <summary>The qop chosen from the offered list: "auth", "auth-int", or null when none was offered.</summary>
+		/// <summary>The qop chosen from the offered list: "auth", or null when none was offered.</summary>
 		public string Qop;
 		public bool Stale;
-		/// <summary>False for other schemes, other algorithms, or a qop list without auth or auth-int.</summary>
+		/// <summary>False for other schemes, other algorithms, or a qop list without auth.</summary>
 		public bool IsSupported;
 
 		/// <summary>
-		/// Parses a challenge such as: Digest realm="x", nonce="y", qop="auth,auth-int",
+		/// Parses a challenge such as: Digest realm="x", nonce="y", qop="auth",
 		/// algorithm=MD5, opaque="z", stale=FALSE. Returns null for a scheme other than Digest.
 		/// </summary>
 		public static DigestChallenge Parse(string header)
@@ -62,26 +62,18 @@ namespace ZentaTor.APE.SipTransactionLayer
 			if (parameters.TryGetValue("algorithm", out value) && value.Length > 0)
 			{
 				challenge.Algorithm = value;
-				challenge.IsSupported = string.Equals(value, "MD5", StringComparison.OrdinalIgnoreCase)
-					|| string.Equals(value, "MD5-sess", StringComparison.OrdinalIgnoreCase);
+				challenge.IsSupported = string.Equals(value, "MD5", StringComparison.OrdinalIgnoreCase);
 			}
 			if (parameters.TryGetValue("qop", out value))
 			{
 				bool auth = false;
-				bool authInt = false;
 				foreach (string option in value.Split(','))
 				{
-					string o = option.Trim();
-					auth |= string.Equals(o, "auth", StringComparison.OrdinalIgnoreCase);
-					authInt |= string.Equals(o, "auth-int", StringComparison.OrdinalIgnoreCase);
+					auth |= string.Equals(option.Trim(), "auth", StringComparison.OrdinalIgnoreCase);
 				}
 				if (auth)
 				{
 					challenge.Qop = "auth";
-				}
-				else if (authInt)
-				{
-					challenge.Qop = "auth-int";
 				}
 				else
 				{
@@ -93,19 +85,13 @@ namespace ZentaTor.APE.SipTransactionLayer
 
 		/// <summary>
 		/// The Authorization (or Proxy-Authorization) value for one request. uri is the
-		/// Request-URI as sent; body is only hashed for qop=auth-int.
+		/// Request-URI as sent.
 		/// </summary>
-		public string CreateAuthorization(string user, string password, string method, string uri, string body, string cnonce)
+		public string CreateAuthorization(string user, string password, string method, string uri, string cnonce)
 		{
 			const string nc = "00000001";
 			string ha1 = _Md5Hex(user + ":" + Realm + ":" + password);
-			if (string.Equals(Algorithm, "MD5-sess", StringComparison.OrdinalIgnoreCase))
-			{
-				ha1 = _Md5Hex(ha1 + ":" + Nonce + ":" + cnonce);
-			}
-			string ha2 = Qop == "auth-int"
-				? _Md5Hex(method + ":" + uri + ":" + _Md5Hex(body ?? string.Empty))
-				: _Md5Hex(method + ":" + uri);
+			string ha2 = _Md5Hex(method + ":" + uri);
 			string response = Qop == null
 				? _Md5Hex(ha1 + ":" + Nonce + ":" + ha2)
 				: _Md5Hex(ha1 + ":" + Nonce + ":" + nc + ":" + cnonce + ":" + Qop + ":" + ha2);

@@ -1424,7 +1424,7 @@ namespace ZentaTor.APE.SipTransactionLayer
 				}
 				wait.AnsweredNonces[realmKey] = challenge.Nonce;
 				wait.Credentials[realmKey] = new KeyValuePair<string, string>(answerHeader,
-					challenge.CreateAuthorization(user, password, tx.Method, request.Uri, request.Body, _RandomHex(8)));
+					challenge.CreateAuthorization(user, password, tx.Method, request.Uri, _RandomHex(8)));
 				answered = true;
 			}
 			if (!answered)
