@@ -3,7 +3,7 @@
 // receive port and throws when the port is taken; a receive thread raises TelephonyEventRX once per
 // RFC 2833 telephone-event (payload type 101, as 001's SDP offers) and ignores every other packet.
 // StartDtmfTone (not in-band) sends RFC 2833 events to the audio destination, from the receive
-// socket when it is bound. Mute, volume, codec, token and conference state are kept in memory;
+// socket when it is bound. Mute, volume, token and conference state are kept in memory;
 // conference membership is a static registry by token. No audio.
 using System;
 using System.Collections.Generic;
@@ -43,8 +43,6 @@ namespace ManagedRtp
 		private bool microphoneEnabled = true;
 		private float microphoneVolume = 1.0f;
 		private float speakerVolume = 1.0f;
-		private int[] audioCodecRX;
-		private int[] audioCodecTX;
 		private int receivePort;
 		private IPAddress localAdapterIP = IPAddress.Any;
 		private IPEndPoint destination;
@@ -81,12 +79,12 @@ namespace ManagedRtp
 
 		public void SetAudioCodecRX(int codec, int p2, int p3, int p4)
 		{
-			audioCodecRX = new int[] { codec, p2, p3, p4 };
+			// No audio: there is nothing to decode.
 		}
 
 		public void SetAudioCodecTX(int codec, int p2, int p3, int p4, int p5, int p6)
 		{
-			audioCodecTX = new int[] { codec, p2, p3, p4, p5, p6 };
+			// No audio: there is nothing to encode.
 		}
 
 		public void SetMicrophoneVolume(float volume)
