@@ -20,8 +20,6 @@ namespace DirectShowLib
 
     public class DsDevice
     {
-        public const string DevicesVariable = "ZENTATOR_AUDIO_DEVICES";
-
         DsDevice(string name, DsMoniker moniker)
         {
             Name = name;
@@ -44,7 +42,7 @@ namespace DirectShowLib
             List<DsDevice> devices = new List<DsDevice>();
             string wanted = category == FilterCategory.AudioInputDevice ? "in"
                 : category == FilterCategory.AudioRendererCategory ? "out" : null;
-            string list = Environment.GetEnvironmentVariable(DevicesVariable) ?? "";
+            string list = Environment.GetEnvironmentVariable("ZENTATOR_AUDIO_DEVICES") ?? "";
             foreach (string entry in list.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int colon = entry.IndexOf(':');
@@ -52,7 +50,7 @@ namespace DirectShowLib
                 string name = colon < 0 ? "" : entry.Substring(colon + 1).Trim();
                 if ((direction != "in" && direction != "out") || name.Length == 0)
                 {
-                    Trace.WriteLine("DirectShowLib stand-in: " + DevicesVariable + " entry \"" + entry + "\" ignored; expected in:<name> or out:<name>");
+                    Trace.WriteLine("DirectShowLib stand-in: ZENTATOR_AUDIO_DEVICES entry \"" + entry + "\" ignored; expected in:<name> or out:<name>");
                 }
                 else if (direction == wanted)
                 {
