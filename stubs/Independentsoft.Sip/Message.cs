@@ -200,7 +200,8 @@ namespace Independentsoft.Sip
             return message;
         }
 
-        internal abstract string StartLine();
+        /// <summary>The request line or status line, as ToString() writes it first.</summary>
+        public abstract string StartLine();
 
         public override string ToString()
         {
@@ -360,7 +361,7 @@ namespace Independentsoft.Sip
             }
         }
 
-        internal override string StartLine()
+        public override string StartLine()
         {
             return (_MethodToken ?? MethodName(_Method)) + " " + Uri + " SIP/2.0";
         }
@@ -383,7 +384,7 @@ namespace Independentsoft.Sip
         /// <summary>The reason phrase.</summary>
         public string Description { get; set; }
 
-        internal override string StartLine()
+        public override string StartLine()
         {
             return "SIP/2.0 " + StatusCode.ToString(CultureInfo.InvariantCulture) + " " + Description;
         }

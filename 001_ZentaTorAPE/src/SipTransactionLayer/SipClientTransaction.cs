@@ -1102,6 +1102,12 @@ namespace ZentaTor.APE.SipTransactionLayer
 			string method = _MethodName(request);
 			request.Header.Set("Via", "SIP/2.0/UDP " + _SentBy(destination) + ";branch=" + GenerateUniqueBranch() + ";rport");
 			request.CSeq = _NextCSeq(request.CallID, request.CSeq).ToString(CultureInfo.InvariantCulture) + " " + method;
+			_FillHeaders(request);
+		}
+
+		/// <summary>Max-Forwards and User-Agent, where the request has none yet.</summary>
+		private void _FillHeaders(Request request)
+		{
 			if (!request.Header.Contains("Max-Forwards"))
 			{
 				request.Header.Set("Max-Forwards", "70");
@@ -1176,14 +1182,7 @@ namespace ZentaTor.APE.SipTransactionLayer
 			{
 				ack.Header.Set("Via", "SIP/2.0/UDP " + _SentBy(destination) + ";branch=" + GenerateUniqueBranch() + ";rport");
 			}
-			if (!ack.Header.Contains("Max-Forwards"))
-			{
-				ack.Header.Set("Max-Forwards", "70");
-			}
-			if (!string.IsNullOrEmpty(_UserAgent) && !ack.Header.Contains("User-Agent"))
-			{
-				ack.Header.Set("User-Agent", _UserAgent);
-			}
+			_FillHeaders(ack);
 			string text = ack.ToString();
 			byte[] data = Encoding.UTF8.GetBytes(text);
 			_SendQuietly(data, destination, text);
@@ -1236,11 +1235,7 @@ namespace ZentaTor.APE.SipTransactionLayer
 			{
 				cancel.Header.Set("Route", tx.Route);
 			}
-			cancel.Header.Set("Max-Forwards", "70");
-			if (!string.IsNullOrEmpty(_UserAgent))
-			{
-				cancel.Header.Set("User-Agent", _UserAgent);
-			}
+			_FillHeaders(cancel);
 			if (tx.CancelReason != null)
 			{
 				tx.CancelReason.InsertIntoRequest(cancel);
@@ -1265,11 +1260,7 @@ namespace ZentaTor.APE.SipTransactionLayer
 			{
 				ack.Header.Set("Route", tx.Route);
 			}
-			ack.Header.Set("Max-Forwards", "70");
-			if (!string.IsNullOrEmpty(_UserAgent))
-			{
-				ack.Header.Set("User-Agent", _UserAgent);
-			}
+			_FillHeaders(ack);
 			string text = ack.ToString();
 			tx.Ack = Encoding.UTF8.GetBytes(text);
 			_SendQuietly(tx.Ack, tx.Destination, text);
@@ -2203,8 +2194,8 @@ namespace ZentaTor.APE.SipTransactionLayer
 
 		private static string _MethodName(Request request)
 		{
-			// The request line the message model writes starts with the method's token.
-			string line = request.ToString();
+			// The request line of the message model starts with the method's token.
+			string line = request.StartLine();
 			int space = line.IndexOf(' ');
 			return space > 0 ? line.Substring(0, space) : "UNKNOWN";
 		}
