@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using NUnit.Framework;
 using ZentaTor.APE;
 using ZentaTor.APE.Flows.CallManagement;
-using ZentaTor.APE.SipTransactionLayer;
 
 namespace ZentaTor.Tests.Telephony
 {
@@ -30,10 +28,7 @@ namespace ZentaTor.Tests.Telephony
         /// </summary>
         private static int Start(ConsoleSession session, int port, string extra = "")
         {
-            session.StartPeer("call_callee", port, extra: MediaPort(port));
-            session.StartConsole(port, extra: MediaPorts + extra);
-            session.Initialize();
-            return ConsoleSession.ConsolePort("call_callee", port);
+            return session.StartRegistered("call_callee", port, MediaPort(port), MediaPorts + extra);
         }
 
         /// <summary>
@@ -227,19 +222,10 @@ namespace ZentaTor.Tests.Telephony
             using (ConsoleSession peers = new ConsoleSession())
             {
                 peers.StartPeer("call_callee", 16222, extra: MediaPort(16222));
-                CachedDns.FallbackDnsServer = IPAddress.Loopback;
-                Ape ape = new Ape();
+                Ape ape = ConsoleSession.RegisteredApe(16222, 16250, 16299);
                 try
                 {
-                    ape.UserName = "100";
-                    ape.Password = "secret";
-                    ape.UnresolvedDomain = "127.0.0.1";
-                    ape.UnresolvedRemotePort = 16222;
-                    ape.MediaPortRange.MinPort = 16250;
-                    ape.MediaPortRange.MaxPort = 16299;
                     ape.MohExtension = "500";
-                    ape.ResetNetworking();
-                    Assert.IsTrue(ape.Register(10000));
                     Assert.AreEqual(DialResult.Ok, ape.Dial(10000, "200"));
                     SipCall call = ape.Calls[0];
                     Assert.IsTrue(call.Hold(10000));

@@ -4,9 +4,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using NUnit.Framework;
+using ZentaTor.APE;
+using ZentaTor.APE.SipTransactionLayer;
 
 namespace ZentaTor.Tests.Telephony
 {
@@ -95,6 +98,29 @@ namespace ZentaTor.Tests.Telephony
         }
 
         /// <summary>
+        /// 001's user agent on its own (no console) for the account at 127.0.0.1:port, with its
+        /// media ports from media_low to media_high, registered; the caller disposes of it.
+        /// </summary>
+        public static Ape RegisteredApe(int port, int media_low, int media_high)
+        {
+            CachedDns.FallbackDnsServer = IPAddress.Loopback;
+            Ape ape = new Ape();
+            ape.UserName = "100";
+            ape.Password = "secret";
+            ape.UnresolvedDomain = "127.0.0.1";
+            ape.UnresolvedRemotePort = (ushort)port;
+            ape.MediaPortRange.MinPort = media_low;
+            ape.MediaPortRange.MaxPort = media_high;
+            ape.ResetNetworking();
+            if (!ape.Register(10000))
+            {
+                ape.Dispose();
+                Assert.Fail("APE did not register with 127.0.0.1:" + port);
+            }
+            return ape;
+        }
+
+        /// <summary>
         /// Writes a settings file for the account at 127.0.0.1:port and starts IPConsole with it.
         /// </summary>
         public void StartConsole(int port, string password = "secret", string devices = "in:Microphone;out:Speakers", string extra = "")
@@ -150,6 +176,18 @@ namespace ZentaTor.Tests.Telephony
         {
             Send("initialize");
             Expect("pete: status .* -> Initialized");
+        }
+
+        /// <summary>
+        /// Starts the scenario on the port as the registrar, with peer_extra, and the console
+        /// registered with it, with console_extra in its settings; returns the console's SIP port.
+        /// </summary>
+        public int StartRegistered(string scenario, int port, string peer_extra, string console_extra)
+        {
+            StartPeer(scenario, port, extra: peer_extra);
+            StartConsole(port, extra: console_extra);
+            Initialize();
+            return ConsolePort(scenario, port);
         }
 
         /// <summary>

@@ -27,11 +27,8 @@ namespace ZentaTor.Tests.Telephony
         /// </summary>
         private static int Start(ConsoleSession session, int port, int subexpires = 3600, int pubexpires = 3600, string extra = "")
         {
-            session.StartPeer(Server, port, extra: "-key expires 3600 -key subexpires " + subexpires + " -key pubexpires " + pubexpires +
-                " -mp " + (port + 160) + " " + extra);
-            session.StartConsole(port, extra: MediaPorts);
-            session.Initialize();
-            return ConsoleSession.ConsolePort(Server, port);
+            return session.StartRegistered(Server, port, "-key expires 3600 -key subexpires " + subexpires + " -key pubexpires " + pubexpires +
+                " -mp " + (port + 160) + " " + extra, MediaPorts);
         }
 
         /// <summary>

@@ -14,7 +14,6 @@ using NUnit.Framework;
 using ZentaTor.APE;
 using ZentaTor.APE.Flows.CallManagement;
 using ZentaTor.APE.RealTimeProtocol;
-using ZentaTor.APE.SipTransactionLayer;
 
 namespace ZentaTor.Tests.Telephony
 {
@@ -198,18 +197,9 @@ namespace ZentaTor.Tests.Telephony
             using (ConsoleSession peers = new ConsoleSession())
             {
                 peers.StartPeer("registrar", 16040, extra: "-mp 16174");
-                CachedDns.FallbackDnsServer = IPAddress.Loopback;
-                Ape ape = new Ape();
+                Ape ape = ConsoleSession.RegisteredApe(16040, 16100, 16149);
                 try
                 {
-                    ape.UserName = "100";
-                    ape.Password = "secret";
-                    ape.UnresolvedDomain = "127.0.0.1";
-                    ape.UnresolvedRemotePort = 16040;
-                    ape.MediaPortRange.MinPort = 16100;
-                    ape.MediaPortRange.MaxPort = 16149;
-                    ape.ResetNetworking();
-                    Assert.IsTrue(ape.Register(10000));
                     ape.SetSpeakersVolume(0.5f);
                     ape.SetMicrophoneVolume(0.5f);
                     Assert.AreEqual(DialResult.Ok, ape.Dial(10000, "200"));

@@ -25,10 +25,7 @@ namespace ZentaTor.Tests.Telephony
         /// </summary>
         private static int Start(ConsoleSession session, string scenario, int port)
         {
-            session.StartPeer(scenario, port, extra: "-mp " + (port + 100));
-            session.StartConsole(port, extra: MediaPorts);
-            session.Initialize();
-            return ConsoleSession.ConsolePort(scenario, port);
+            return session.StartRegistered(scenario, port, "-mp " + (port + 100), MediaPorts);
         }
 
         private static string Header(string message, string name)
