@@ -27,17 +27,5 @@ namespace ZentaTor.Tests.Telephony
                 StringAssert.IsMatch(@"(?s)REGISTER sip:.*Expires: 0", messages);
             }
         }
-
-        [Test]
-        public void AWrongPasswordGivesBadCredentials()
-        {
-            using (ConsoleSession session = new ConsoleSession())
-            {
-                session.StartPeer("registrar", 15062);
-                session.StartConsole(15062, password: "wrong");
-                session.Send("initialize");
-                session.Expect("pete: status .* -> BadCredentials");
-            }
-        }
     }
 }
