@@ -19,9 +19,26 @@ namespace ZentaTor.APE
         Basic_level_warnings,
         Extended_level_noncritical_errors,
         // The parts of the agent that write to the log.
-        APE, ApeModule, CALLCONTROL_SIP, CategoryApe, Flows, FlowsPresenceClient, FlowsSubscriptionManagementClient,
-        GENERAL, MainApeRelated, Other, ProcessControl, Rtp, SIPProtocol, SUBSCRIBER, SessionManagement,
-        SipTransactionLayer, Subscriptions, Unsorted, Warning, ZentaTor
+        APE,
+        ApeModule,
+        CALLCONTROL_SIP,
+        CategoryApe,
+        Flows,
+        FlowsPresenceClient,
+        FlowsSubscriptionManagementClient,
+        GENERAL,
+        MainApeRelated,
+        Other,
+        ProcessControl,
+        Rtp,
+        SIPProtocol,
+        SUBSCRIBER,
+        SessionManagement,
+        SipTransactionLayer,
+        Subscriptions,
+        Unsorted,
+        Warning,
+        ZentaTor
     }
 
     /// <summary>

@@ -13,6 +13,13 @@ namespace ZentaTor.PhoneEasyTelephonyEngine
 		Tracing = 2,
 
 		/// <summary>The parts of the engine that write to the log.</summary>
-		Uncategorized = 3, Threading = 4, MultiTimer = 5, General = 6, APE = 7, Pete = 8, Call = 9, Context = 10
+		Uncategorized = 3,
+		Threading = 4,
+		MultiTimer = 5,
+		General = 6,
+		APE = 7,
+		Pete = 8,
+		Call = 9,
+		Context = 10
 	}
 }
