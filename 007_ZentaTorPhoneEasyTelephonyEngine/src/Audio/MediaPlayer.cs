@@ -134,8 +134,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
           if (_deviceFilter != null)
           {
             _deviceFilter.Stop();
-            if (Marshal.IsComObject(_deviceFilter))
-              Marshal.ReleaseComObject(_deviceFilter);
+            if (Marshal.IsComObject(_deviceFilter)) Marshal.ReleaseComObject(_deviceFilter);
             _deviceFilter = null;        
           }
 
