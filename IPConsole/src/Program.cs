@@ -27,9 +27,9 @@ namespace ZentaTor.IPConsole
             "select speakers|microphone|ringing <name> | volume <name> <0.0..1.0> | codecs [<priority csv>]\n" +
             "tone dial|ringback|ring|callwaiting|busy <file> | diagnostics | help | quit";
 
-        private static readonly Dictionary<string, string> _settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly List<IPeteCall> _calls = new List<IPeteCall>();
-        public static readonly Dictionary<string, IPeteBlf> Blfs = new Dictionary<string, IPeteBlf>();
+        private static readonly Dictionary<string, string> _Settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly List<IPeteCall> _Calls = new List<IPeteCall>();
+        private static readonly Dictionary<string, IPeteBlf> _Blfs = new Dictionary<string, IPeteBlf>();
 
         private static int Main(string[] args)
         {
@@ -44,7 +44,7 @@ namespace ZentaTor.IPConsole
                     int eq = line.IndexOf('=');
                     if (!line.StartsWith("#") && eq > 0)
                     {
-                        _settings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                        _Settings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                     }
                 }
                 account = new SipAccount
@@ -181,7 +181,7 @@ namespace ZentaTor.IPConsole
                     break;
                 case "pickup":
                     IPeteBlf blf;
-                    if (!Blfs.TryGetValue(w[1], out blf))
+                    if (!_Blfs.TryGetValue(w[1], out blf))
                     {
                         throw new ArgumentException("no BLF update seen for " + w[1]);
                     }
@@ -191,11 +191,11 @@ namespace ZentaTor.IPConsole
                     Call(w[1]).Muted = w[2] == "on" ? true : w[2] == "off" ? false : throw new ArgumentException("on or off");
                     break;
                 case "calls":
-                    lock (_calls)
+                    lock (_Calls)
                     {
-                        for (int i = 0; i < _calls.Count; i++)
+                        for (int i = 0; i < _Calls.Count; i++)
                         {
-                            Console.WriteLine(Describe(i + 1, _calls[i]));
+                            Console.WriteLine(Describe(i + 1, _Calls[i]));
                         }
                     }
                     break;
@@ -271,7 +271,7 @@ namespace ZentaTor.IPConsole
         private static string Setting(string key, bool required)
         {
             string value;
-            if (!_settings.TryGetValue(key, out value) || value == "")
+            if (!_Settings.TryGetValue(key, out value) || value == "")
             {
                 value = required ? throw new ArgumentException("missing setting " + key) : (string)null;
             }
@@ -308,18 +308,26 @@ namespace ZentaTor.IPConsole
         public static string AddCall(IPeteCall call)
         {
             int number;
-            lock (_calls)
+            lock (_Calls)
             {
-                _calls.Add(call);
-                number = _calls.Count;
+                _Calls.Add(call);
+                number = _Calls.Count;
             }
-            Sink sink = new Sink("call " + number) { Call = call as PeteCall };
+            Sink sink = new Sink("call " + number, call as PeteCall);
             call.StateChange = sink;
             call.CapabilitiesChange = sink;
             call.RemoteNumberChanged = sink;
             call.IsInConferenceChange = sink;
             call.ConferenceMasterUpdate = sink;
             return Describe(number, call);
+        }
+
+        /// <summary>
+        /// Called by BlfUpdated: keeps the last update of each monitored URL for "pickup".
+        /// </summary>
+        public static void UpdateBlf(IPeteBlf blf)
+        {
+            _Blfs[blf.MonitoredUrl] = blf;
         }
 
         private static string Describe(int number, IPeteCall call)
@@ -346,13 +354,13 @@ namespace ZentaTor.IPConsole
         private static IPeteCall Call(string number)
         {
             int i = int.Parse(number);
-            lock (_calls)
+            lock (_Calls)
             {
-                if (i < 1 || i > _calls.Count)
+                if (i < 1 || i > _Calls.Count)
                 {
                     throw new ArgumentException("no call " + number);
                 }
-                return _calls[i - 1];
+                return _Calls[i - 1];
             }
         }
 

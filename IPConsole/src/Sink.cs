@@ -15,22 +15,23 @@ namespace ZentaTor.IPConsole
         IBlfUpdatedEvent, IVoicemailEvent, IPeteAudioDevicesUpdatedEvent, IPeteCallStateChangeEvent,
         IRemoteNumberChangedEvent, IIsInConferenceChangeEvent, IConferenceMasterUpdateEvent
     {
-        private readonly string _tag;
-        private SipCall _dtmfLeg;
+        private readonly string _Tag;
+        private SipCall _DtmfLeg;
 
         /// <summary>
         /// The call of a "call N" sink.
         /// </summary>
-        public PeteCall Call;
+        private readonly PeteCall _Call;
 
-        public Sink(string tag)
+        public Sink(string tag, PeteCall call = null)
         {
-            _tag = tag;
+            _Tag = tag;
+            _Call = call;
         }
 
         private void Print(string text)
         {
-            Console.WriteLine(_tag + ": " + text);
+            Console.WriteLine(_Tag + ": " + text);
         }
 
         public void HandleStatusChange(PeteStatus old_status, PeteStatus new_status)
@@ -47,10 +48,10 @@ namespace ZentaTor.IPConsole
         {
             Print("state " + old_state + " -> " + new_state);
             // Received DTMF reaches no Pete event; it is printed from the media of the call's SIP leg.
-            SipCall leg = Call == null ? null : Call.ApeCall;
-            if (leg != null && leg != _dtmfLeg)
+            SipCall leg = _Call == null ? null : _Call.ApeCall;
+            if (leg != null && leg != _DtmfLeg)
             {
-                _dtmfLeg = leg;
+                _DtmfLeg = leg;
                 leg.AccessRtp(rtp => { if (rtp != null) rtp.DTMFReceived += (dtmf, on, off) => Print("dtmf received " + (char)dtmf); });
             }
         }
@@ -67,7 +68,7 @@ namespace ZentaTor.IPConsole
 
         public void HandleBlfUpdate(IPeteBlf blf)
         {
-            Program.Blfs[blf.MonitoredUrl] = blf;
+            Program.UpdateBlf(blf);
             string text = "blf " + blf.MonitoredUrl + " " + blf.Summary;
             for (int i = 0; i < blf.CallInfoCount; i++)
             {
