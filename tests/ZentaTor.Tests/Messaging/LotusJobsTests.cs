@@ -104,11 +104,6 @@ namespace ZentaTor.Tests.Messaging
             return WaitForPage(path, 0);
         }
 
-        IFolder WaitForPage(string path, int page)
-        {
-            return _Pages.WaitFor<Tuple<IFolder, int>>(r => r.Item1.FolderFullPath == path && r.Item2 == page).Item1;
-        }
-
         static string[] LastNames(IFolder folder)
         {
             return Enumerable.Range(0, folder.Items.PageItemCount).Select(i => ((IContactData)folder.Items[i].ItemData).LastName).ToArray();

@@ -138,11 +138,6 @@ namespace ZentaTor.Tests.Messaging
             return WaitForPage(path, 0);
         }
 
-        IFolder WaitForPage(string path, int page)
-        {
-            return _Pages.WaitFor<Tuple<IFolder, int>>(r => r.Item1.FolderFullPath == path && r.Item2 == page).Item1;
-        }
-
         static string[] Names(IItemCollection items)
         {
             return Enumerable.Range(0, items.PageItemCount).Select(i => ((IContactData)items[i].ItemData).FirstName + " " + ((IContactData)items[i].ItemData).LastName).ToArray();

@@ -64,6 +64,12 @@ namespace ZentaTor.Tests.Messaging
             _Manager.Disconnect();
         }
 
+        /// <summary>Waits until the folder at path reports the page given, and returns the folder.</summary>
+        protected IFolder WaitForPage(string path, int page)
+        {
+            return _Pages.WaitFor<Tuple<IFolder, int>>(r => r.Item1.FolderFullPath == path && r.Item2 == page).Item1;
+        }
+
         /// <summary>
         /// Starts the process that stands for a running Outlook (outlook.sh); it lasts the seconds given.
         /// </summary>
