@@ -127,10 +127,26 @@ namespace ZentaTor.APE
         /// </summary>
         public void Dispose()
         {
-            // The periodic timer stops first so no capsule fires into the dispatcher or
-            // transaction layer while they are being disposed.
-            _PeriodicCallsTimer.Stop();
-            MultipleCounterTimer.RemoveTimer(this.GetType());
+            // This instance's registration capsules leave the shared timer first so they cannot
+            // fire into the dispatcher or transaction layer while these are being disposed. The
+            // shared timer itself stops only when its last instance is disposed.
+            _PeriodicCallsTimer.UnregisterCapsule(_RegistrationCapsule);
+            _PeriodicCallsTimer.UnregisterCapsule(_RenewRegistrationCapsule);
+            lock (_TimerUsers)
+            {
+                if (!_TimerReleased)
+                {
+                    _TimerReleased = true;
+                    Type timerType = this.GetType();
+                    _TimerUsers[timerType] = _TimerUsers[timerType] - 1;
+                    if (_TimerUsers[timerType] <= 0)
+                    {
+                        _TimerUsers.Remove(timerType);
+                        _PeriodicCallsTimer.Stop();
+                        MultipleCounterTimer.RemoveTimer(timerType);
+                    }
+                }
+            }
             _SipMessageDispatcher.Dispose();
             _TransactionLayer.Dispose();
         }
@@ -189,8 +205,14 @@ namespace ZentaTor.APE
             _profile = new DefaultSipProfile();
             _CreateRegistrationCapsules();
             _MediaPortRange = new MediaPortRange();
-            _PeriodicCallsTimer = MultipleCounterTimer.GetTimer(this.GetType());
-            _PeriodicCallsTimer.Start();
+            lock (_TimerUsers)
+            {
+                _PeriodicCallsTimer = MultipleCounterTimer.GetTimer(this.GetType());
+                _PeriodicCallsTimer.Start();
+                int timerUsers;
+                _TimerUsers.TryGetValue(this.GetType(), out timerUsers);
+                _TimerUsers[this.GetType()] = timerUsers + 1;
+            }
             // Default SIP port, used when no SRV record gives one.
             _UnresolvedRemotePort = (ushort)5060;
             // Starts as the any-address string; with no SIPServer set it resolves through
@@ -268,6 +290,8 @@ namespace ZentaTor.APE
         #region Managing CSeq counter.
         internal MultipleCounterTimer PeriodicCallsTimer { get { return _PeriodicCallsTimer; } }
         private MultipleCounterTimer _PeriodicCallsTimer;
+        private static readonly Dictionary<Type, int> _TimerUsers = new Dictionary<Type, int>();
+        private bool _TimerReleased = false;
         #endregion
         #region Handling remote SIP requests/responses. One Ape instance can handle many calls, so correct dispatching of Sip packets is very important.
         private bool _SipMessageDispatcher_SipResponseHandlerNotFound(Response response)
