@@ -154,6 +154,7 @@ namespace ZentaTor.APE.Flows.CallManagement.ServerTransaction
 		{
 			if (_InProgress)
 			{
+				StopExpirationTimer();
 				_SendNotify("terminated;reason=noResourse", "SIP/2.0 200 OK");
 				_InProgress = false;
 
