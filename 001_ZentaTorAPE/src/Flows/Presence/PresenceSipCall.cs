@@ -26,7 +26,7 @@ namespace ZentaTor.APE.Flows.Presence
 			else { return attr.Value; }
 		}
 		/// <summary>
-		/// The element must not be null. A missing "state" or a missing remote "identity" throws.
+		/// The element must not be null. A missing "state" throws.
 		/// </summary>
 		private string _GetElemValue( XmlElement element )
 		{ return element.InnerText; }
@@ -103,8 +103,16 @@ namespace ZentaTor.APE.Flows.Presence
                 }
                 else
                 {
-                    this._RemoteLineIdentity = _GetElemValue(remote["identity"]);
-					_RemoteNumber = SipUriConverter.SIPContactToNumber(_RemoteLineIdentity);
+                    XmlElement remote_identity = remote["identity"];
+                    XmlElement remote_target = remote["target"];
+                    XmlAttribute remote_uri = remote_target == null ? null : remote_target.Attributes["uri"];
+                    if (remote_identity != null)
+                    { this._RemoteLineIdentity = _GetElemValue(remote_identity); }
+                    else if (remote_uri != null)
+                    { this._RemoteLineIdentity = remote_uri.Value; }
+                    else
+                    { this._RemoteLineIdentity = "Unknown"; }
+					_RemoteNumber = (remote_identity == null && remote_uri == null) ? "Unknown" : SipUriConverter.SIPContactToNumber(_RemoteLineIdentity);
                 }
 
 				// what's the call state?
