@@ -202,6 +202,12 @@ namespace ZentaTor.APE.Flows.Presence
                 _Response = this.Ape.TransactionLayer.SendRequest(subscribe, null).WaitForFinalTaskResponse();
                 Line.StateContainer.DialogCriterion.ToTag = _Response.To.Tag;
                 OnResponse(_Response);
+                // A successful refresh of a live subscription changes no state, so the waiting
+                // caller is released here.
+                if (_Expires > 0 && _Response.StatusCode < 300 && Line.State == PresenceSipLineState.Subscribed)
+                {
+                    _SubscriptionConfirmedEvent.Set();
+                }
 
                 return new MethodInvocationResult();
             }
