@@ -486,11 +486,12 @@ namespace ZentaTor.APE.Flows.Presence
 
         protected void ParseAdditionalElements(XmlElement presence)
         {
-            // GetElementsByTagName searches all descendants, so PIDF notes inside tuples are also
-            // appended to the top-level Note, with no separator.
-            foreach (XmlElement element in presence.GetElementsByTagName("note", PidfNamespace))
+            // Only direct PIDF note children of presence are read. Several are appended to the
+            // top-level Note, with no separator.
+            foreach (XmlNode element in presence.ChildNodes)
             {
-                _Note += element.InnerText;
+                if (element is XmlElement && element.LocalName == "note" && element.NamespaceURI == PidfNamespace)
+                    _Note += element.InnerText;
             }
         }
 
