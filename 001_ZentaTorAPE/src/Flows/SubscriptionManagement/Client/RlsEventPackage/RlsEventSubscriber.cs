@@ -206,7 +206,8 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage
 			// look for the resource list document
 			foreach( MimeEntity single_payload_entity in MimeEntities )
 			{
-				if( single_payload_entity.ContentTypeString == "application/rlmi+xml" )
+				if( single_payload_entity.ContentTypeString != null &&
+					single_payload_entity.ContentTypeString.Split( ';' )[0].Trim().Equals( "application/rlmi+xml", StringComparison.OrdinalIgnoreCase ) )
 				{
 					try
 					{
@@ -231,7 +232,8 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage
 				{
 					// Dialog parts without a Content-ID can't be matched to an instance, so they
 					// are skipped.
-					if( single_payload_entity.ContentTypeString == "application/dialog-info+xml" &&
+					if( single_payload_entity.ContentTypeString != null &&
+						single_payload_entity.ContentTypeString.Split( ';' )[0].Trim().Equals( "application/dialog-info+xml", StringComparison.OrdinalIgnoreCase ) &&
 						!String.IsNullOrEmpty( single_payload_entity.ContentID ) )
 					{
 						try
