@@ -219,7 +219,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server
 
                 if(ok)
                 {
-                    expireyTimeSpan = (DateTime.Now - cutOffTime);
+                    expireyTimeSpan = cutOffTime > DateTime.Now ? (cutOffTime - DateTime.Now) : TimeSpan.Zero;
                 }
             }
 
