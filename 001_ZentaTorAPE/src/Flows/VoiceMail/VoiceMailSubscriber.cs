@@ -358,6 +358,7 @@ namespace ZentaTor.APE.Flows.VoiceMail
 
             WithdrawRequest(_Dialog);
             WithdrawResponse(_Dialog);
+            WithdrawRequest(this);
             WithdrawResponse(this);
 
             base.Dispose();
