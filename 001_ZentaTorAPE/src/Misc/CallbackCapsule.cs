@@ -74,6 +74,7 @@ namespace ZentaTor.APE.Misc
 			}
 			else
 			{	InvokeErrorCallback( new MethodInvocationResult("singular capsule!") );
+				_CallCompletedEvent.Set();
 			}
 		}
 		
