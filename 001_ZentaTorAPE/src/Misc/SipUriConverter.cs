@@ -30,7 +30,7 @@ namespace ZentaTor.APE.Misc
 				int quoted_end = -1;
 				// The last character is never examined, so a closing quote must be followed by
 				// something; a value that is only a quoted name becomes empty.
-				for( int i = 1; i < ret.Length - 1; i++ )
+				for( int i = 1; i < ret.Length - 1 && quoted_end < 0; i++ )
 				{
 					if( !escaped )
 					{
@@ -38,7 +38,7 @@ namespace ZentaTor.APE.Misc
 						switch( c )
 						{
 							case '\"':
-								// Keeps the last unescaped quote found, not the first.
+								// Keeps the first unescaped quote found; the loop ends here.
 								quoted_end = i;
 								break;
 							case '\\':
@@ -53,7 +53,7 @@ namespace ZentaTor.APE.Misc
 				}
 
 				//Remove the displayName part
-				if( quoted_end > 1 )
+				if( quoted_end > 0 )
 				{
 					ret = ret.Substring( quoted_end + 1 );
 				}
