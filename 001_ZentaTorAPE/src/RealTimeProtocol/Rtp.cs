@@ -223,7 +223,13 @@ namespace ZentaTor.APE.RealTimeProtocol
                         {
                             _ConfiguredPort = -1;
                             started = false;
+                            int failed_port = port;
                             port = _settings.MediaPortRange.ReservePort();
+                            _settings.MediaPortRange.ReleasePort( failed_port );
+                            if ( failed_port == _port )
+                            {
+                                _port = -1;
+                            }
 
                             // Stops any partly started receive before the next attempt.
                             _CCNMediaTerm.StopRX();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using NUnit.Framework;
@@ -69,24 +70,30 @@ namespace ZentaTor.Tests.Telephony
             {
                 // A one-port RTP range, kept by the APE of a later initialize too.
                 Start(session, 16200, "mediaportlow=16250\nmediaporthigh=16250\n");
+                // A call whose media cannot start on the taken port gives the port back.
+                using (new UdpClient(16250))
+                {
+                    session.Send("dial 200");
+                    session.Expect("call 1: state Ringing -> Terminated");
+                }
                 session.Send("dial 200");
-                session.Expect("pete: new call 1 Outgoing Dialtone");
-                session.Expect("call 1: state Dialtone -> Ringing");
-                session.Expect("call 1: state Ringing -> Active");
-                session.Send("hangup 1");
-                session.Expect("call 1: state Active -> Terminated");
+                session.Expect("pete: new call 2 Outgoing Dialtone");
+                session.Expect("call 2: state Dialtone -> Ringing");
+                session.Expect("call 2: state Ringing -> Active");
+                session.Send("hangup 2");
+                session.Expect("call 2: state Active -> Terminated");
                 ConsoleSession.WaitForMessage("call_callee", 16200, "^SIP/2.0 200 OK", "^CSeq: 2 BYE");
 
                 session.Send("uninitialize");
                 session.Expect("pete: status Initialized -> Uninitialized");
                 session.Initialize();
                 session.Send("redial");
-                session.Expect("pete: new call 2 Outgoing Dialtone");
-                session.Expect("call 2: state Ringing -> Active");
+                session.Expect("pete: new call 3 Outgoing Dialtone");
+                session.Expect("call 3: state Ringing -> Active");
                 Assert.AreEqual(2, CallIds("call_callee", 16200, @"INVITE sip:200@127\.0\.0\.1 ").Count);
                 Assert.AreEqual(2, Regex.Matches(ConsoleSession.PeerMessages("call_callee", 16200), "^m=audio 16250 ", RegexOptions.Multiline).Count);
-                session.Send("hangup 2");
-                session.Expect("call 2: state Active -> Terminated");
+                session.Send("hangup 3");
+                session.Expect("call 3: state Active -> Terminated");
                 Assert.IsTrue(session.Quit());
             }
         }
