@@ -83,7 +83,10 @@ namespace ZentaTor.APE.SipTransactionLayer
         private static IPAddress ResolveGatewayOrDnsFromInterface(IPAddress networkInterface)
         {
             IPAddress dnsOrGateway;
-            if (_gatewayOrDns.TryGetValue(networkInterface, out dnsOrGateway) == false)
+            bool found;
+            lock (_gatewayOrDns)
+                found = _gatewayOrDns.TryGetValue(networkInterface, out dnsOrGateway);
+            if (found == false)
             {
                 dnsOrGateway = IPAddress.None;
                 foreach (NetworkInterface networkInterfaceInfo in NetworkInterface.GetAllNetworkInterfaces())
@@ -151,8 +154,11 @@ namespace ZentaTor.APE.SipTransactionLayer
             }
             catch
             {
-                // Reads are not locked while writes are; the lock only serialises writers.
-                if (!_ACache.TryGetValue(hostNameOrAddress + '-' + networkInterface, out ip))
+                // Reads and writes both take the cache lock.
+                bool found;
+                lock (_ACache)
+                    found = _ACache.TryGetValue(hostNameOrAddress + '-' + networkInterface, out ip);
+                if (!found)
                 {
                     ip = ResolveDns(hostNameOrAddress, networkInterface);
 
@@ -184,7 +190,10 @@ namespace ZentaTor.APE.SipTransactionLayer
             }
             catch
             {
-                if (!_SrvCache.TryGetValue(hostName + '-' + networkInterface, out iep))
+                bool found;
+                lock (_SrvCache)
+                    found = _SrvCache.TryGetValue(hostName + '-' + networkInterface, out iep);
+                if (!found)
                 {
                     iep = ResolveSrvDns(hostName, networkInterface);
 
@@ -209,7 +218,10 @@ namespace ZentaTor.APE.SipTransactionLayer
             // A literal address has no SRV record to ask for.
             if (IPAddress.TryParse(hostName, out literal))
                 return null;
-            if (!_SrvHostCache.TryGetValue(hostName + '-' + networkInterface, out serviceHost))
+            bool found;
+            lock (_SrvHostCache)
+                found = _SrvHostCache.TryGetValue(hostName + '-' + networkInterface, out serviceHost);
+            if (!found)
             {
                 IPAddress dnsOrGateway = ResolveGatewayOrDnsFromInterface(networkInterface);
 
@@ -234,16 +246,16 @@ namespace ZentaTor.APE.SipTransactionLayer
         public static void ClearCache()
         {
             lock (_ACache)
-                _ACache = new Dictionary<string, IPAddress>();
+                _ACache.Clear();
 
             lock (_SrvCache)
-                _SrvCache = new Dictionary<string, IPEndPoint>();
+                _SrvCache.Clear();
 
             lock (_SrvHostCache)
-                _SrvHostCache = new Dictionary<string, string>();
+                _SrvHostCache.Clear();
 
             lock (_gatewayOrDns)
-                _gatewayOrDns = new Dictionary<IPAddress, IPAddress>();
+                _gatewayOrDns.Clear();
         }
     }
 }
