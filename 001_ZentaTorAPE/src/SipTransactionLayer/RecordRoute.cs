@@ -161,15 +161,15 @@ namespace ZentaTor.APE.SipTransactionLayer
 				}
 				else
 				{
-					string ret = _RecordRouteUriList[0].ExactUri;
+					string ret = string.Empty;
 
 					for (int i = 1; i < _RecordRouteUriList.Count; i++)
 					{
-						ret += "," + _RecordRouteUriList[i].ExactUri;
+						ret += _RecordRouteUriList[i].ExactUri + ",";
 					}
-					// Strict routing: the remote target goes last, giving for example
-					// "<sip:a>,<sip:b>,<sip:target>".
-					ret += ",<" + remoteTargetUri + ">";
+					// Strict routing: the first entry is the request uri, the remote target goes
+					// last, giving for example "<sip:b>,<sip:target>" for the set "<sip:a>,<sip:b>".
+					ret += "<" + remoteTargetUri + ">";
 					return ret;
 				}
 			}
