@@ -119,10 +119,10 @@ namespace Win32Resources
 
             // Message tables are normally stored under name 1, so only that name is searched.
             IntPtr res_info = FindResourceEx ( hModule, new IntPtr ( RT_MESSAGETABLE ), new IntPtr ( 1 ), language );
-            if ( res_info.ToInt32 () != 0 )
+            if ( res_info != IntPtr.Zero )
             {
                 IntPtr res_data = LoadResource ( hModule, res_info );
-                if ( res_data.ToInt32 () != 0 )
+                if ( res_data != IntPtr.Zero )
                 {
                     _MESSAGE_RESOURCE_DATA* data = ( _MESSAGE_RESOURCE_DATA* ) LockResource ( res_data );
                     if ( ( uint* ) data != null )
@@ -165,7 +165,7 @@ namespace Win32Resources
         public int MessageTableCount ( ushort language )
         {
             // A failed LoadLibraryEx leaves a zero handle, and that gives -1.
-            if ( ( int ) _hModule != 0 )
+            if ( _hModule != IntPtr.Zero )
                 return MessageTableCount ( _hModule, language );
 
             return -1;
@@ -181,7 +181,7 @@ namespace Win32Resources
         public void Dispose()
         {
             // The handle is zeroed after freeing, so calling Dispose twice does not free it twice.
-            if ( ( int ) _hModule != 0 ) 
+            if ( _hModule != IntPtr.Zero ) 
                 FreeLibrary ( _hModule );
 
             _hModule = ( IntPtr ) 0;
