@@ -97,6 +97,19 @@ namespace ZentaTor.Tests.LogUtils
                 StringAssert.Contains("MessageId = 0xa", rc);
                 StringAssert.Contains("Network Down", rc);
             }
+
+            // An mspdb80.dll that the toolchain already had beside link.exe stays there.
+            string ms_pdb = Path.Combine(tools, "../../VC/bin/mspdb80.dll");
+            File.WriteAllText(ms_pdb, "");
+            try
+            {
+                StringAssert.Contains("has been successfully generated", _Run(_Assembly));
+                FileAssert.Exists(ms_pdb);
+            }
+            finally
+            {
+                File.Delete(ms_pdb);
+            }
         }
     }
 }

@@ -174,8 +174,9 @@ namespace ZentaTor.LogUtils
             string link_path = vs_top_folder + @"VC\bin\link.exe";
             
             // link.exe needs mspdb80.dll beside it, so a copy is placed there. It is deleted after
-            // linking, even if it was already present before this run.
-            if ( !File.Exists ( vs_top_folder + @"VC\bin\mspdb80.dll" ) )
+            // linking only if this run placed it there.
+            bool ms_pdb_copied = !File.Exists ( vs_top_folder + @"VC\bin\mspdb80.dll" );
+            if ( ms_pdb_copied )
                 File.Copy ( ms_pdb_src, vs_top_folder + @"VC\bin\mspdb80.dll" );
 
             Process link_process = new Process();
@@ -193,7 +194,8 @@ namespace ZentaTor.LogUtils
             Console.Out.WriteLine(link_process.StandardOutput.ReadToEnd());
 
             // Delete copied mspdb80.dll.
-            File.Delete ( vs_top_folder + @"VC\bin\mspdb80.dll" );
+            if ( ms_pdb_copied )
+                File.Delete ( vs_top_folder + @"VC\bin\mspdb80.dll" );
 
             return link_process.ExitCode == 0;
         }
