@@ -68,11 +68,11 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             _InitIfNeeded();
 
             XmlNodeList views = _XmlDoc.GetElementsByTagName("View");
-            for (Int32 i = 0; i < views.Count; i++)
+            for (Int32 i = views.Count - 1; i >= 0; i--)
             {
                 XmlElement view = (XmlElement)views[i];
-                // Removing a node changes the live list, so the entry right after a removed one is
-                // skipped in this pass.
+                // Removing a node changes the live list, so the list is walked from the end to
+                // keep the remaining indices valid.
                 if (view.Attributes["Name"].Value == view_name)
                 {
                     _XmlDoc.FirstChild.RemoveChild(view);
