@@ -115,6 +115,8 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         {
             try
             {
+                _AddressBooks.Clear();
+                _MailDatabase.Clear();
                 NotesDbDirectory dbDirectory = _NotesSession.GetDbDirectory(_ServerName);
                 NotesDatabase nameDB = dbDirectory.OpenDatabase("names.nsf", true);
 
