@@ -172,8 +172,9 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         {
             // Entries given as LOCAL arrive here with the ServerName "Local".
             AdvancedSearchState mystate = (AdvancedSearchState)state;
-            LotusAccessor la = _LotusServers[mystate.ServerName];
-            mystate.SearchResult = la.FindContactItemByPhoneNumber(mystate.PhoneNumber, mystate.DatabaseName);
+            LotusAccessor la;
+            if (_LotusServers.TryGetValue(mystate.ServerName, out la))
+                mystate.SearchResult = la.FindContactItemByPhoneNumber(mystate.PhoneNumber, mystate.DatabaseName);
          }
 
         public override void Stop()
@@ -195,6 +196,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
                 {
                     acc.Dispose();
                 }
+                _LotusServers.Clear();
             }
         }
 

@@ -42,6 +42,8 @@ namespace ZentaTor.Tests.Messaging
                         session.Expect(@"^3 Carol O'Neil");
                         session.Send(@"lookup ""7946 0102"" ""Srv1\Acme Directory""");
                         session.Expect(@"^caller Bob Jones, Acme, office \+44 20 7946 0102");
+                        session.Send(@"lookup ""7946 0102"" ""Srv9\Acme Directory""");
+                        session.Expect("^caller none$");
                         session.Send("disconnect");
                         session.Expect("^disconnected$");
                         session.Send("connect outlook");
