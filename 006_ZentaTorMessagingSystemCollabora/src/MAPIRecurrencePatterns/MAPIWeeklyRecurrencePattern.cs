@@ -24,14 +24,14 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
                 // The day passes when its bit is set in _OccursOn.
                 if ((_OccursOn & dayofweek) == dayofweek)
                 {
-                    TimeSpan tmspan = (DateTimeToCheck - AppointmentStartTime);
+                    TimeSpan tmspan = (DateTimeToCheck.Date.AddDays(-(int)DateTimeToCheck.DayOfWeek) - AppointmentStartTime.Date.AddDays(-(int)AppointmentStartTime.DayOfWeek));
 
                     int remainder = 0;
                     // we dont care about the remainder, as long as the week count is divisible by Interval
 
                     long weekvalue = Math.DivRem(tmspan.Days, 7, out remainder);
-                    // The week count is whole seven-day spans from the start date and time, not
-                    // calendar weeks.
+                    // The week count is whole calendar weeks (starting sunday) from the week of the
+                    // start date.
                     bOccursAt = weekvalue == 0 || weekvalue % _Interval == 0;
 
 

@@ -404,6 +404,8 @@ namespace ZentaTor.Tests.Messaging
             Assert.IsFalse(occurs(new DateTime(2025, 1, 13)));
             Assert.IsTrue(occurs(new DateTime(2025, 1, 20)));
             Assert.IsFalse(occurs(new DateTime(2025, 1, 21)));
+            // A series that starts on a Wednesday counts calendar weeks: the Monday of its third week is in.
+            Assert.IsTrue(Occurs("Weekly", mondays_and_wednesdays_fortnightly, new DateTime(2025, 1, 8, 9, 0, 0), new DateTime(2025, 1, 8, 10, 0, 0), new DateTime(2025, 3, 31), new DateTime(2025, 1, 20, 9, 30, 0)));
         }
 
         [Test]
