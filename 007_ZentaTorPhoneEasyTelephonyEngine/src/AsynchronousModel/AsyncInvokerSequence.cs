@@ -104,7 +104,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.AsynchronousModel
 								_event(this, new AsyncInvocationResultEventArgs(!wasSuccessful));
 			
 								// mark that the sequence is not invoking
-								_invoker = null;
+								_isInvoking = false;
 							} 
 							catch (Exception ex) 
 							{
@@ -208,8 +208,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.AsynchronousModel
 			// check if the error is a bug
 			if (_isInvoking)
 			{
-				// _isInvoking is never cleared in the shown code, so a sequence can be invoked
-				// only once.
+				// _isInvoking is cleared only after a successfully notified completion, so until
+				// then a sequence cannot be invoked again.
 				throw new Bug("Sequence \"" + this._name + "\" is already invoking!");
 			}
 			
@@ -236,8 +236,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.AsynchronousModel
 		{
 			// we're not logging those calls...
 			get {
-				// Null before the first state change and after a successfully notified completion,
-				// so a finished sequence can also report Unavailable.
+				// Null before the first state change, so the sequence reports Unavailable until
+				// an invoker has reported.
 				if (_invoker == null)
 				{
 					return AsyncInvokerTerminationStatus.Unavailable;
