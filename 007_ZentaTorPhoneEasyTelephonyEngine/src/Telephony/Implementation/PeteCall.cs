@@ -440,10 +440,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             bool rejoin = false;
 
             // The head of the list is the call whose RTP holds every other member's token.
-            // Removing it while at least two others remain means the remaining calls must be
-            // detached from it and re-attached to the new head. With only two calls, removing
-            // either one leaves nothing to join, so no rejoin is needed.
-            if (_calls.Count > 2 && _calls.IndexOf(call) == 0)
+            // Removing it while others remain means the remaining calls must be detached from it
+            // and re-attached to the new head; a single remaining call is only detached.
+            if (_calls.Count > 1 && _calls.IndexOf(call) == 0)
             {
                 //--- previous is at the head of the conference list
                 rejoin = true;
@@ -463,9 +462,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
         private void _exclude(PeteCall call, bool re_join)
         {
-            // If one call or none is left, there is no mixing to undo. That single remaining call
-            // keeps its own stream.
-            if (_calls.Count > 1)
+            // If no call is left, there is no mixing to undo. A single remaining head still holds
+            // the removed call's token, so it is split as well.
+            if (_calls.Count > 0)
             {
                 if (re_join)
                 {
