@@ -73,6 +73,6 @@ namespace ManagedRtp
 			return _lock;
 		}
 
-		private static object _lock = null;
+		private static object _lock = new object();
 	}
 }
