@@ -214,7 +214,7 @@ namespace ZentaTor.APE
                 _TimerUsers[this.GetType()] = timerUsers + 1;
             }
             // Default SIP port, used when no SRV record gives one.
-            _UnresolvedRemotePort = (ushort)5060;
+            _UnresolvedRemotePort = 5060;
             // Starts as the any-address string; with no SIPServer set it resolves through
             // UnresolvedDomain.
             _UnresolvedDomain = IPAddress.Any.ToString();
@@ -755,7 +755,6 @@ namespace ZentaTor.APE
             // positive value.
             const int expiresDefault = 3600;
 
-            DateTime dtRegistration = DateTime.MinValue;
             int registrationInterval = 0;
 
             if (registrationResponse.Contact != null && registrationContact != null)
@@ -775,13 +774,13 @@ namespace ZentaTor.APE
                     int commaPos = strExpires.IndexOf(',');
                     if (commaPos >= 0)
                         strExpires = strExpires.Substring(0, commaPos);
-                    int tmpRegistrationInterval;
-                    if (int.TryParse(strExpires, out tmpRegistrationInterval) && tmpRegistrationInterval > 0)
-                        registrationInterval = tmpRegistrationInterval;
+                    int contactExpires;
+                    if (int.TryParse(strExpires, out contactExpires) && contactExpires > 0)
+                        registrationInterval = contactExpires;
                 }
             }
 
-            int tmpRegistrationInterval2;
+            int headerExpires;
 
             // Fallback order: the matching Contact expires parameter, then the Expires header,
             // then expiresDefault (3600 s). A missing or unusable value at each step passes on to
@@ -789,10 +788,10 @@ namespace ZentaTor.APE
             if (registrationInterval == 0
                 && registrationResponse.Header[StandardHeader.Expires] != null
                 && registrationResponse.Header[StandardHeader.Expires] != string.Empty
-                && int.TryParse(registrationResponse.Header[StandardHeader.Expires], out tmpRegistrationInterval2)
-                && tmpRegistrationInterval2 > 0)
+                && int.TryParse(registrationResponse.Header[StandardHeader.Expires], out headerExpires)
+                && headerExpires > 0)
             {
-                registrationInterval = tmpRegistrationInterval2;
+                registrationInterval = headerExpires;
             }
 
             if (registrationInterval == 0)
@@ -802,9 +801,7 @@ namespace ZentaTor.APE
 
             // Uses local time. For example, a server grant of 600 s means expiry 10 minutes from
             // now.
-            dtRegistration = DateTime.Now.AddSeconds(registrationInterval);
-
-            return dtRegistration;
+            return DateTime.Now.AddSeconds(registrationInterval);
         }
 
         /// <summary>
@@ -1125,32 +1122,32 @@ namespace ZentaTor.APE
 
             MethodInvocationResult _486BusyHere(ICallbackCapsuleArgs args)
             {
-                RequestArgs response_args = args as RequestArgs;
-                Ape.TransactionLayer.SendResponse486_BusyHere(response_args.Request);
+                RequestArgs request_args = args as RequestArgs;
+                Ape.TransactionLayer.SendResponse486_BusyHere(request_args.Request);
                 return new MethodInvocationResult();
             }
 
             MethodInvocationResult _488NotAcceptableHere(ICallbackCapsuleArgs args)
             {
-                RequestArgs response_args = args as RequestArgs;
-                Ape.TransactionLayer.SendResponse488_NotAcceptableHere(response_args.Request);
+                RequestArgs request_args = args as RequestArgs;
+                Ape.TransactionLayer.SendResponse488_NotAcceptableHere(request_args.Request);
                 return new MethodInvocationResult();
             }
 
             MethodInvocationResult _302MovedTemporarily(ICallbackCapsuleArgs args)
             {
-                RequestArgs response_args = args as RequestArgs;
-                SipDialog dialog = new SipDialog(response_args.Request);
+                RequestArgs request_args = args as RequestArgs;
+                SipDialog dialog = new SipDialog(request_args.Request);
                 // An INVITE without a To tag has no dialog yet, so a tag is generated for the 302
                 // response.
                 if (dialog.DialogState == Independentsoft.Sip.DialogState.Early)
                     dialog.ToTag = SipDialog.GenerateTag();
 
                 Independentsoft.Sip.Response response = new Independentsoft.Sip.Response();
-                response.Via = response_args.Request.Via;
-                response.CSeq = response_args.Request.CSeq;
-                response.To = response_args.Request.To;
-                response.From = response_args.Request.From;
+                response.Via = request_args.Request.Via;
+                response.CSeq = request_args.Request.CSeq;
+                response.To = request_args.Request.To;
+                response.From = request_args.Request.From;
                 response.Contact = new Independentsoft.Sip.Contact("sip:" + Ape._ForwardToNumber + "@" + Ape.UnresolvedDomain);
                 response.StatusCode = 302;
                 response.Description = "Moved Temporarily";
@@ -1345,7 +1342,7 @@ namespace ZentaTor.APE
                     {
                         // Only one outgoing call per remote line id. A second Dial to the same id
                         // returns Busy without sending anything.
-                        if (((SipCall)c).RemoteLineId == remote_line_id && ((SipCall)c).Direction == ZentaTor.APE.Flows.CallManagement.SipCallDirection.Outgoing)
+                        if (c.RemoteLineId == remote_line_id && c.Direction == ZentaTor.APE.Flows.CallManagement.SipCallDirection.Outgoing)
                             return DialResult.Busy;
                     }
                     call = new SipCall(Ape, remote_line_id);
@@ -1561,7 +1558,7 @@ namespace ZentaTor.APE
                 // success or a state change.
                 MultipleCounterTimer.GetTimer(this.Ape.GetType()).RegisterCapsule(
                           Ape._RegistrationCapsule,
-                          new MultipleCounterTimerCounter(TimeSpan.FromMinutes(0.5)));
+                          new MultipleCounterTimerCounter(TimeSpan.FromMinutes(ApeConst.ReRegistrationIntervalMinutes)));
             }
             protected override void StateDeactivated()
             {

@@ -41,7 +41,7 @@ namespace ZentaTor.APE.MessageTransportModel
 
 		private ManualResetEvent _TerminationEvent = new ManualResetEvent( false );
 
-		private SipClientTransaction _SipClient2;
+		private SipClientTransaction _SipClient;
 
 
 		/// <summary>
@@ -80,15 +80,15 @@ namespace ZentaTor.APE.MessageTransportModel
 
 		private void _SipClient_ReceiveResponse( object sender, ResponseEventArgs e )
 		{
-			List<SipResponseEventHandler> rhl = _ResponseHandlerList.Copy();
+			List<SipResponseEventHandler> handlers = _ResponseHandlerList.Copy();
 
 			bool return_value = false;
 
-			foreach( SipResponseEventHandler sraeh in rhl )
+			foreach( SipResponseEventHandler handler in handlers )
 			{
 				// The || short-circuits: once a handler returns true, later handlers are not
 				// called. Registration order therefore decides priority.
-				return_value = return_value || sraeh( e.Response );
+				return_value = return_value || handler( e.Response );
 			}
 
 			// The fallback runs only when no handler claimed the message.
@@ -98,13 +98,13 @@ namespace ZentaTor.APE.MessageTransportModel
 
 		private void _SipClient_ReceiveRequest( object sender, RequestEventArgs e )
 		{
-			List<SipRequestEventHandler> rhl = _RequestHandlerList.Copy();
+			List<SipRequestEventHandler> handlers = _RequestHandlerList.Copy();
 
 			bool return_value = false;
 
-			foreach( SipRequestEventHandler sraeh in rhl )
+			foreach( SipRequestEventHandler handler in handlers )
 			{
-				return_value = return_value || sraeh( e.Request );
+				return_value = return_value || handler( e.Request );
 			}
 
 			if( !return_value && SipRequestHandlerNotFound != null )
@@ -116,9 +116,9 @@ namespace ZentaTor.APE.MessageTransportModel
 		/// </summary>
 		public SipMessageDispatcher( SipClientTransaction sip_client )
 		{
-			_SipClient2 = sip_client;
-			_SipClient2.RequestReceived += new EventHandler<RequestEventArgs>( _SipClient_ReceiveRequest );
-			_SipClient2.ResponseReceived += new EventHandler<ResponseEventArgs>( _SipClient_ReceiveResponse );
+			_SipClient = sip_client;
+			_SipClient.RequestReceived += new EventHandler<RequestEventArgs>( _SipClient_ReceiveRequest );
+			_SipClient.ResponseReceived += new EventHandler<ResponseEventArgs>( _SipClient_ReceiveResponse );
 
 			// The queue shares the termination event, so setting it in Dispose presumably makes
 			// PopFront return null and stops the thread.
@@ -162,12 +162,12 @@ namespace ZentaTor.APE.MessageTransportModel
 		public void Dispose()
 		{
 			//Unhook delegates
-			if( _SipClient2 != null )
+			if( _SipClient != null )
 			{
 				// A new delegate over the same method compares equal, so this removes the handlers
 				// added in the constructor.
-				_SipClient2.RequestReceived -= new EventHandler<RequestEventArgs>( _SipClient_ReceiveRequest );
-				_SipClient2.ResponseReceived -= new EventHandler<ResponseEventArgs>( _SipClient_ReceiveResponse );
+				_SipClient.RequestReceived -= new EventHandler<RequestEventArgs>( _SipClient_ReceiveRequest );
+				_SipClient.ResponseReceived -= new EventHandler<ResponseEventArgs>( _SipClient_ReceiveResponse );
 			}
 
 			//Stop threads

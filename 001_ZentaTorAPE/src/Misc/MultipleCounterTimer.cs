@@ -466,7 +466,7 @@ namespace ZentaTor.APE.Misc {
 						if (_RetryCount != 0) {
 							// Example: retry count 2 with 2010 ms elapsed gives 1005 ms per
 							// interval. A retry count of 0 returns -1.
-							return (int)((uint)_TimeElapsedMs / _RetryCount);
+							return (int)(_TimeElapsedMs / _RetryCount);
 						} else {
 							return -1;
 						}

@@ -58,7 +58,7 @@ namespace ManagedRtp
 			}
 			catch
 			{
-				Module1.delete((void*)g_pTerm);
+				Module1.delete(g_pTerm);
 				throw;
 			}
 			this.ccnmediaterm = pTerm;

@@ -25,7 +25,7 @@ namespace ZentaTor.APE.Misc.Networking
 		{
 			SrvRecord ret = null;
 			List<SrvRecord> srvs = new List<SrvRecord>();
-			int maxPrio = int.MaxValue;
+			int lowestPriority = int.MaxValue;
 			int totWeight = 0;
 			if( srvRecords != null )
 			{
@@ -34,13 +34,13 @@ namespace ZentaTor.APE.Misc.Networking
 					SrvRecord srv = rec as SrvRecord;
 					if( srv != null )
 					{
-						if( srv.Priority < maxPrio )
+						if( srv.Priority < lowestPriority )
 						{
 							srvs.Clear();
 							totWeight = 0;
-							maxPrio = srv.Priority;
+							lowestPriority = srv.Priority;
 						}
-						if( srv.Priority == maxPrio )
+						if( srv.Priority == lowestPriority )
 						{
 							srvs.Add( srv );
 							totWeight += srv.Weight;
