@@ -2017,7 +2017,7 @@ namespace ZentaTor.APE.Flows.CallManagement
             private void _Cleanup()
             {
                 SipCall._InviteClientTransaction.Finished -= this._ReInviteClientTran_Terminated;
-                SipCall._InviteClientTransaction.Finished -= this._HoldInviteClientTran_Teminated;
+                SipCall._InviteClientTransaction.Finished -= this._UnHoldInviteClientTran_Terminated;
                 SipCall._InviteClientTransaction.Cancelled -= this._ReInviteClientTran_Cancelled;
 
                 SipCall._InviteClientTransaction = null;
@@ -2088,7 +2088,7 @@ namespace ZentaTor.APE.Flows.CallManagement
 
             #region Handling responses for:
             // re-INVITE: Hold or UnHold disposes the transaction
-            private void _HoldInviteClientTran_Teminated()
+            private void _UnHoldInviteClientTran_Terminated()
             {
                 _Cleanup();
                 // Music is stopped only after the unhold re-INVITE succeeded; a failed unhold hangs
@@ -2123,7 +2123,7 @@ namespace ZentaTor.APE.Flows.CallManagement
 
                         SipCall._InviteClientTransaction = new InviteClientScheduler(SipCall, args);
 
-                        SipCall._InviteClientTransaction.Finished += this._HoldInviteClientTran_Teminated;
+                        SipCall._InviteClientTransaction.Finished += this._UnHoldInviteClientTran_Terminated;
                         SipCall._InviteClientTransaction.Cancelled += this._ReInviteClientTran_Cancelled;
 
                         SipCall._InviteClientTransaction.BeginTask();
@@ -3182,7 +3182,7 @@ namespace ZentaTor.APE.Flows.CallManagement
         public void FireCallActivityEventIfNecessary(CallActivityType event_type)
         {
             // Zero out local 
-            bool fireEvent = false;
+            bool suppressEvent = false;
 
             // Lock on the resource we are eventually lending to the Func object
             lock (this)
@@ -3190,26 +3190,26 @@ namespace ZentaTor.APE.Flows.CallManagement
                 switch (event_type)
                 {
                     case CallActivityType.StartRingbackTone:
-                        fireEvent = this._CallActivityEvent_RingbackToneStarted;
+                        suppressEvent = this._CallActivityEvent_RingbackToneStarted;
                         break;
                     case CallActivityType.StartRingtone:
-                        fireEvent = this._CallActivityEvent_RingtoneStarted;
+                        suppressEvent = this._CallActivityEvent_RingtoneStarted;
                         break;
                     case CallActivityType.StopRingtone:
                         // StopRingtone is sent on only when a ringtone was started, so stopping
                         // something that never started is skipped.
-                        fireEvent = !this._CallActivityEvent_RingtoneStarted;
+                        suppressEvent = !this._CallActivityEvent_RingtoneStarted;
                         break;
                     case CallActivityType.StopRingbackTone:
                         break;
                     default:
-                        fireEvent = false;
+                        suppressEvent = false;
                         break;
                 }
 
                 // A suppressed duplicate does not update the flags; only events that are sent
                 // change them.
-                if (fireEvent == false)
+                if (suppressEvent == false)
                 {
                     switch (event_type)
                     {
@@ -3230,7 +3230,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                 }
             }
 
-            if (fireEvent == false)
+            if (suppressEvent == false)
             {
                 Ape.FireCallActivityEvent(this, event_type);
             }

@@ -275,15 +275,15 @@ namespace ZentaTor.APE.Flows.Presence
 
                 if (request.Method == SipMethod.Notify)
                 {
-                    String body = request.Header[StandardHeader.SubscriptionState];
-                    if (!String.IsNullOrEmpty(body))
+                    String subscription_state = request.Header[StandardHeader.SubscriptionState];
+                    if (!String.IsNullOrEmpty(subscription_state))
                     {
                         // While Unsubscribed, the first active NOTIFY confirms the subscription.
                         // Any other state goes to FailedSubscribe, and the dialog registrations
                         // are dropped.
                         if (Line.State == PresenceSipLineState.Unsubscribed)
                         {
-                            if (body.ToLower().Contains("active"))
+                            if (subscription_state.ToLower().Contains("active"))
                             {
                                 UpdateCallCollection(request);
                                 ChangeState(Line.StateContainer[PresenceSipLineState.Subscribed]);
@@ -297,7 +297,7 @@ namespace ZentaTor.APE.Flows.Presence
                         }
                         else
                         {
-                            if (body.ToLower().Contains("active"))
+                            if (subscription_state.ToLower().Contains("active"))
                             {
                                 UpdateCallCollection(request);
                                 Line._FireActivityEvent();

@@ -310,8 +310,8 @@ namespace ZentaTor.APE.Flows.Presence
                     // The created tuple keeps status none until the line below assigns the value.
                     if (Tuples.Count < 1)
                     {
-                        PidfTuple person = new PidfTuple();
-                        Tuples.Add(person);
+                        PidfTuple tuple = new PidfTuple();
+                        Tuples.Add(tuple);
                     }
                     Tuples[0].Status = value;
                 }

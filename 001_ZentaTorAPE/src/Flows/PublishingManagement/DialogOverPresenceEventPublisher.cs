@@ -97,11 +97,11 @@ namespace ZentaTor.APE.Flows.PublishingManagement
                     
                     foreach (string kv in kvs)
                     {
-                        int eq_pos = kv.IndexOf(':');
-                        if (eq_pos != -1)
+                        int colon_pos = kv.IndexOf(':');
+                        if (colon_pos != -1)
                         {
-                            string key = kv.Substring(0, eq_pos);
-                            string value = kv.Substring(eq_pos + 1);
+                            string key = kv.Substring(0, colon_pos);
+                            string value = kv.Substring(colon_pos + 1);
                             switch (key)
                             {
                                 case "s":

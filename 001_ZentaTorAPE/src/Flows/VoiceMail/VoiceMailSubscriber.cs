@@ -102,10 +102,10 @@ namespace ZentaTor.APE.Flows.VoiceMail
                 // for possible de-subscription
                 subscribeArgs.Dialog.SetRequest(subscribe, SipCallDirection.Outgoing);
 
-                // Despite its name, this is true when a SUBSCRIBE has already been sent on
+                // True when a SUBSCRIBE has already been sent on
                 // _Dialog, so the 481 branch below only re-subscribes after an established
                 // subscription was lost.
-                bool wasInitial = !_DialogIsNew;
+                bool subscribeAlreadySent = !_DialogIsNew;
                 if (subscribeArgs.Dialog.Equals(_Dialog))
                 {
                     _DialogIsNew = false;
@@ -133,7 +133,7 @@ namespace ZentaTor.APE.Flows.VoiceMail
                     }
                     else if (response.StatusCode == 481)
                     {
-                        if (wasInitial && subscribeArgs.Expires != 0)
+                        if (subscribeAlreadySent && subscribeArgs.Expires != 0)
                         {
                             // The argument is a wait timeout in milliseconds, not an Expires
                             // value: 0 queues a fresh 3600-second SUBSCRIBE on the new dialog
@@ -256,21 +256,21 @@ namespace ZentaTor.APE.Flows.VoiceMail
                                 }
                                 found = true;
                                 String no_tabs = argument[1].Trim();
-                                int readCount = 0;
-                                int targetCount = 0;
+                                int urgentUnreadCount = 0;
+                                int urgentOldCount = 0;
                                 argument = no_tabs.Split(new String[]{" "},StringSplitOptions.RemoveEmptyEntries);
                                 if (argument.Length > 1)
                                 {
-                                    // For the parenthesised pair "(0/2)" this gives readCount 0
-                                    // and targetCount 2. Counts that are missing or fail to parse
+                                    // For the parenthesised pair "(0/2)" this gives urgentUnreadCount 0
+                                    // and urgentOldCount 2. Counts that are missing or fail to parse
                                     // stay 0.
-                                    String[] new_count = argument[1].Split(new String[]{"/"},StringSplitOptions.RemoveEmptyEntries);
-                                    if (new_count.Length > 1)
+                                    String[] urgent_counts = argument[1].Split(new String[]{"/"},StringSplitOptions.RemoveEmptyEntries);
+                                    if (urgent_counts.Length > 1)
                                     {
-                                        new_count[0] = new_count[0].TrimStart("(".ToCharArray());
-                                        new_count[1] = new_count[1].TrimEnd(")".ToCharArray());
-                                        Int32.TryParse(new_count[0], out readCount);
-                                        Int32.TryParse(new_count[1], out targetCount);
+                                        urgent_counts[0] = urgent_counts[0].TrimStart("(".ToCharArray());
+                                        urgent_counts[1] = urgent_counts[1].TrimEnd(")".ToCharArray());
+                                        Int32.TryParse(urgent_counts[0], out urgentUnreadCount);
+                                        Int32.TryParse(urgent_counts[1], out urgentOldCount);
                                     }
                                 }
                                 // The first token holds "new/saved": for "2/8", newCount is 2 and
@@ -287,7 +287,7 @@ namespace ZentaTor.APE.Flows.VoiceMail
                                 {
                                     Int32.TryParse(argument[1], out savedCount);
                                 }
-                                this.Ape.FireVoiceMailEvent(awaiting, newCount, savedCount, readCount, targetCount);
+                                this.Ape.FireVoiceMailEvent(awaiting, newCount, savedCount, urgentUnreadCount, urgentOldCount);
                             }
 
                         }

@@ -239,12 +239,12 @@ namespace ZentaTor.APE.Flows.CallManagement.ClientTransaction
             // received.
             if (SipCall.AccessRtp(delegate(RealTimeProtocol.Rtp rtp) { return rtp.StartReceiver(); }, false))
             {
-                string uri = args.RemoteLineId;
+                string remote_line_id = args.RemoteLineId;
                 SipError error_occured = null;
                 string inviteUri = args.Uri;
 
-                while (!string.IsNullOrEmpty(uri)) {
-                    args.RemoteLineId = uri;
+                while (!string.IsNullOrEmpty(remote_line_id)) {
+                    args.RemoteLineId = remote_line_id;
                     _PendingInvite = CreateInvite(args, inviteUri);
                     SipClientTransaction.InviteTaskResponseWait inviteTaskResponseWait = 
                         SipCall.Ape.TransactionLayer.SendRequest(_PendingInvite, args.Dialog.RouteSet) as SipClientTransaction.InviteTaskResponseWait;
@@ -276,7 +276,7 @@ namespace ZentaTor.APE.Flows.CallManagement.ClientTransaction
                     }
 
                     error_occured = null;
-                    uri = string.Empty;
+                    remote_line_id = string.Empty;
                     if (response.StatusCode < 300)
                     {
                         // Re-running the response logic on the final 2xx is what starts or holds

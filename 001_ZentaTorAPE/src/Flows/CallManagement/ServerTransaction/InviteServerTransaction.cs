@@ -451,7 +451,7 @@ namespace ZentaTor.APE.Flows.CallManagement.ServerTransaction
 							if( Transaction.SipCall.State == SipCallState.Held || 
 								Transaction.SipCall.AccessRtp(delegate(Rtp rtp){ return rtp.StartReceiver(); }, false) ) // Rtp session activated
 							{
-								int expire_seconds = 60; // 1 min as default
+								int expire_seconds = (int)ApeConst.ExpirationTimerCapsuleInterval.TotalSeconds; // the default
 								try
 								{
 									expire_seconds = Int32.Parse(Transaction._TransactionInvite.Header[StandardHeader.Expires]);
@@ -498,7 +498,7 @@ namespace ZentaTor.APE.Flows.CallManagement.ServerTransaction
 				{
 					if(Transaction.SipCall.AccessRtp(delegate(Rtp rtp){ return rtp.StartReceiver(); }, false))
 					{
-						int expire_seconds = 60; // 1 min as default
+						int expire_seconds = (int)ApeConst.ExpirationTimerCapsuleInterval.TotalSeconds; // the default
 
 						Transaction._ExpectAnswerInAck = true;
 
@@ -707,7 +707,7 @@ namespace ZentaTor.APE.Flows.CallManagement.ServerTransaction
 				CallDivertArgs divert_args = args as CallDivertArgs;
 				
 
-				SipDialog dialog = (this.Flow as InviteServerTransaction).SipCall.DialogPool.GetDialog() as SipDialog;
+				SipDialog dialog = (this.Flow as InviteServerTransaction).SipCall.DialogPool.GetDialog();
 				if(dialog == null)
 				{
 					throw new ApeException("The dialog pool is empty!");

@@ -479,13 +479,13 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
 
         protected class Subscribed : StateBase
         {
-            private CallbackCapsule _ReRegisterCapsule;
+            private CallbackCapsule _ReSubscribeCapsule;
 
             /// <summary>
-            /// Callback that is called upon expiration of the registration timer.
+            /// Callback that is called upon expiration of the resubscription timer.
             /// </summary>
             /// <param name="args"></param>
-            private MethodInvocationResult _ReRegister(ICallbackCapsuleArgs args)
+            private MethodInvocationResult _ReSubscribe(ICallbackCapsuleArgs args)
             {
                 base.Subscribe();
                 return new MethodInvocationResult();
@@ -527,11 +527,11 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
 
             public override void OnStateActivated()
             {
-                //Create a timer to re-send the registration request after a set time.
+                //Create a timer to re-send the subscription request after a set time.
                 if ((Flow as Subscriber).ReSubscriptionInterval != TimeSpan.Zero)
                 {
                     MultipleCounterTimerCounter c = new MultipleCounterTimerCounter((Flow as Subscriber)._ReSubscriptionInterval);
-                    Ape.PeriodicCallsTimer.RegisterCapsule(_ReRegisterCapsule, c);
+                    Ape.PeriodicCallsTimer.RegisterCapsule(_ReSubscribeCapsule, c);
                 }
 
                 (Flow as Subscriber)._LastError = string.Empty;
@@ -548,7 +548,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                     s.WithdrawResponse(s._Dialog);
                 }
 
-                Ape.PeriodicCallsTimer.UnregisterCapsule(_ReRegisterCapsule);
+                Ape.PeriodicCallsTimer.UnregisterCapsule(_ReSubscribeCapsule);
             }
 
             /// <summary>
@@ -587,7 +587,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
             public Subscribed(Subscriber subscriber)
                 : base(subscriber, SubscriberState.Subscribed)
             {
-                _ReRegisterCapsule = new CallbackCapsule(_ReRegister, null, null);
+                _ReSubscribeCapsule = new CallbackCapsule(_ReSubscribe, null, null);
             }
         }
 

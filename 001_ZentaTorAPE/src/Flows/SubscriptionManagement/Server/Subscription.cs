@@ -359,10 +359,10 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server
         private MethodInvocationResult _202AcceptedCallback(ICallbackCapsuleArgs args)
         {
             Request request     = ((RequestArgs)args).Request;
-            Response response   = (Response)Ape.TransactionLayer.CreateResponseToRequest(typeof(Accepted), request);
-            ContactInfo from    = new ContactInfo(request.To.ToString());
-            from.Tag            = _cachedToTag;
-            response.To         = from;
+            Response response   = Ape.TransactionLayer.CreateResponseToRequest(typeof(Accepted), request);
+            ContactInfo to      = new ContactInfo(request.To.ToString());
+            to.Tag              = _cachedToTag;
+            response.To         = to;
             // Remaining time in whole seconds, e.g. 3599.7 s left gives "3599". It is "0" when no
             // counter exists.
             response.Header[StandardHeader.Expires] = Math.Truncate(Expires.TotalSeconds).ToString();
@@ -374,10 +374,10 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server
         private MethodInvocationResult _200OkCallback(ICallbackCapsuleArgs args)
         {
             Request request     = ((RequestArgs)args).Request;
-            Response response   = (Response)Ape.TransactionLayer.CreateResponseToRequest(typeof(OK), request);
-            ContactInfo from    = new ContactInfo(request.To.ToString());
-            from.Tag            = _cachedToTag;
-            response.To         = from;
+            Response response   = Ape.TransactionLayer.CreateResponseToRequest(typeof(OK), request);
+            ContactInfo to      = new ContactInfo(request.To.ToString());
+            to.Tag              = _cachedToTag;
+            response.To         = to;
             response.Header[StandardHeader.Expires] = Math.Truncate(Expires.TotalSeconds).ToString();
             Ape.TransactionLayer.SendResponse(response);
 
@@ -454,7 +454,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server
             }
 
             _ExpiresCounter = new MultipleCounterTimerCounter(this.GetSubscriptionExpiresTimeout(subscribe.Header[StandardHeader.Expires]));
-            _ExpiresCapsule = new OneShotTimerCapsule(this._expiresCallback, (ICallbackCapsuleArgs)null, (ErrorCallback)null);
+            _ExpiresCapsule = new OneShotTimerCapsule(this._expiresCallback, null, null);
             MultipleCounterTimer.GetTimer(Ape.GetType()).RegisterCapsule(_ExpiresCapsule, _ExpiresCounter);
 
             this.RequireRequest(_Dialog);

@@ -128,9 +128,9 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server {
 					// Strips Event parameters, so "presence;id=1" becomes "presence". An index of
 					// zero is not stripped and leaves an empty-named package that then fails to
 					// parse.
-					int colon_index = subscription_package.IndexOf(';');
-					if (colon_index > 0) {
-						subscription_package = subscription_package.Substring(0, colon_index);
+					int semicolon_index = subscription_package.IndexOf(';');
+					if (semicolon_index > 0) {
+						subscription_package = subscription_package.Substring(0, semicolon_index);
 					}
 					if (!string.IsNullOrEmpty(subscription_package)) {
 						bool try_parse_result = true;

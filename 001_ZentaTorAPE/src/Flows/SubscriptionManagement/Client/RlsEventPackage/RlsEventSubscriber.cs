@@ -44,7 +44,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage
 				string[] lines = multipartMimeText.Split( new string[] { line_separator }, StringSplitOptions.None );
 
 				// read the lines of the message body
-				bool in_header = true;
+				bool awaiting_boundary = true;
 				bool first_loop = true;
 				foreach( string line in lines )
 				{
@@ -53,16 +53,16 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage
 					if( first_loop ) { first_loop = false; }
 					else { new_mime.Append( line_separator ); }
 					string line_to_append = line;
-					if( in_header )
+					if( awaiting_boundary )
 					{
 						// A boundary string ends the leading section
 						if( line.StartsWith( boundary_str ) )
-						{ in_header = false; }
+						{ awaiting_boundary = false; }
 					}
 					else 
 					{
-						// An empty line in the message body started the header section
-						if( line == String.Empty ) { in_header = true; }
+						// An empty line ends the part's header section
+						if( line == String.Empty ) { awaiting_boundary = true; }
 
 						// modify the content-type header
 						else if( line.StartsWith( "c:", StringComparison.OrdinalIgnoreCase ) )
@@ -70,7 +70,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.RlsEventPackage
 							// Only the two-character prefix is replaced, so whatever follows "c:"
 							// is kept exactly, leading space included.
 							line_to_append = "Content-Type:" + line.Substring( 2 );
-							in_header = true;
+							awaiting_boundary = true;
 						}
 					}
 
