@@ -89,12 +89,11 @@ namespace Win32Resources
 
         /// <summary>
         /// Ids created with MAKEINTRESOURCE are pointer values at or below 0xFFFF; anything above
-        /// is a pointer to a string. The cast through int throws on 64-bit processes for pointer
-        /// values beyond 32 bits.
+        /// is a pointer to a string.
         /// </summary>
         static private bool IS_INTRESOURCE ( IntPtr value )
         {
-            return ( ( ( uint ) ( int ) value ) <= ( ( uint ) 0x0000FFFF ) );
+            return ( ( ulong ) ( long ) value ) <= 0x0000FFFF;
         }
 
         static private uint GET_RESOURCE_ID ( IntPtr value )
