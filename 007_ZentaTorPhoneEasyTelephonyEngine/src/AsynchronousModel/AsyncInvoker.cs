@@ -52,7 +52,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.AsynchronousModel
         {
             // Completion and timeout race each other. Whichever changes Executing to Terminated
             // under the lock wins, and the other does nothing, so StateChange fires only once.
-            bool was_failure = false;
+            bool already_terminated = false;
 
             // This snapshot is read outside the lock, so the old state it reports may be stale.
             AsyncInvocationState state_snapshot = _state;
@@ -64,11 +64,11 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.AsynchronousModel
                 }
                 else
                 {
-                    was_failure = true;
+                    already_terminated = true;
                 }
             }
 
-            if (!was_failure)
+            if (!already_terminated)
             {
                 // The timeout is unscheduled so the timer does not later fire Timeout on a
                 // finished invocation.

@@ -90,7 +90,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
       }
 
       hr = _graphBuilder.AddFilter(_deviceFilter, device.Name);
-      if (hr != 0)
+      if (hr != S_OK)
       {
         _cleanup();
         return hr;
@@ -99,7 +99,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
       // RenderFile builds the source and decoder chain for the file and connects it to the
       // renderer already in the graph.
       hr = _graphBuilder.RenderFile(file_name, null);
-      if (hr != 0)
+      if (hr != S_OK)
       {
         _cleanup();
         return hr;
@@ -207,7 +207,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
         // not only the first.
         hr = pos.put_CurrentPosition(0);
 
-        if (hr != 0)
+        if (hr != S_OK)
         {
           _cleanup();
           return hr;
@@ -217,7 +217,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
         hr = _mediaControl.Run();
         // Run may return S_FALSE when the graph is still changing to running state; that counts as
         // success.
-        if (hr != 0 && hr != S_FALSE)
+        if (hr != S_OK && hr != S_FALSE)
         {
           _cleanup();
           return hr;
@@ -295,12 +295,12 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
           if (new_volume < 0.0000000001)
             new_volume = 0.0000000001;
           // Hundredths of a decibel: volume 0.5 gives power 0.25, log10 is about -0.602, so -602.
-          int minutes = (int)(1000.0 * Math.Log10(new_volume));
+          int hundredths_db = (int)(1000.0 * Math.Log10(new_volume));
           // Values out of the valid range of -10000 to 0 fall back to 0, full volume.
-          if (minutes < -10000 || minutes > 0)
-            minutes = 0;
+          if (hundredths_db < -10000 || hundredths_db > 0)
+            hundredths_db = 0;
 
-          _basicAudio.put_Volume(minutes);
+          _basicAudio.put_Volume(hundredths_db);
         }
       }
     }
@@ -358,7 +358,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
       }
 
       int res = _buildGraph(ds_device, file_name);
-      if (res != 0)
+      if (res != S_OK)
       {
         throw new IOException(DsError.GetErrorText(res));
       }
@@ -366,7 +366,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
       // The constructor returns once playback has started; completion and looping run in the
       // background.
       res = _play();
-      if (res != 0)
+      if (res != S_OK)
       {
         throw new IOException(DsError.GetErrorText(res));
       }

@@ -35,14 +35,14 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
         {
             IPropertyBag pbag = null;
             object pbag_obj = null;
-            object device_name_obj = null;
+            object property_value = null;
             try
             {
                 Guid bag_id = new Guid("55272A00-42CB-11CE-8135-00AA004BB851");
                 device.Mon.BindToStorage(null, null, ref bag_id, out pbag_obj);
                 pbag = (IPropertyBag)pbag_obj;
 
-                int hr = pbag.Read(property_name, out device_name_obj, null);
+                int hr = pbag.Read(property_name, out property_value, null);
                 DsError.ThrowExceptionForHR(hr);
             }
             catch { }
@@ -57,7 +57,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Audio
                     pbag_obj = null;
                 }
             }
-            return device_name_obj;
+            return property_value;
         }
 
         #endregion //GET INFO

@@ -114,9 +114,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 PeteCall ret = null;
                 foreach (PeteCall call in Pete._peteCalls)
                 {
-                    IPeteCall ipc = (IPeteCall)call;
-                    if (ipc.Direction != PeteCallDirection.ConferenceMaster && !ipc.IsInConference
-                        && ipc.State == PeteCallState.Active)
+                    if (call.Direction != PeteCallDirection.ConferenceMaster && !call.IsInConference
+                        && call.State == PeteCallState.Active)
                     {
                         ret = call;
                         break;
@@ -134,7 +133,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     _actvCall.StateChangeInternal += _callStateChange;
 
                     // check to make sure operation is still valid
-                    if (((IPeteCall)_heldCall).State == PeteCallState.Held && ((IPeteCall)_actvCall).State == PeteCallState.Active)
+                    if (_heldCall.State == PeteCallState.Held && _actvCall.State == PeteCallState.Active)
                     {   // do consultative transfer
 
                         _heldCall.ApeCall.ConsultativeTransfer(0, _actvCall.ApeCall);
@@ -156,13 +155,12 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 :
                 base(pete, "ConsultativeTransferInvokable")
             {
-                IPeteCall ipc = (IPeteCall)call;
                 // Terminated is accepted as well as Held. The public ConsultativeTransfer checks
                 // for Held before queuing, but the call may end before this object is built.
-                if (ipc.State != PeteCallState.Held && ipc.State != PeteCallState.Terminated)
+                if (call.State != PeteCallState.Held && call.State != PeteCallState.Terminated)
                 {
                     throw new Bug("Attempt to consult. transfer on call which is in the invalid state. State: " +
-                        ipc.State + "; direction: " + ipc.Direction);
+                        call.State + "; direction: " + call.Direction);
                 }
                 // Note that this null check comes after the state check, which already
                 // dereferences call.
@@ -368,17 +366,17 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     Pete._fireNewPeteCall(conf_master);
                 }
 
-                if (((IPeteCall)conf_master).State != PeteCallState.Held)
+                if (conf_master.State != PeteCallState.Held)
                 {
                     throw new Bug("Your logic is failing somewhere as the conference master is not in the held state. The master call state is: "
-                        + ((IPeteCall)conf_master).State);
+                        + conf_master.State);
                 }
 
                 // Only Held candidates are added, and only while the master holds fewer than
                 // MaxCallsInConference (3) calls. Surplus calls stay out of the conference.
                 foreach (PeteCall pc in _calls)
                 {
-                    if (((IPeteCall)pc).State == PeteCallState.Held && ((IPeteCall)conf_master).CallCount < MaxCallsInConference)
+                    if (pc.State == PeteCallState.Held && conf_master.CallCount < MaxCallsInConference)
                     {
                         conf_master.AddPeteCall(pc);
                     }
@@ -390,9 +388,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
                 // The calls are unheld one by one in a nested sequence. This step's own result
                 // follows that sequence's result.
-                for (int i = 0; i < ((IPeteCall)conf_master).CallCount; ++i)
+                for (int i = 0; i < conf_master.CallCount; ++i)
                 {
-                    PeteCall.UnholdInvokable unhold = new PeteCall.UnholdInvokable((PeteCall)((IPeteCall)conf_master).GetCall(i), Pete);
+                    PeteCall.UnholdInvokable unhold = new PeteCall.UnholdInvokable((PeteCall)conf_master.GetCall(i), Pete);
                     seq.Add(new AsyncInvoker(unhold));
                 }
                 seq.InvocationTerminated += _handleConferenceUnhold;
@@ -1071,16 +1069,15 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
 
                 foreach (IPeteCall call in _peteCalls)
                 {
-                    IPeteCall pc = (IPeteCall)call;
-                    active_present |= pc.State == PeteCallState.Active;
-                    dialtone_present |= pc.State == PeteCallState.Dialtone;
+                    active_present |= call.State == PeteCallState.Active;
+                    dialtone_present |= call.State == PeteCallState.Dialtone;
 
                     // NOTE: we don't play ringtone for incoming calls which user has explicitly answered
-                    ringing_incoming_present |= pc.State == PeteCallState.Ringing
-                        && pc.Direction == PeteCallDirection.Incoming && !(_ignoreRingingToneMap.Contains(call));
+                    ringing_incoming_present |= call.State == PeteCallState.Ringing
+                        && call.Direction == PeteCallDirection.Incoming && !(_ignoreRingingToneMap.Contains(call));
 
-                    ringing_outgoing_present |= pc.State == PeteCallState.Ringing
-                        && pc.Direction == PeteCallDirection.Outgoing;
+                    ringing_outgoing_present |= call.State == PeteCallState.Ringing
+                        && call.Direction == PeteCallDirection.Outgoing;
                 }
 
                 if (dialtone_present)
@@ -1134,17 +1131,17 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             // An outgoing call ended unanswered while no command of the user runs (such as a
             // hang-up): the far end refused it or did not answer.
             if (e.OldState == PeteCallState.Ringing && e.NewState == PeteCallState.Terminated
-                && ((IPeteCall)ps).Direction == PeteCallDirection.Outgoing && _state == PeteState.Idle)
+                && ps.Direction == PeteCallDirection.Outgoing && _state == PeteState.Idle)
             {
                 _mediaPlayer.PlayBusyTone();
             }
             // Unsubscribe and remove terminated call.
-            if (((IPeteCall)ps).State == PeteCallState.Terminated)
+            if (ps.State == PeteCallState.Terminated)
             {
                 // Terminated calls are removed from both lists so that later lookups and tone
                 // decisions never see them.
                 _peteCalls.Remove(ps);
-                _ignoreRingingToneMap.Remove((IPeteCall)ps);
+                _ignoreRingingToneMap.Remove(ps);
                 ps.StateChangeInternal -= _handlePeteCallStateChange;
             }
         }
@@ -1356,10 +1353,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             }
             else
             {
-                IPeteCall pc = (IPeteCall)master;
                 // With a master, the total must still fit. For example, a master with 2 calls plus
                 // 1 candidate gives 3 and is allowed; plus 2 candidates gives 4 and is refused.
-                return (candidates.Count > 0 && (candidates.Count + pc.CallCount) <= MaxCallsInConference);
+                return (candidates.Count > 0 && (candidates.Count + master.CallCount) <= MaxCallsInConference);
             }
         }
 
@@ -1425,10 +1421,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             List<PeteCall> retval = new List<PeteCall>();
             foreach (PeteCall pc in _peteCalls)
             {
-                IPeteCall ipc = (IPeteCall)pc;
-                if (ipc.Direction != PeteCallDirection.ConferenceMaster && !(ipc.IsInConference))
+                if (pc.Direction != PeteCallDirection.ConferenceMaster && !(pc.IsInConference))
                 {
-                    if (ipc.State == PeteCallState.Active || ipc.State == PeteCallState.Held)
+                    if (pc.State == PeteCallState.Active || pc.State == PeteCallState.Held)
                     {
                         retval.Add(pc);
                     }
@@ -2008,14 +2003,14 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     delegate
                     {
                         AsyncInvokerSequence seq = new AsyncInvokerSequence("AnswerIfNoActiveCalls Sequence");
-                        bool dialtone_present = false;
+                        bool active_call_present = false;
                         foreach (IPeteCall call_to_examine in _peteCalls)
                         {
                             // conferences are always active calls
                             if (call_to_examine.Direction == PeteCallDirection.ConferenceMaster
                                 || call_to_examine.State == PeteCallState.Active)
                             {
-                                dialtone_present = true;
+                                active_call_present = true;
                                 break;
                             }
                             else if (call_to_examine.State == PeteCallState.Dialtone)
@@ -2025,7 +2020,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                             }
                         }
 
-                        if (!dialtone_present)
+                        if (!active_call_present)
                         {
                             PeteCall.AnswerInvokable answer = new PeteCall.AnswerInvokable(call as PeteCall, this);
 
@@ -2636,10 +2631,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             get
             {
-                Ape a = _ape;
-                if (a != null && a.State == ApeState.Registered)
+                Ape ape = _ape;
+                if (ape != null && ape.State == ApeState.Registered)
                 {
-                    _musicOnHoldUri = a.MohExtension;
+                    _musicOnHoldUri = ape.MohExtension;
                 }
                 if (_musicOnHoldUri == null)
                 {
@@ -2693,10 +2688,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             get
             {
-                Ape a = _ape;
-                if (a != null && a.State == ApeState.Registered)
+                Ape ape = _ape;
+                if (ape != null && ape.State == ApeState.Registered)
                 {
-                    _mwiExtension = a.MWIExtension;
+                    _mwiExtension = ape.MWIExtension;
                 }
                 if (_mwiExtension == null)
                 {
@@ -2746,11 +2741,11 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             get
             {
-                Ape a = _ape;
+                Ape ape = _ape;
                 int retval = -1;
-                if (a != null)
+                if (ape != null)
                 {
-                    retval = a.MediaPortRange.MinPort;
+                    retval = ape.MediaPortRange.MinPort;
                 }
                 return retval;
             }
@@ -2763,10 +2758,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     throw new ArgumentOutOfRangeException("MediaPortRangeLow", value,
                         "Port can be in range 0-65535");
                 }
-                Ape a = _ape;
-                if (a != null)
+                Ape ape = _ape;
+                if (ape != null)
                 {
-                    a.MediaPortRange.MinPort = value;
+                    ape.MediaPortRange.MinPort = value;
                 }
                 else
                 {
@@ -2822,11 +2817,11 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         {
             get
             {
-                Ape a = _ape;
+                Ape ape = _ape;
                 int retval = -1;
-                if (a != null)
+                if (ape != null)
                 {
-                    retval = a.MediaPortRange.MaxPort;
+                    retval = ape.MediaPortRange.MaxPort;
                 }
                 return retval;
             }
@@ -2836,10 +2831,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 {
                     throw new ArgumentOutOfRangeException("MediaPortRangeHigh", value, "Port can be in range 0-65535");
                 }
-                Ape a = _ape;
-                if (a != null)
+                Ape ape = _ape;
+                if (ape != null)
                 {
-                    a.MediaPortRange.MaxPort = value;
+                    ape.MediaPortRange.MaxPort = value;
                 }
                 else
                 {
@@ -2903,7 +2898,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     // as they are already dumped by the conference master
                     foreach (PeteCall pc in _peteCalls)
                     {
-                        if (!((IPeteCall)pc).IsInConference)
+                        if (!pc.IsInConference)
                         {
                             result.Append(pc.Diagnostics.GetStateSnapshotAsText());
                         }

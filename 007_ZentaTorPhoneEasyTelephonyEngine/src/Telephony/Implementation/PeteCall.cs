@@ -282,9 +282,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             }
 
             //--- adjust caps that depend on 'muted' value
-            if (((IPeteCall)call).State == PeteCallState.Active)
+            if (call.State == PeteCallState.Active)
             {
-                cap |= (((IPeteCall)call).Muted) ? PeteCapabilities.Unmute : PeteCapabilities.Mute;
+                cap |= (call.Muted) ? PeteCapabilities.Unmute : PeteCapabilities.Mute;
             }
 
             return cap;
@@ -312,14 +312,14 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 // The master changes state only when every child reports the same state. For
                 // example, children Active and Held leave the master unchanged, while Held and
                 // Held move it to Held.
-                bool variable_changed = true;
+                bool all_children_same_state = true;
                 PeteCallState new_call_state = _calls[0].State;
                 foreach (PeteCall call in _calls)
                 {
-                    variable_changed = variable_changed && (call.State == new_call_state);
+                    all_children_same_state = all_children_same_state && (call.State == new_call_state);
                 }
 
-                if (variable_changed)
+                if (all_children_same_state)
                 {
                     PeteCallState old_state = _state;
                     _state = new_call_state;
@@ -469,13 +469,13 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 if (re_join)
                 {
                     //--- get out from the chain
-                    SipCall slave = call._apeCall;
-                    // Rejoin path: the removed call's token is withdrawn from each remaining call.
+                    SipCall old_head = call._apeCall;
+                    // Rejoin path: each remaining call's token is withdrawn from the removed head.
                     // The remaining calls, from index 1 on, are then conferenced into the new head
                     // at index 0.
                     foreach (PeteCall peteCall in _calls)
                     {
-                        _split(slave, peteCall._apeCall);
+                        _split(old_head, peteCall._apeCall);
                     }
                     for (int i = 1; i < _calls.Count; i++)
                     {
@@ -764,7 +764,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 // The handler is subscribed before the state is read. If no action is needed it is
                 // removed again and the result is reported directly.
                 this.Call.StateChangeInternal += _handleStateChange;
-                var current_state = ((IPeteCall)this.Call).State;
+                var current_state = this.Call.State;
                 if (current_state == PeteCallState.Terminated)
                 {
                     this.Call.StateChangeInternal -= _handleStateChange;
@@ -782,12 +782,12 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 // Diverting is allowed on a ringing incoming call. A Terminated call is also
                 // accepted so that the invocation can report failure instead of throwing.
                 if (
-                    (((IPeteCall)call).State != PeteCallState.Ringing ||
-                     ((IPeteCall)call).Direction != PeteCallDirection.Incoming) &&
-                    ((IPeteCall)call).State != PeteCallState.Terminated
+                    (call.State != PeteCallState.Ringing ||
+                     call.Direction != PeteCallDirection.Incoming) &&
+                    call.State != PeteCallState.Terminated
                     )
                 {
-                    throw new Bug(string.Concat(new string[] { "Attempt to divert on call which is in the invalid state. State: ", ((IPeteCall)call).State.ToString(), "; direction: ", ((IPeteCall)call).Direction.ToString() }));
+                    throw new Bug(string.Concat(new string[] { "Attempt to divert on call which is in the invalid state. State: ", call.State.ToString(), "; direction: ", call.Direction.ToString() }));
                 }
                 if (remote_number == null)
                 {
@@ -813,7 +813,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             protected override void OnInvoke()
             {
                 Call.StateChangeInternal += _handleCallStateChange;
-                PeteCallState current_state = ((IPeteCall)Call).State;
+                PeteCallState current_state = Call.State;
                 if (current_state != PeteCallState.Active)
                 {
                     Call.StateChangeInternal -= _handleCallStateChange;
@@ -849,7 +849,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             protected override void OnInvoke()
             {
                 Call.StateChangeInternal += _handleCallStateChange;
-                PeteCallState current_state = ((IPeteCall)Call).State;
+                PeteCallState current_state = Call.State;
                 if (current_state == PeteCallState.Terminated)
                 {
                     Call.StateChangeInternal -= _handleCallStateChange;
@@ -884,7 +884,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             /// </summary>
             protected override void OnInvoke()
             {
-                PeteCallState current_state = ((IPeteCall)Call).State;
+                PeteCallState current_state = Call.State;
                 if (current_state == PeteCallState.Terminated)
                 {
                     FireInvocationTerminated(false);
@@ -907,10 +907,10 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             {
                 // Terminated is accepted so that the invocation can report failure instead of
                 // throwing; Active because Pete.BlindTransfer holds the call in the step before.
-                if (((IPeteCall)call).State != PeteCallState.Held && ((IPeteCall)call).State != PeteCallState.Active &&
-                    ((IPeteCall)call).State != PeteCallState.Terminated)
+                if (call.State != PeteCallState.Held && call.State != PeteCallState.Active &&
+                    call.State != PeteCallState.Terminated)
                 {
-                    throw new Bug(string.Concat(new string[] { "Attempt to blind transfer on call which is in the invalid state. State: ", ((IPeteCall)call).State.ToString(), "; direction: ", ((IPeteCall)call).Direction.ToString() }));
+                    throw new Bug(string.Concat(new string[] { "Attempt to blind transfer on call which is in the invalid state. State: ", call.State.ToString(), "; direction: ", call.Direction.ToString() }));
                 }
                 if (remote_number == null)
                 {
@@ -936,7 +936,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             protected override void OnInvoke()
             {
                 Call.StateChangeInternal += _handleCallStateChange;
-                PeteCallState current_state = ((IPeteCall)Call).State;
+                PeteCallState current_state = Call.State;
                 if (current_state != PeteCallState.Held)
                 {
                     Call.StateChangeInternal -= _handleCallStateChange;
@@ -972,7 +972,7 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             protected override void OnInvoke()
             {
                 Call.StateChangeInternal += _handleCallStateChange;
-                PeteCallState current_state = ((IPeteCall)Call).State;
+                PeteCallState current_state = Call.State;
                 if (current_state == PeteCallState.Terminated)
                 {
                     Call.StateChangeInternal -= _handleCallStateChange;
@@ -990,11 +990,11 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                 // Only an incoming ringing call can be answered. Terminated is accepted so that
                 // the invocation can report failure.
                 if (
-                    ((IPeteCall)call).State != PeteCallState.Terminated &&
-                    (((IPeteCall)call).State != PeteCallState.Ringing ||
-                     ((IPeteCall)call).Direction != PeteCallDirection.Incoming))
+                    call.State != PeteCallState.Terminated &&
+                    (call.State != PeteCallState.Ringing ||
+                     call.Direction != PeteCallDirection.Incoming))
                 {
-                    throw new Bug(string.Concat(new string[] { "Attempt to answer on call which is in the invalid state. State: ", ((IPeteCall)call).State.ToString(), "; direction: ", ((IPeteCall)call).Direction.ToString() }));
+                    throw new Bug(string.Concat(new string[] { "Attempt to answer on call which is in the invalid state. State: ", call.State.ToString(), "; direction: ", call.Direction.ToString() }));
                 }
             }
         }
