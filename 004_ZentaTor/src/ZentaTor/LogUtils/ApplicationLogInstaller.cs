@@ -31,12 +31,12 @@ namespace ZentaTor.LogUtils
 
             if (System.Diagnostics.EventLog.Exists(log))
             {
-                using (System.Diagnostics.EventLog Log = new System.Diagnostics.EventLog(log))
+                using (System.Diagnostics.EventLog event_log = new System.Diagnostics.EventLog(log))
                 {
                     // 25600 KB is 25 MB; this runs on every commit, so it replaces any size set
                     // when a source was created at run time.
-                    Log.MaximumKilobytes = 25600;
-                    Log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+                    event_log.MaximumKilobytes = 25600;
+                    event_log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
                 }
             }
         }

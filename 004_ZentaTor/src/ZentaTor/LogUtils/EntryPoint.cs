@@ -204,14 +204,14 @@ namespace ZentaTor.LogUtils
         public static void Main(string[] args)
         {
             // No argument, or a help switch, prints usage and ends without building anything.
-            bool trace_enabled = (  
+            bool show_usage = (  
                                     (args.Length == 0) || 
                                     (args[0].ToLower() == "help") || 
                                     (args[0] == "?") || 
                                     (args[0].ToLower() == "h")
                                  );
 
-            if (trace_enabled)
+            if (show_usage)
             {
                 TextWriter stdout = Console.Out;
                 stdout.WriteLine("\n**********************************************************\n");
