@@ -403,8 +403,7 @@ namespace ZentaTor.MessagingSystemCollaboration
         {
             if (_Dispatcher != null && _Dispatcher.IsRunning)
             {
-                IItemData item = _Dispatcher.GetContactDataByPhoneNumber(phone_number, search_locations);
-                return item;
+                return _Dispatcher.GetContactDataByPhoneNumber(phone_number, search_locations);
             }
             else
                 return null;

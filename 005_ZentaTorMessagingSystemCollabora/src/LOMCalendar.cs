@@ -82,7 +82,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             return false;
         }
 
-        public IItem Item { get { return (IItem)_Item; } }
+        public IItem Item { get { return _Item; } }
 
         /// <summary>
         /// Subject, StartTime and EndTime must exist on the document, a missing item or a text
@@ -106,7 +106,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         {
             get
             {
-                return (ICalendar)_Calendar;
+                return _Calendar;
             }
             set
             {

@@ -57,7 +57,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             // Inside a folder the address is built from MailAddress and MailDomain, e.g. "jdoe"
             // and "Corp" give "jdoe@Corp"; without a folder only InternetAddress is read. When no
             // branch matches, the email stays null.
-            if ((IFolder)_Item.Folder != null)
+            if (_Item.Folder != null)
             {
                 if ((mail_item != null) && (mail_domain != null) &&
                     !String.IsNullOrEmpty(((IItem2)mail_item).Text) && !String.IsNullOrEmpty(((IItem2)mail_domain).Text))
@@ -89,7 +89,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
         {
             get 
             {
-                return (IItem)_Item;
+                return _Item;
             }
         }
 

@@ -148,7 +148,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
                         calc_next = page_content * page_no + 1;
                     }
                                                        
-                    view_entry = ((IViewEntryCollection)entries).GetNthEntry((int)calc_next);
+                    view_entry = ((IViewEntryCollection)entries).GetNthEntry(calc_next);
                     // Stops early at the end of the collection or on an entry with no document,
                     // such as a category row.
                     for (int i = 0; view_entry != null && ((IViewEntry)view_entry).Document != null && i < page_content; i++)

@@ -168,16 +168,16 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
                 // The session exposes its address books as an object array. Books that fail to
                 // open are left out of _AddressBooks.
-                object[] addressBook = (object[])_NotesSession.AddressBooks;
-                foreach (NotesDatabase temp in addressBook)
+                object[] addressBooks = (object[])_NotesSession.AddressBooks;
+                foreach (NotesDatabase addressBook in addressBooks)
                 {
                     try
                     {
-                        temp.Open();
+                        addressBook.Open();
                         
-                        _CleanUpDatabase(temp);
+                        _CleanUpDatabase(addressBook);
                         
-                        _AddressBooks.Add(temp);
+                        _AddressBooks.Add(addressBook);
                     }
                     catch(System.Runtime.InteropServices.COMException )
                     {
@@ -281,8 +281,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
             string compareDate = "(StartDate<="+dateFormula  + ") & (EndDate>="+dateFormula+")";
             string compareTime = "(StartTime<="+timeFormula  + ") & (EndTime>="+timeFormula+")";
 
-            string formula = "SELECT @Contains(Form;'Appointment') & "+compareDate+" & "+compareTime;
-            return formula;
+            return "SELECT @Contains(Form;'Appointment') & "+compareDate+" & "+compareTime;
         }
         /// <summary>
         /// parameters must be, in order: a CalendarUpdatedEventHandler, a string[] of owners, a
@@ -304,7 +303,7 @@ namespace ZentaTor.MessagingSystemCollaboration.LotusObjects
 
                 if (_MailDatabase.ContainsKey(owner))
                 {
-                    List<NotesDatabase> mailDatabase = (List<NotesDatabase>)_MailDatabase[owner];
+                    List<NotesDatabase> mailDatabase = _MailDatabase[owner];
                     foreach (NotesDatabase dataSource in mailDatabase)
                     {
                         NotesDocumentCollection documentCol = dataSource.Search(formula, null, 0);

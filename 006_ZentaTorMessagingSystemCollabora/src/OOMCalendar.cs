@@ -676,10 +676,9 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
         /// </summary>
         public static MAPIRecurringCalendarEntry CreateFromIMessage(IMessage recurringmeeting, DateTime StartDate, DateTime EndDate)
         {
-            MAPIRecurringCalendarEntry entry = null;
             Value[] row;
           
-            Tags[] tags = new Tags[] { (Tags)0x0FFF0102, //PR_ENTRYID
+            Tags[] tags = new Tags[] { MAPINamedPropTags.PR_ENTRYID,
                 MAPINamedPropTags.PR_START, 
                 MAPINamedPropTags.PR_END, 
                 MAPINamedPropTags.PR_SHOW_TIME_AS,
@@ -687,19 +686,17 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                 MAPINamedPropTags.PR_ALL_DAY,
                 MAPINamedPropTags.PR_IS_RECURRING, 
                 MAPINamedPropTags.PR_KEYWORDS, 
-                (Tags)0x0037001E, //PR_SUBJECT
+                MAPINamedPropTags.PR_SUBJECT,
                 MAPINamedPropTags.PR_RECURRENCE_START,
                 MAPINamedPropTags.PR_RECURRENCE_END,
-                (Tags)0x0FFB0102, //PR_STORE_ENTRYID
-                (Tags)0x66700102 }; // PR_LONGTERM_ENTRYID_FROM_TABLE
+                MAPINamedPropTags.PR_STORE_ENTRYID,
+                MAPINamedPropTags.PR_LONGTERM_ENTRYID_FROM_TABLE };
             // The returned error code is not checked.
             recurringmeeting.GetProps(tags, 0, out row);
              
             ((MapiSysTime)row[1]).Value = StartDate.ToUniversalTime();
             ((MapiSysTime)row[2]).Value = EndDate.ToUniversalTime();
-            entry = new MAPIRecurringCalendarEntry(row);
-
-            return entry;
+            return new MAPIRecurringCalendarEntry(row);
         }
 
         protected MAPIRecurringCalendarEntry(Value[] row)
@@ -741,7 +738,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
             if (i < 0 || i >= _Entries.Count)
                 return null;
 
-            return (ICalendarEntry)_Entries[i];
+            return _Entries[i];
         }
 
         /// <summary>

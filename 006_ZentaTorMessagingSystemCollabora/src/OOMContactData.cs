@@ -79,18 +79,18 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
             // This order must match the indices read in PopulateFromValues.
             Tags[] contacttags = new Tags[]
                 {
-                    (Tags)0x3A06001E, // PR_GIVEN_NAME
-                    (Tags)0x3A11001E, // PR_SURNAME
-                    (Tags)0x3A16001E, // PR_COMPANY_NAME
+                    MAPINamedPropTags.PR_GIVEN_NAME,
+                    MAPINamedPropTags.PR_SURNAME,
+                    MAPINamedPropTags.PR_COMPANY_NAME,
                     email_tag_for_current_storage,
-                    (Tags)0x3001001E, // PR_DISPLAY_NAME
-                    (Tags)0x3A1C001E, // PR_MOBILE_TELEPHONE_NUMBER
-                    (Tags)0x3A08001E, // PR_BUSINESS_TELEPHONE_NUMBER
-                    (Tags)0x3A1B001E, // PR_BUSINESS2_TELEPHONE_NUMBER
-                    (Tags)0x3A09001E, // PR_HOME_TELEPHONE_NUMBER
-                    (Tags)0x3A2F001E, // PR_HOME2_TELEPHONE_NUMBER
-                    (Tags)0x3A1F001E, // PR_OTHER_TELEPHONE_NUMBER
-                    (Tags)0x3A1A001E  // PR_PRIMARY_TELEPHONE_NUMBER
+                    MAPINamedPropTags.PR_DISPLAY_NAME,
+                    MAPINamedPropTags.PR_MOBILE_TELEPHONE_NUMBER,
+                    MAPINamedPropTags.PR_OFFICE_TELEPHONE_NUMBER, // PR_BUSINESS_TELEPHONE_NUMBER
+                    MAPINamedPropTags.PR_OFFICE2_TELEPHONE_NUMBER, // PR_BUSINESS2_TELEPHONE_NUMBER
+                    MAPINamedPropTags.PR_HOME_TELEPHONE_NUMBER,
+                    MAPINamedPropTags.PR_HOME2_TELEPHONE_NUMBER,
+                    MAPINamedPropTags.PR_OTHER_TELEPHONE_NUMBER,
+                    MAPINamedPropTags.PR_PRIMARY_TELEPHONE_NUMBER
                 };
 
             Value[] contactrow;

@@ -224,14 +224,14 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
         /// </summary>
         private void _SetAccessLevel(OutlookObj.MAPIFolder folder)
         {
-            object obj = folder.MAPIOBJECT;
-            IntPtr ptr = Marshal.GetIUnknownForObject(obj);
+            object mapi_object = folder.MAPIOBJECT;
+            IntPtr ptr = Marshal.GetIUnknownForObject(mapi_object);
             using (IMAPIFolder f = (IMAPIFolder)ptr)
             {
                 _SetAccessLevel(f);
             }
 
-            if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj);
+            if (Marshal.IsComObject(mapi_object)) Marshal.ReleaseComObject(mapi_object);
         }
 
         private void _SetAccessLevel(IMAPIFolder mapi_folder)

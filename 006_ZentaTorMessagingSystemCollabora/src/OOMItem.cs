@@ -54,9 +54,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
         /// </summary>
         private IItemData _CreateContactData(Value[] tags, ref string entry_id)
         {
-            IItemData item_data = new OOMContactData(tags, ref entry_id, this);
-
-            return item_data;
+            return new OOMContactData(tags, ref entry_id, this);
         }
 
         /// <summary>

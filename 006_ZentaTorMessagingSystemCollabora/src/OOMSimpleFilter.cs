@@ -94,21 +94,17 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 
             // Range from "arg'" to "argZ" plus exact match acts as a prefix match; for arg "Sm" it
             // is [lastName]>="Sm'" and [lastName]<="SmZ", or ="Sm".
-            string filter_str = String.Format(
+            return String.Format(
                                     "(([{0}]>=\"{1}'\" and [{0}]<=\"{1}Z\") or ([{0}]=\"{1}\"))", 
                                     _FieldName,
                                     search_argument);
-
-            return filter_str;
         }
 
         private Restriction _ComposeRestriction(Tags mapi_tag)
         {
             MapiString mapiString = new MapiString(mapi_tag, _SearchArgument);
             // Case-insensitive substring match, wider than the prefix form built by ToString.
-            Content content = new Content(Content.TYPES.SubString | Content.TYPES.IgnoreCase, mapi_tag, mapiString);
-
-            return content;
+            return new Content(Content.TYPES.SubString | Content.TYPES.IgnoreCase, mapi_tag, mapiString);
         }
 
         public Restriction ToRestriction(Tags email_tag)

@@ -92,9 +92,7 @@ namespace ZentaTor.MessagingSystemCollaboration.CommonClasses.BaseClasses
 		{
 			// A null owning folder marks the top level. The collection starts empty until the
 			// dispatcher fills it.
-			FolderCollection retVal = new FolderCollection(null, this);
-
-			return retVal;
+			return new FolderCollection(null, this);
 		}
 
 		public int ItemsPerPage

@@ -82,7 +82,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
                 long minutes = 0;
                 // The remainder minutes are dropped. For example, 2880 gives 2 days, and 2000
                 // gives 1 day.
-                long days = Math.DivRem((long)interval, (long)1440, out minutes);
+                long days = Math.DivRem((long)interval, 1440, out minutes);
                 oMAPIPattern = new MAPIDailyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, 0x22, days);
             }
 

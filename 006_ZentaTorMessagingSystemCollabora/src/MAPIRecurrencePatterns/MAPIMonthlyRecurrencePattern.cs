@@ -88,9 +88,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
                 countofday = ulRecurType;
                 rectype = MonthlyRecurrenceType.nthTypeOfDay;
             }
-            MAPIMonthlyRecurrencePattern oMAPIPattern = new MAPIMonthlyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, exceptionsOffset, (long)ulPeriod, occurson, countofday, rectype);
-
-            return oMAPIPattern;
+            return new MAPIMonthlyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, exceptionsOffset, (long)ulPeriod, occurson, countofday, rectype);
 
         }
 

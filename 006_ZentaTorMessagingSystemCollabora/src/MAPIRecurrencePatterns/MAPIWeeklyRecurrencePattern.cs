@@ -46,15 +46,10 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
         }
         public static MAPIWeeklyRecurrencePattern CreateFromRecurrenceData(JM33.IMessage appointment, C33.MapiBinary recurrencedata, DateTime FirstStart, DateTime FirstEnd, DateTime RecurrenceStart, DateTime RecurrenceEnd)
         {
-            MAPIWeeklyRecurrencePattern oMAPIPattern = null;
-
-
             uint ulPeriod = BitConverter.ToUInt32(recurrencedata.Value, 14);
             // Only the low byte at offset 22 is read, and that byte holds all seven day bits.
             DaysOfWeek occurson = (DaysOfWeek)recurrencedata.Value[22];
-            oMAPIPattern = new MAPIWeeklyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, 0x26, ulPeriod, occurson);
-
-            return oMAPIPattern;
+            return new MAPIWeeklyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, 0x26, ulPeriod, occurson);
         }
         public MAPIWeeklyRecurrencePattern(DateTime AppointmentStartTime, DateTime AppointmentEndTime, DateTime lastDay, int exceptionsOffset, uint interval, DaysOfWeek occursOn)
             : base(AppointmentStartTime, AppointmentEndTime, lastDay, RecurrenceType.rtWeekly, exceptionsOffset)
