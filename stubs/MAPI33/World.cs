@@ -56,19 +56,19 @@ namespace MAPI33
             if (!Find((int)((uint)tag >> 16), out Prop p))
                 return new MapiError(tag);
             int asked = (int)((uint)tag & 0xFFFF);
-            bool text = (p.Type == 0x1E || p.Type == 0x1F) && (asked == 0x1E || asked == 0x1F);
+            bool text = (p.Type == (int)TagTypes.PT_STRING8 || p.Type == (int)TagTypes.PT_UNICODE) && (asked == (int)TagTypes.PT_STRING8 || asked == (int)TagTypes.PT_UNICODE);
             Tags t = (Tags)(((uint)tag & 0xFFFF0000) | (uint)(text ? asked : p.Type));
             switch (text ? asked : p.Type)
             {
-                case 0x1E: return new MapiString(t, (string)p.Data);
-                case 0x1F: return new MapiUnicode(t, (string)p.Data);
-                case 0x03: return new MapiInt32(t, (int)p.Data);
-                case 0x0B: return new MapiBoolean(t, (bool)p.Data);
-                case 0x40: return new MapiSysTime(t, (DateTime)p.Data);
-                case 0x102: return new MapiBinary(t, (byte[])p.Data);
-                case 0x1002: return new MapiInt16Array(t, (short[])p.Data);
-                case 0x1003: return new MapiInt32Array(t, (int[])p.Data);
-                case 0x1102: return new MapiBinaryArray(t, (byte[][])p.Data);
+                case (int)TagTypes.PT_STRING8: return new MapiString(t, (string)p.Data);
+                case (int)TagTypes.PT_UNICODE: return new MapiUnicode(t, (string)p.Data);
+                case (int)TagTypes.PT_LONG: return new MapiInt32(t, (int)p.Data);
+                case (int)TagTypes.PT_BOOLEAN: return new MapiBoolean(t, (bool)p.Data);
+                case (int)TagTypes.PT_SYSTIME: return new MapiSysTime(t, (DateTime)p.Data);
+                case (int)TagTypes.PT_BINARY: return new MapiBinary(t, (byte[])p.Data);
+                case (int)TagTypes.PT_MV_I2: return new MapiInt16Array(t, (short[])p.Data);
+                case (int)TagTypes.PT_MV_LONG: return new MapiInt32Array(t, (int[])p.Data);
+                case (int)TagTypes.PT_MV_BINARY: return new MapiBinaryArray(t, (byte[][])p.Data);
                 default: return new MapiUnicodeArray(t, (string[])p.Data);
             }
         }
@@ -85,8 +85,8 @@ namespace MAPI33
             {
                 case 0x0FFF: p = Binary(this); break;
                 case 0x0FFB: p = Binary(Kind == Kind.Folder || Kind == Kind.Message ? Store : null); break;
-                case 0x0E1B: p = Kind == Kind.Message ? new Prop { Type = 0x0B, Data = Attachments.Count > 0 } : p; break;
-                case 0x0FF4: p = Kind == Kind.Folder ? new Prop { Type = 0x03, Data = 0x3F } : p; break;
+                case 0x0E1B: p = Kind == Kind.Message ? new Prop { Type = (int)TagTypes.PT_BOOLEAN, Data = Attachments.Count > 0 } : p; break;
+                case 0x0FF4: p = Kind == Kind.Folder ? new Prop { Type = (int)TagTypes.PT_LONG, Data = 0x3F } : p; break;
                 case 0x35E0: p = Binary(root == null ? null : root.Tree().FirstOrDefault(f => f.Role == "IPM")); break;
                 case 0x6622: p = Binary(root == null ? null : root.Tree().FirstOrDefault(f => f.Role == "FreeBusy")); break;
                 case 0x36D0:
@@ -96,7 +96,7 @@ namespace MAPI33
             return p.Data != null;
         }
 
-        private static Prop Binary(Node n) => new Prop { Type = 0x102, Data = n == null || n.Id == null ? null : ENTRYID.FromHex(n.Id) };
+        private static Prop Binary(Node n) => new Prop { Type = (int)TagTypes.PT_BINARY, Data = n == null || n.Id == null ? null : ENTRYID.FromHex(n.Id) };
 
         /// <summary>Sort and compare order: strings without regard to case, binaries byte by byte; missing first.</summary>
         internal static int Order(object a, object b)
@@ -224,7 +224,7 @@ namespace MAPI33
                 Node store = w.Fill(w.New(Kind.Store, null, null), e), top = w.New(Kind.Folder, store, store);
                 store.Owner = (string)e.Attribute("Owner");
                 top.Role = "Root";
-                top.Props[0x3001] = new Node.Prop { Type = 0x1E, Data = "" };
+                top.Props[0x3001] = new Node.Prop { Type = (int)TagTypes.PT_STRING8, Data = "" };
                 store.Folders.Add(top);
                 w.LoadFolders(e, top);
                 w.Stores.Add(store);
@@ -275,15 +275,15 @@ namespace MAPI33
             string[] items = s.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             switch (type)
             {
-                case 0x03: return Number(s.Trim());
-                case 0x0B: return s.Trim() == "1" || bool.Parse(s.Trim());
-                case 0x40: return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                case 0x102: return ENTRYID.FromHex(string.Concat(items));
-                case 0x1002: return items.Select(i => (short)Number(i)).ToArray();
-                case 0x1003: return items.Select(Number).ToArray();
-                case 0x1102: return items.Select(ENTRYID.FromHex).ToArray();
-                case 0x101E:
-                case 0x101F: return s.Split(';').Select(i => i.Trim()).ToArray();
+                case (int)TagTypes.PT_LONG: return Number(s.Trim());
+                case (int)TagTypes.PT_BOOLEAN: return s.Trim() == "1" || bool.Parse(s.Trim());
+                case (int)TagTypes.PT_SYSTIME: return DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                case (int)TagTypes.PT_BINARY: return ENTRYID.FromHex(string.Concat(items));
+                case (int)TagTypes.PT_MV_I2: return items.Select(i => (short)Number(i)).ToArray();
+                case (int)TagTypes.PT_MV_LONG: return items.Select(Number).ToArray();
+                case (int)TagTypes.PT_MV_BINARY: return items.Select(ENTRYID.FromHex).ToArray();
+                case (int)TagTypes.PT_MV_STRING8:
+                case (int)TagTypes.PT_MV_UNICODE: return s.Split(';').Select(i => i.Trim()).ToArray();
                 default: return s;
             }
         }

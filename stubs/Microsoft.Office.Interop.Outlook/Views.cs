@@ -13,7 +13,7 @@ namespace Microsoft.Office.Interop.Outlook
 {
     internal class Session : NameSpace
     {
-        private const int NotFound = unchecked((int)0x8004010F);
+        private const int NotFound = (int)Error.NOT_FOUND;
         private readonly ApplicationClass _App;
 
         internal Session(ApplicationClass app) { _App = app; }
@@ -23,7 +23,7 @@ namespace Microsoft.Office.Interop.Outlook
             get
             {
                 if (World.Current == null)
-                    throw new COMException("Outlook: no MAPI profile is logged on", unchecked((int)0x80040111));
+                    throw new COMException("Outlook: no MAPI profile is logged on", (int)Error.LOGON_FAILED);
                 return World.Current;
             }
         }
