@@ -1,6 +1,6 @@
 // Plain stand-in for AddinExpress.Outlook's SecurityManager, which silences Outlook's security
 // prompts (a host program; not served), written from the callers in
-// 006_ZentaTorMessagingSystemCollabora (OutlookDispatcher). The Outlook stand-in never prompts, so
+// ZentaTor.MessagingSystemCollaboration.OutlookObjects (OutlookDispatcher). The Outlook stand-in never prompts, so
 // this one does nothing and only keeps the flag it is given.
 using System;
 

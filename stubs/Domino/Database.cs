@@ -1,5 +1,5 @@
 // Plain stand-in for Lotus Notes/Domino (a host program; not served) holding its data in memory,
-// written from the callers in 005_ZentaTorMessagingSystemCollabora: databases of documents (item
+// written from the callers in ZentaTor.MessagingSystemCollaboration.LotusObjects: databases of documents (item
 // name to text), searched with a Notes formula (Formula.cs), and views that select documents by
 // their formula and sort them by their one sorted column.
 using System;

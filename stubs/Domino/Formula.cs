@@ -1,5 +1,5 @@
 // Plain stand-in for Lotus Notes/Domino (a host program; not served) holding its data in memory,
-// written from the callers in 005_ZentaTorMessagingSystemCollabora: a small evaluator for exactly
+// written from the callers in ZentaTor.MessagingSystemCollaboration.LotusObjects: a small evaluator for exactly
 // the Notes selection formulas they write, e.g.
 //   Form='Person'
 //   SELECT @Contains(Type; "Person") & @Contains(FullName;"CN=...")

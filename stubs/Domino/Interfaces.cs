@@ -1,5 +1,5 @@
 // Plain stand-in for Lotus Notes/Domino (a host program; not served) holding its data in memory,
-// written from the callers in 005_ZentaTorMessagingSystemCollabora. The callers cast between the
+// written from the callers in ZentaTor.MessagingSystemCollaboration.LotusObjects. The callers cast between the
 // NotesX and IX names, so both are interfaces and each NotesX extends its IX; the in-memory classes
 // in Database.cs implement them. Members sit on the name the callers reach them through.
 namespace Domino

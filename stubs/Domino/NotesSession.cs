@@ -1,5 +1,5 @@
 // Plain stand-in for Lotus Notes/Domino (a host program; not served) holding its data in memory,
-// written from the callers in 005_ZentaTorMessagingSystemCollabora (LotusAccessor).
+// written from the callers in ZentaTor.MessagingSystemCollaboration.LotusObjects (LotusAccessor).
 //
 // Initialize reads the data file named by the environment variable ZENTATOR_DOMINO_DATA (the
 // format is shown in DominoData.xml beside this file) and checks the password against the file's

@@ -1,5 +1,5 @@
 // Plain stand-in for MAPI33, Outlook's .NET MAPI wrapper (a host program; not served), written
-// from the callers in 006_ZentaTorMessagingSystemCollabora: the restrictions that tables
+// from the callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: the restrictions that tables
 // evaluate against every property of a row, not only its columns. A missing property matches
 // nothing; strings compare without regard to case, except where Content asks for it.
 using System;

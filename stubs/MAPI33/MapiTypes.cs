@@ -1,5 +1,5 @@
 // Plain stand-in for MAPI33, Outlook's .NET MAPI wrapper (a host program; not served), written
-// from the callers in 006_ZentaTorMessagingSystemCollabora: property values, each with the
+// from the callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: property values, each with the
 // tag it was read for. A property that a row or GetProps lacks comes back as a MapiError, whose
 // text is "NOTFOUND" (OOMContactData reads it so). Every read makes new values, so a caller that
 // changes one (OutlookDispatcher sets MapiSysTime.Value) does not change the data.

@@ -1,5 +1,5 @@
 // Plain stand-in for MAPI33, Outlook's .NET MAPI wrapper (a host program; not served), written
-// from the callers in 006_ZentaTorMessagingSystemCollabora: the session, stores, folders,
+// from the callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: the session, stores, folders,
 // messages, address book and tables, as views over the in-memory world of World.cs.
 //
 // The callers cast between these names, so they form one class chain: Unknown <- IUnknown <-

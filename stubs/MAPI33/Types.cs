@@ -1,5 +1,5 @@
 // Plain stand-in for MAPI33, Outlook's .NET MAPI wrapper (a host program; not served), written
-// from the callers in 006_ZentaTorMessagingSystemCollabora: tags, property types, error
+// from the callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: tags, property types, error
 // codes, entry ids and the small records the calls take. Tag, type and error numbers are the
 // standard MAPI ones, because the callers also write tags as numbers (OOMContactData, OOMCalendar).
 // The tag names also name the properties in the data file (see World.cs).

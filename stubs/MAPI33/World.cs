@@ -1,5 +1,5 @@
 // Plain stand-in for MAPI33, Outlook's .NET MAPI wrapper (a host program; not served), written
-// from the callers in 006_ZentaTorMessagingSystemCollabora: the in-memory world behind it.
+// from the callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: the in-memory world behind it.
 //
 // MAPI.LogonEx loads the XML data file named by the environment variable ZENTATOR_MAPI_DATA
 // (MapiData.xml beside this file is a sample) into a new world, which becomes the current one

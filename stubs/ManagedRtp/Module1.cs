@@ -1,5 +1,5 @@
 // Plain stand-in for the native entry points of the media engine behind ManagedRtp.RtpStack (not in
-// the sources). The names are kept as the 008 files call them. Memory comes from the process heap
+// the sources). The names are kept as the ManagedRtp files call them. Memory comes from the process heap
 // (Marshal.AllocHGlobal); the copy functions copy the record's bytes and the destroy function does
 // nothing.
 using System;

@@ -1,7 +1,7 @@
 // Plain stand-in for the native media engine behind ManagedRtp.RtpStack (a device; its native code is not in the sources):
-// the members 001 calls (Rtp.cs, Ape.cs). StartRX binds a UDP socket on the local adapter IP and
+// the members ZentaTor.APE calls (Rtp.cs, Ape.cs). StartRX binds a UDP socket on the local adapter IP and
 // receive port and throws when the port is taken; a receive thread raises TelephonyEventRX once per
-// RFC 2833 telephone-event (payload type 101, as 001's SDP offers) and ignores every other packet.
+// RFC 2833 telephone-event (payload type 101, as ZentaTor.APE's SDP offers) and ignores every other packet.
 // StartDtmfTone (not in-band) sends RFC 2833 events to the audio destination, from the receive
 // socket when it is bound. Mute, volume, token and conference state are kept in memory;
 // conference membership is a static registry by token. No audio.
@@ -17,7 +17,7 @@ namespace ManagedRtp
 	public partial class RtpStack
 	{
 		private const int TelephoneEventPayloadType = 101;
-		// Event codes 0-15 of RFC 2833 in order, as the ASCII codes 001's DTMF enum uses.
+		// Event codes 0-15 of RFC 2833 in order, as the ASCII codes ZentaTor.APE's DTMF enum uses.
 		private const string TelephoneEventCodes = "0123456789*#ABCD";
 		// 20 ms steps at the 8000 Hz clock of telephone-event/8000; 5 steps make a 100 ms tone.
 		private const int ToneStepUnits = 160;

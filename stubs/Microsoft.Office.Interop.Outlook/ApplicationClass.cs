@@ -1,5 +1,5 @@
 // Plain stand-in for the Outlook object model (a host program; not served), written from the
-// callers in 006_ZentaTorMessagingSystemCollabora (OutlookDispatcher,
+// callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects (OutlookDispatcher,
 // AdvancedSearchCallback): the application, a view over the MAPI33 stand-in's current world
 // (the one the last MAPI.LogonEx loaded from ZENTATOR_MAPI_DATA), so that GetItemFromID,
 // GetFolderFromID and MAPIOBJECT reach the same objects by hex entry id.

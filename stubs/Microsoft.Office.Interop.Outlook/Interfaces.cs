@@ -1,5 +1,5 @@
 // Plain stand-in for the Outlook object model (a host program; not served), written from the
-// callers in 006_ZentaTorMessagingSystemCollabora: the objects the application
+// callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: the objects the application
 // hands out (Views.cs implements them). Collections are 1-based. Besides the callers' members,
 // tests and hosts use ContactItem's names, Recipient.Name and MailItem.To to play the user.
 using System;

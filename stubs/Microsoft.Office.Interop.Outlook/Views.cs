@@ -1,5 +1,5 @@
 // Plain stand-in for the Outlook object model (a host program; not served), written from the
-// callers in 006_ZentaTorMessagingSystemCollabora: the namespace, folders, items, recipients
+// callers in ZentaTor.MessagingSystemCollaboration.OutlookObjects: the namespace, folders, items, recipients
 // and address entries, as views over the MAPI33 stand-in's current world (see ApplicationClass).
 using System;
 using System.Collections;

@@ -1,6 +1,6 @@
 #!/bin/sh
 # Plain stand-in for a running Outlook (a host program; not served): StartUpOutlook
-# (006_ZentaTorMessagingSystemCollabora) looks for a process named OUTLOOK before it lets the
+# (ZentaTor.MessagingSystemCollaboration.OutlookObjects) looks for a process named OUTLOOK before it lets the
 # Outlook back-end connect. This starts such a process, a copy of sleep named OUTLOOK that lasts
 # $1 seconds (default: until it is ended), in the background, and prints its process id once that
 # process runs as OUTLOOK (before, it may still be the shell, and a handle opened then keeps that name).

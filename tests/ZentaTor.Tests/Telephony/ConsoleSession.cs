@@ -98,7 +98,7 @@ namespace ZentaTor.Tests.Telephony
         }
 
         /// <summary>
-        /// 001's user agent on its own (no console) for the account at 127.0.0.1:port, with its
+        /// ZentaTor.APE's user agent on its own (no console) for the account at 127.0.0.1:port, with its
         /// media ports from media_low to media_high, registered; the caller disposes of it.
         /// </summary>
         public static Ape RegisteredApe(int port, int media_low, int media_high)
