@@ -50,8 +50,8 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 		}
 
 		/// <summary>
-		/// Handles both completed and stopped searches. Results are kept from the first
-		/// notification only, and the shared count is decremented under the state lock.
+		/// Handles both completed and stopped searches. Results are kept, and the shared count is
+		/// decremented under the state lock, from the first notification only.
 		/// </summary>
 		protected void AdvancedSearchDone(Search SearchObject)
 		{
@@ -61,9 +61,9 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 					if (!this._Finished)
 					{
 						_Results = SearchObject.Results;
+						this._State.ThreadFinished();
 					}
 					this._Finished = true;
-					this._State.ThreadFinished();
 				}
 			}
 		}
@@ -76,8 +76,9 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
 		{
 			lock (_State)
 			{
+				if (!this._Finished)
+					this._State.ThreadFinished();
 				this._Finished = true;
-				this._State.ThreadFinished();
 			}
 		}
 

@@ -298,8 +298,8 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects
                 end = new DateTime(year, mon, 1);
 
                 Byte[] bevent = (Byte[])events.Value[i];
-                Int16 offsetFrom = BitConverter.ToInt16(bevent, 0);
-                Int16 offsetTo = BitConverter.ToInt16(bevent, 2);
+                UInt16 offsetFrom = BitConverter.ToUInt16(bevent, 0);
+                UInt16 offsetTo = BitConverter.ToUInt16(bevent, 2);
                 start = start.AddMinutes((double)offsetFrom);
                 end = end.AddMinutes((double)offsetTo);
 

@@ -59,7 +59,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         /// <summary>
         /// scope is "'\\Store\Folder'"; filter is a DASL condition such as
-        /// "urn:schemas:contacts:sn LIKE '%ann%' OR ...", the terms joined by OR. Finds the items of
+        /// "urn:schemas:contacts:sn LIKE '%ann%' OR ...", the terms joined by OR, a quote inside a
+        /// pattern doubled ('%o''hara%'); another quote makes the filter unreadable. Finds the items of
         /// the folder (and its subfolders if asked) where a term's text holds the pattern, any
         /// case, and raises AdvancedSearchComplete before returning.
         /// </summary>
@@ -68,7 +69,7 @@ namespace Microsoft.Office.Interop.Outlook
             var terms = new List<KeyValuePair<Tags, string>>();
             foreach (string term in Regex.Split(filter, @"\s+OR\s+", RegexOptions.IgnoreCase))
             {
-                Match like = Regex.Match(term, @"^\s*""?([^\s""]+)""?\s+LIKE\s+'%(.*)%'\s*$", RegexOptions.IgnoreCase);
+                Match like = Regex.Match(term, @"^\s*""?([^\s""]+)""?\s+LIKE\s+'%((?:[^']|'')*)%'\s*$", RegexOptions.IgnoreCase);
                 if (!like.Success)
                     throw new COMException("AdvancedSearch: cannot read the filter " + term, unchecked((int)0x80020009));
                 terms.Add(new KeyValuePair<Tags, string>(Field(like.Groups[1].Value), like.Groups[2].Value.Replace("''", "'")));

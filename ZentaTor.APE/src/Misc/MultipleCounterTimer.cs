@@ -17,6 +17,7 @@ namespace ZentaTor.APE.Misc {
 
 		// termination synchronization
 		private Thread _Timer;
+		private Thread _StoppedTimer;
 		private WaitHandle _StopIndicationEvent;
 		private ManualResetEvent _Terminate = new ManualResetEvent(false);
 		// callbacks synchronization
@@ -87,10 +88,13 @@ namespace ZentaTor.APE.Misc {
 
 		/// <summary>
 		/// Calling it again while the thread is running does nothing; _Terminate is reset so the
-		/// timer can run again after a Stop.
+		/// timer can run again after a Stop, once the stopped thread has ended.
 		/// </summary>
 		public void Start() {
 			if (_Timer == null) {
+				if (_StoppedTimer != null && Thread.CurrentThread.ManagedThreadId != _StoppedTimer.ManagedThreadId) {
+					_StoppedTimer.Join();
+				}
 				_Terminate.Reset();
 				_Timer = new Thread(new ThreadStart(this._TimerThread));
 				_Timer.Start();
@@ -106,6 +110,7 @@ namespace ZentaTor.APE.Misc {
 					// make sure we're not trying to join ourselves
 					_Timer.Join();
 				}
+				_StoppedTimer = _Timer;
 				_Timer = null;
 			}
 		}
@@ -117,6 +122,7 @@ namespace ZentaTor.APE.Misc {
 			if (_Timer != null) {
 				_StopIndicationEvent = stop_indication_event;
 				_Terminate.Set();
+				_StoppedTimer = _Timer;
 				_Timer = null;
 			}
 		}

@@ -27,6 +27,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
             // par is month, interval is week, occurs on is the day
         }
         private int _Month;			// AP_YearMonth
+        private long _Interval;			// AP_Period, in months: 12 is every year, 24 every second year
         private DaysOfWeek _OccursOn;		// AP_DayOfMonth
         private uint _DayOfMonth;			// AP_CountOfDay
         private YearlyRecurrenceType _RecurrenceType;// AP_RecurType
@@ -34,7 +35,8 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
         public override bool OccursAt(DateTime DateTimeToCheck)
         {
             bool bOccursAt = false;
-            if (base.OccursAt(DateTimeToCheck) && _Month == DateTimeToCheck.Month)
+            int monthsdiff = (DateTimeToCheck.Year - this.AppointmentStartTime.Year) * 12;
+            if (base.OccursAt(DateTimeToCheck) && _Month == DateTimeToCheck.Month && (monthsdiff == 0 || (monthsdiff % _Interval) == 0))
             {
                 switch (_RecurrenceType)
                 {
@@ -61,6 +63,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
             // This value is a count of minutes from January 1 and is turned into a month number
             // below.
             int month = BitConverter.ToInt32(recurrencedata.Value, 10);
+            uint ulPeriod = BitConverter.ToUInt32(recurrencedata.Value, 14);
             //ulDayPattern can be day of month 1 -> 31
             //or a flag value of days for occureson that will work in conjunction with ulCountofDay.
             uint ulDayPattern = BitConverter.ToUInt32(recurrencedata.Value, 22);
@@ -99,6 +102,7 @@ namespace ZentaTor.MessagingSystemCollaboration.OutlookObjects.MAPIRecurrencePat
                 oMAPIPattern = new MAPIYearlyRecurrencePattern(FirstStart, FirstEnd, RecurrenceEnd, month, ulRecurType, occurson, rectype, extraoffset);
             }
 
+            oMAPIPattern._Interval = ulPeriod;
             return oMAPIPattern;
         }
 

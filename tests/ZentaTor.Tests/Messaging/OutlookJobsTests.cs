@@ -279,6 +279,7 @@ namespace ZentaTor.Tests.Messaging
             ConnectToTheMailbox();
             // "ace" is Finn's nickname.
             CollectionAssert.AreEqual(new[] { "Finn Taylor" }, Names(_Manager.GetContactsByKeyword("ace", new[] { Contacts })));
+            CollectionAssert.AreEqual(new[] { "Kim O'Hara" }, Names(_Manager.GetContactsByKeyword("o'hara", new[] { Contacts })));
         }
 
         [Test]
@@ -436,6 +437,10 @@ namespace ZentaTor.Tests.Messaging
             Func<DateTime, bool> occurs = day => Occurs("Yearly", last_friday_of_march, new DateTime(2024, 3, 29, 9, 0, 0), new DateTime(2024, 3, 29, 10, 0, 0), last_day, day.AddHours(9.5));
             Assert.IsTrue(occurs(new DateTime(2025, 3, 28)));
             Assert.IsFalse(occurs(new DateTime(2025, 3, 21)));
+            // The period is in months: 24 is every second year.
+            byte[] on_15_march_biennially = Recurrence(0x200D, 59 * 1440, 24, new[] { 15 }, None, None);
+            Assert.IsFalse(Occurs("Yearly", on_15_march_biennially, new DateTime(2024, 3, 15, 9, 0, 0), new DateTime(2024, 3, 15, 10, 0, 0), last_day, new DateTime(2025, 3, 15, 9, 30, 0)));
+            Assert.IsTrue(Occurs("Yearly", on_15_march_biennially, new DateTime(2024, 3, 15, 9, 0, 0), new DateTime(2024, 3, 15, 10, 0, 0), last_day, new DateTime(2026, 3, 15, 9, 30, 0)));
         }
 
         [Test]
@@ -451,6 +456,13 @@ namespace ZentaTor.Tests.Messaging
                     new MapiBinaryArray(0, events), calendar, OlBusyStatus.olBusy });
             Assert.AreEqual(1, calendar.GetEntryCount());
             Assert.AreEqual(TimeSpan.FromMinutes(90), calendar.GetEntry(0).GetEndTime() - calendar.GetEntry(0).GetStartTime());
+            // Offsets past 32767 minutes (after about day 23) are still in the month: 25 January, 9:00-9:30 UTC.
+            calendar = new OOMCalendar("bob@acme.example", null, null);
+            typeof(OOMCalendarEntry).GetMethod("FromFreeBusyData", BindingFlags.NonPublic | BindingFlags.Static, null,
+                new[] { typeof(DateTime), typeof(MapiInt16Array), typeof(MapiBinaryArray), typeof(OOMCalendar), typeof(OlBusyStatus) }, null)
+                .Invoke(null, new object[] { new DateTime(2025, 1, 25, 9, 15, 0, DateTimeKind.Utc).ToLocalTime(), new MapiInt16Array(0, new short[] { 401 }),
+                    new MapiBinaryArray(0, new[] { BitConverter.GetBytes((ushort)(24 * 1440 + 540)).Concat(BitConverter.GetBytes((ushort)(24 * 1440 + 570))).ToArray() }), calendar, OlBusyStatus.olBusy });
+            Assert.AreEqual(1, calendar.GetEntryCount());
         }
 
         /// <summary>

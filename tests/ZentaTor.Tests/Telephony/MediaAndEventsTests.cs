@@ -195,6 +195,8 @@ namespace ZentaTor.Tests.Telephony
                 {
                     Assert.IsTrue(Has(messages, dialog_notify, "<state>" + state + "</state>", "sip:200@127\\.0\\.0\\.1"), state);
                 }
+                // The console dialled 200: it initiated the dialog.
+                Assert.IsTrue(Has(messages, dialog_notify, "direction=\"initiator\"", "sip:200@127\\.0\\.0\\.1"), "direction");
             }
         }
 
@@ -212,6 +214,21 @@ namespace ZentaTor.Tests.Telephony
                 session.Send("monitor list rls");
                 session.Expect(@"pete: blf 201 Busy, \[0\] Active 300$");
                 session.Expect(@"pete: blf 202 Alerting, \[0\] EarlyAlerting 301$");
+            }
+        }
+
+        [Test]
+        public void WatchedLinesComeBackWhenTheConsoleRegistersAgainAfterTheRegistrarDroppedIt()
+        {
+            using (ConsoleSession session = new ConsoleSession())
+            {
+                // evt_kick refuses the first refresh of the 4 s registration.
+                session.StartRegistered("evt_kick", 16650, "-key expires 4 -mp 16810", MediaPorts);
+                session.Send("monitor 201 dialog");
+                session.Expect("pete: status Initialized -> Bug");
+                session.Send("uninitialize");
+                session.Initialize();
+                session.Expect(@"pete: blf 201 Busy, \[0\] Active 300$");
             }
         }
 

@@ -41,5 +41,27 @@ namespace ZentaTor.Tests.Telephony
             CollectionAssert.IsEmpty(errors);
             Assert.AreEqual(400, capsules.Count);
         }
+
+        [Test]
+        public void AStartRightAfterAStopThatDoesNotWaitLeavesOneWorker()
+        {
+            MultipleCounterTimer timer = MultipleCounterTimer.GetTimer(typeof(MultipleCounterTimerCounter));
+            int fired = 0;
+            CallbackCapsule capsule = new CallbackCapsule(args => { Interlocked.Increment(ref fired); return new MethodInvocationResult(); }, null, null);
+            timer.RegisterCapsule(capsule, new MultipleCounterTimerCounter(timer.TimerResolution));
+            timer.Start();
+            Thread.Sleep(1200);
+            using (ManualResetEvent stopped = new ManualResetEvent(false))
+            {
+                timer.Stop(stopped);
+                timer.Start();
+                int before = fired;
+                Thread.Sleep(3000);
+                MultipleCounterTimer.RemoveTimer(typeof(MultipleCounterTimerCounter));
+                // One worker fires every resolution step, 6 times in 3 s; two would fire 12.
+                Assert.LessOrEqual(fired - before, 7);
+                Assert.IsTrue(stopped.WaitOne(0));
+            }
+        }
     }
 }

@@ -1138,7 +1138,7 @@ namespace ZentaTor.APE.Flows.CallManagement
                         // there is no client INVITE.
                         if (request.CSeq != SipCall._InviteClientTransaction.TransactionInvite.CSeq)
                         {
-                            Send491RequestPending(SipCall._InviteClientTransaction.TransactionInvite);
+                            Send491RequestPending(request);
                         }
                     }
                     catch
@@ -2001,11 +2001,11 @@ namespace ZentaTor.APE.Flows.CallManagement
                     }
 
                     _SendRefer(refer_to_call.RemoteUri, replaces);
+                    return true;
                 }
 
-                // This returns true even when a transaction blocked the REFER and nothing was
-                // sent.
-                return true;
+                // A running transaction on either call blocks the REFER: nothing is sent.
+                return false;
             }
             #endregion
             #endregion

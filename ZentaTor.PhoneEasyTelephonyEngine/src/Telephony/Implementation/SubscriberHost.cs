@@ -70,9 +70,9 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
         }
 
         /// <summary>
-        /// Used when the Ape becomes UnRegistered under live subscribers; disposes both lists
-        /// without waiting for Unsubscribed and signals shutdown completion only if a shutdown was
-        /// under way. The lists are not cleared here.
+        /// Used when the Ape becomes UnRegistered under live subscribers; disposes and clears both
+        /// lists without waiting for Unsubscribed and signals shutdown completion only if a
+        /// shutdown was under way.
         /// </summary>
         private void _disposeOfSubscribersWholesaleAndFireEvents()
         {
@@ -85,6 +85,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
             {
                 cs.Dispose();
             }
+            _subscribers.Clear();
+            _cleanup.Clear();
 
             // The true argument marks the shutdown as ended by an Ape stop rather than by orderly
             // termination.
@@ -138,8 +140,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                         subscriber.StateChanged -= new EventHandler(this._handleSubscriberStateChanged);
                         subscriber.NotificationReceived -= new EventHandler(this._handleSubscriberNotify);
                         // The subscriber is disposed here whether or not it was in the clean-up
-                        // list; a stop while still in _subscribers leaves it in that list after
-                        // disposal.
+                        // list; one that stopped by itself leaves the live list too.
+                        this._subscribers.Remove(subscriber);
                         this._cleanup.Remove(subscriber);
                         subscriber.Dispose();
                         // Shutdown is complete only once both lists are empty, and only after
@@ -452,7 +454,8 @@ namespace ZentaTor.PhoneEasyTelephonyEngine.Telephony.Implementation
                     else
                     {
                         _isShuttingDown = false;
-                        _ape.RegistrationActivity -= new ZentaTor.APE.RegistrationActivityEventHandler(this._handleApeStateChange);
+                        if(_ape != null)
+                            _ape.RegistrationActivity -= new ZentaTor.APE.RegistrationActivityEventHandler(this._handleApeStateChange);
                         _ape = null;
                         if(_invokableEventHandler != null)
                         {

@@ -120,8 +120,9 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
 
         public override void Dispose()
         {
-            // Terminate is skipped in Unsubscribed because that state's Terminate only raises
-            // StateChanged. The timer and the dialog are still released below in every state.
+            // Terminate is skipped in Unsubscribed, where it would raise StateChanged. The timers
+            // (the renewal, and a pending attempt's NOTIFY timeout, which shares its identifier)
+            // and the dialog are still released below in every state.
             if (State != SubscriberState.Unsubscribed)
                 Terminate();
 
@@ -674,8 +675,6 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
                         }
                     }
                 }
-
-                sub.OnNotify(request);
             }
 
             #endregion
@@ -714,6 +713,17 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
 
             public override void Terminate()
             {
+                // A pending attempt is withdrawn as the timeout does, so a late NOTIFY no longer
+                // completes it.
+                lock (this)
+                {
+                    if (_SubscribeSent)
+                    {
+                        Ape.PeriodicCallsTimer.UnregisterCapsule(_NotifyTimerCapsule);
+                        base.Terminate();
+                        _SubscribeSent = false;
+                    }
+                }
                 (Flow as Subscriber)._FireStateChangedEvent();
             }
 
@@ -722,7 +732,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
             public Unsubscribed(Subscriber subscriber)
                 : base(subscriber, SubscriberState.Unsubscribed)
             {
-                _NotifyTimerCapsule = new OneShotTimerCapsule(_NotifyTimeout, null, null);
+                _NotifyTimerCapsule = new OneShotTimerCapsule(_NotifyTimeout, null, null, subscriber._RenewSubscriptionCapsuleID);
             }
         }
 

@@ -71,7 +71,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.DialogEventPackage
         protected override void OnNotify(Independentsoft.Sip.Request notify)
         {
             // This replaces the whole list with each NOTIFY instead of merging.
-            _Dialogs.Clear();
+            lock (_Dialogs) _Dialogs.Clear();
             if (notify.ContentLength > 0)
             {
                 try
@@ -99,7 +99,7 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client.DialogEventPackage
                     DialogInfoNotifyBody notify_body = new DialogInfoNotifyBody(dialog_info);
 
                     // finally get list of dialogs
-                    _Dialogs.AddRange(notify_body.Dialogs.ToArray());
+                    lock (_Dialogs) _Dialogs.AddRange(notify_body.Dialogs.ToArray());
                 }
                 catch (ApeException e)
                 {

@@ -100,9 +100,9 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Server.DialogEventPackage
                         element = new DialogElement(dialog.CallId, dialog.ToTag, dialog.FromTag, call.Duration);
 
                     if (call.Direction == SipCallDirection.Outgoing)
-                        element.Direction = DialogDirectionType.Recipient;
-                    else
                         element.Direction = DialogDirectionType.Initiator;
+                    else
+                        element.Direction = DialogDirectionType.Recipient;
 
                     element.LocalIdentity.Target = ape.TransactionLayer.CreateLocalContact().Address;
                     element.LocalIdentity.Identity = SipUriConverter.NumberToSIPContact(ape.UserName, ape.UnresolvedDomain);
