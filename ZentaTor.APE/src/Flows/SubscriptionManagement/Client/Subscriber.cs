@@ -714,12 +714,12 @@ namespace ZentaTor.APE.Flows.SubscriptionManagement.Client
             public override void Terminate()
             {
                 // A pending attempt is withdrawn as the timeout does, so a late NOTIFY no longer
-                // completes it.
+                // completes it; base.Terminate also drops its timer, which shares the renewal
+                // identifier.
                 lock (this)
                 {
                     if (_SubscribeSent)
                     {
-                        Ape.PeriodicCallsTimer.UnregisterCapsule(_NotifyTimerCapsule);
                         base.Terminate();
                         _SubscribeSent = false;
                     }
